@@ -16,8 +16,8 @@ internal static class ResultPrinter
         Console.WriteLine();
         var estado = result.Status switch
         {
-            MigrationStatus.Success => "Migración completada",
-            MigrationStatus.SuccessWithWarnings => string.Format(Es, "Migración completada con {0:N0} advertencias", result.Warnings.Count),
+            MigrationStatus.Completed => "Migración completada",
+            MigrationStatus.CompletedWithWarnings => string.Format(Es, "Migración completada con {0:N0} advertencias", result.Warnings.Count),
             _ => "La migración terminó con errores",
         };
         Console.WriteLine(string.Format(Es, "{0} · {1:N0} filas copiadas · {2:N0} rechazadas · duración {3}",

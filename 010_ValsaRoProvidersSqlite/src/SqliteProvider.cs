@@ -25,8 +25,8 @@ public sealed class SqliteProvider : IDbProvider
 
     public string Id => ProviderId;
     public string DisplayName => "SQLite";
-    public LicenseTier RequiredTier => LicenseTier.Free;
-    public SupportLevel SupportLevel => SupportLevel.Ga;
+    public LicenseTier RequiredTier => LicenseTier.Standard;
+    public SupportLevel SupportLevel => SupportLevel.Certified;
     public ITypeMapper TypeMapper => Mapper;
     public IDialect Dialect => SqlDialect;
 

@@ -87,8 +87,8 @@ internal sealed class SqliteSchemaReader : ISchemaReader
             var (size, precision, scale) = ParseSize(c.Type);
             return _mapper.ToCanonical(new NativeColumnInfo(c.Name, c.Type, size, precision, scale,
                 Nullable: !c.NotNull && !(rowidAlias && c.Name == primaryKey[0]),
-                Identity: rowidAlias && c.Name == primaryKey[0],
-                DefaultText: null, ComputedText: null));
+                IsIdentity: rowidAlias && c.Name == primaryKey[0],
+                DefaultExpression: null, Comment: null));
         }).ToList();
         var indexes = new List<IndexModel>();
         var indexNames = new List<(string Name, bool Unique)>();

@@ -40,9 +40,9 @@ internal sealed class SqliteSchemaWriter : ISchemaWriter
         ArgumentNullException.ThrowIfNull(t);
         return phase switch
         {
-            DdlPhase.Pre => "DROP TABLE IF EXISTS " + _dialect.QuoteIdentifier(t.Name) + ";" + Environment.NewLine,
-            DdlPhase.Create => CreateTable(t),
-            DdlPhase.Post => CreateIndexes(t),
+            DdlPhase.DropExisting => "DROP TABLE IF EXISTS " + _dialect.QuoteIdentifier(t.Name) + ";" + Environment.NewLine,
+            DdlPhase.Tables => CreateTable(t),
+            DdlPhase.Indexes => CreateIndexes(t),
             _ => string.Empty
         };
     }
@@ -110,7 +110,7 @@ internal sealed class SqliteSchemaWriter : ISchemaWriter
         // null here.
         var pk = t.PrimaryKey.Count == 1
             ? t.Columns.FirstOrDefault(c => c.IsIdentity && c.Name == t.PrimaryKey[0] &&
-                (c.Type == CanonicalType.SmallInt || c.Type == CanonicalType.Int || c.Type == CanonicalType.BigInt))
+                (c.Type == CanonicalType.Int16 || c.Type == CanonicalType.Int32 || c.Type == CanonicalType.Int64))
             : null;
         var parts = new List<string>();
         foreach (var column in t.Columns)

@@ -36,7 +36,7 @@ public sealed class SqliteTypeMapper : ITypeMapper
             "DECIMAL" or "NUMERIC" or "MONEY" => (CanonicalType.Decimal, null, native.Precision ?? 38,
                 native.Scale ?? (native.Precision is null ? 10 : 0)),
             "REAL" or "DOUBLE" or "FLOAT8" or "DOUBLE PRECISION" or "FLOAT" => (CanonicalType.Double, default, default, default),
-            "FLOAT4" => (CanonicalType.Float, default, default, default),
+            "FLOAT4" => (CanonicalType.Single, default, default, default),
             "CHAR" or "CHARACTER" or "NATIVE CHARACTER" or "NCHAR" => (CanonicalType.FixedString, length, default, default),
             "VARCHAR" or "NVARCHAR" or "VARCHAR2" or "NVARCHAR2" or "VARYING CHARACTER" =>
                 (length is not null ? CanonicalType.String : CanonicalType.Text, length, default, default),
@@ -60,8 +60,8 @@ public sealed class SqliteTypeMapper : ITypeMapper
             Scale: scale,
             Nullable: native.Nullable,
             IsIdentity: native.IsIdentity,
-            Default: native.DefaultExpression,
-            NativeType: declared,
+            DefaultExpression: native.DefaultExpression,
+            SourceNativeType: declared,
             Comment: native.Comment);
     }
 
@@ -81,7 +81,7 @@ public sealed class SqliteTypeMapper : ITypeMapper
             CanonicalType.Int64 => "BIGINT",
             CanonicalType.Decimal => string.Format(inv, "DECIMAL({0},{1})",
                 Math.Clamp(c.Precision ?? 18, 1, 38), Math.Clamp(c.Scale ?? 0, 0, 38)),
-            CanonicalType.Float => "FLOAT4",
+            CanonicalType.Single => "FLOAT4",
             CanonicalType.Double => "DOUBLE",
             CanonicalType.String => c.Length > 0
                 ? string.Format(inv, "VARCHAR({0})", c.Length)

@@ -48,8 +48,8 @@ public static class HtmlReport
         // an error.
         var (statusText, statusClass) = result.Status switch
         {
-            MigrationStatus.Succeeded => (T("Migración completada"), "ok"),
-            MigrationStatus.PartiallySucceeded => (string.Format(Es, T("Migración completada con {0:N0} advertencias"), result.Warnings.Count), "warn"),
+            MigrationStatus.Completed => (T("Migración completada"), "ok"),
+            MigrationStatus.CompletedWithWarnings => (string.Format(Es, T("Migración completada con {0:N0} advertencias"), result.Warnings.Count), "warn"),
             _ => (T("La migración terminó con errores"), "err")
         };
 

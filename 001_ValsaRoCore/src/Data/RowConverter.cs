@@ -12,7 +12,7 @@ namespace ValsaRo.Core.Data;
 public sealed record RowIssue(
     string Column,
     string Reason,
-    string Suggestion,
+    string? Suggestion = null,
     ColumnModel? SuggestedTarget = null);
 
 /// <summary>
@@ -113,7 +113,7 @@ public sealed class RowConverter
 
             // A null or zero length is taken as unbounded and never flagged. Length counts UTF-16
             // characters.
-            case CanonicalType.String or CanonicalType.AnsiString when target.Length is > 0 and int length &&
+            case CanonicalType.String or CanonicalType.FixedString when target.Length is > 0 and int length &&
                                           value is string text &&
                                           text.Length > length:
                 issue = new RowIssue(

@@ -17,15 +17,14 @@ public static class ValueConverter
     public static System.Type GetClrType(CanonicalType type) =>
         type switch
         {
-            CanonicalType.Bool => typeof(bool),
-            CanonicalType.Short => typeof(short),
-            CanonicalType.Int => typeof(int),
-            CanonicalType.Long => typeof(long),
+            CanonicalType.Boolean => typeof(bool),
+            CanonicalType.Int16 => typeof(short),
+            CanonicalType.Int32 => typeof(int),
+            CanonicalType.Int64 => typeof(long),
             CanonicalType.Decimal => typeof(decimal),
             CanonicalType.Single => typeof(float),
             CanonicalType.Double => typeof(double),
-            CanonicalType.AnsiChar or CanonicalType.AnsiVarChar or CanonicalType.AnsiText
-                or CanonicalType.UniChar or CanonicalType.UniVarChar => typeof(string),
+            CanonicalType.FixedString or CanonicalType.String or CanonicalType.Text => typeof(string),
             CanonicalType.Date or CanonicalType.DateTime => typeof(System.DateTime),
             CanonicalType.Time => typeof(System.TimeSpan),
             CanonicalType.DateTimeOffset => typeof(System.DateTimeOffset),
@@ -51,15 +50,14 @@ public static class ValueConverter
         // checks range: 2.5 becomes 2 for Int, and 70000 throws OverflowException for Short.
         return type switch
         {
-            CanonicalType.Bool => ToBoolean(value),
-            CanonicalType.Short => value as short? ?? System.Convert.ToInt16(value, Inv),
-            CanonicalType.Int => value as int? ?? System.Convert.ToInt32(value, Inv),
-            CanonicalType.Long => value as long? ?? System.Convert.ToInt64(value, Inv),
+            CanonicalType.Boolean => ToBoolean(value),
+            CanonicalType.Int16 => value as short? ?? System.Convert.ToInt16(value, Inv),
+            CanonicalType.Int32 => value as int? ?? System.Convert.ToInt32(value, Inv),
+            CanonicalType.Int64 => value as long? ?? System.Convert.ToInt64(value, Inv),
             CanonicalType.Decimal => value as decimal? ?? System.Convert.ToDecimal(value, Inv),
             CanonicalType.Single => value as float? ?? System.Convert.ToSingle(value, Inv),
             CanonicalType.Double => value as double? ?? System.Convert.ToDouble(value, Inv),
-            CanonicalType.AnsiChar or CanonicalType.AnsiVarChar or CanonicalType.AnsiText
-                or CanonicalType.UniChar or CanonicalType.UniVarChar => ToText(value),
+            CanonicalType.FixedString or CanonicalType.String or CanonicalType.Text => ToText(value),
             CanonicalType.Date => ToDateTime(value).Date,
             CanonicalType.DateTime => ToDateTime(value),
             CanonicalType.Time => ToTime(value),

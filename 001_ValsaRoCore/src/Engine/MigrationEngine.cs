@@ -235,14 +235,14 @@ public sealed class MigrationEngine
             // the whole run.
             foreach (var table in plan.Tables.Reverse())
             {
-                await ExecuteDdlAsync(writer, table, DdlPhase.Drop, required: true, warnings, ct).ConfigureAwait(false);
+                await ExecuteDdlAsync(writer, table, DdlPhase.DropExisting, required: true, warnings, ct).ConfigureAwait(false);
             }
         }
 
         // A. Crear tablas sin índices ni llaves (carga rápida).
         foreach (var table in plan.Tables)
         {
-            await ExecuteDdlAsync(writer, table, DdlPhase.Table, required: true, warnings, ct).ConfigureAwait(false);
+            await ExecuteDdlAsync(writer, table, DdlPhase.Tables, required: true, warnings, ct).ConfigureAwait(false);
         }
 
         _logger.LogInformation("Tablas creadas en el destino: {Tablas}.", plan.Tables.Count);
@@ -303,7 +303,7 @@ public sealed class MigrationEngine
         // D. Ajuste de identidades/secuencias para que el próximo número no choque con el importado.
         foreach (var mapping in plan.Tables.Where(t => states[t.Source.QualifiedName].Status != TableStatus.Failed))
         {
-            await ExecuteDdlAsync(writer, mapping, DdlPhase.Sequence, false, warnings, ct).ConfigureAwait(false);
+            await ExecuteDdlAsync(writer, mapping, DdlPhase.Sequences, false, warnings, ct).ConfigureAwait(false);
         }
 
         // E. Validación (conteo + checksum), también en paralelo.
@@ -346,8 +346,8 @@ public sealed class MigrationEngine
         var status = tableResults.Any(t => t.Status == TableStatus.Failed)
             ? MigrationStatus.Failed
             : tableResults.Any(t => t.RowsRejected > 0) || warnings.Count > 0
-                ? MigrationStatus.Warning
-                : MigrationStatus.Success;
+                ? MigrationStatus.CompletedWithWarnings
+                : MigrationStatus.Completed;
 
         _logger.LogInformation(
             "Migración terminada en {Duracion}: {Filas} filas copiadas, {Rechazadas} rechazadas, {Advertencias} advertencias.",
@@ -383,8 +383,8 @@ public sealed class MigrationEngine
         var bulkOptions = new BulkOptions(
             options.BatchSize,
             options.CommandTimeoutSeconds,
-            UseTransaction: true,
-            ErrorRowCap: Math.Clamp(options.BatchSize / 10, 1, 10_000));
+            KeepIdentity: true,
+            NotifyAfter: Math.Clamp(options.BatchSize / 10, 1, 10_000));
         var batch = new RowBatch(options.BatchSize);
 
         // El lote se puede achicar si el destino lo pide, pero nunca superar a options.BatchSize.
@@ -445,7 +445,7 @@ public sealed class MigrationEngine
                 await FlushAsync(bulk, mapping, batch, bulkOptions, state, tracker, options, ct).ConfigureAwait(false);
             }
 
-            state.Status = state.Rejected > 0 ? TableStatus.CompletedWithIssues : TableStatus.Completed;
+            state.Status = state.Rejected > 0 ? TableStatus.CompletedWithWarnings : TableStatus.Completed;
             // The completed checkpoint is only saved on the success path. Failed or cancelled
             // tables keep their last per-batch checkpoint.
             await _checkpoints.SaveAsync(
@@ -659,10 +659,10 @@ public sealed class MigrationEngine
         // execution skips tables that failed.
         if (options.DropExistingTables)
         {
-            Section("Eliminar tablas existentes", tables.Reverse(), DdlPhase.Drop);
+            Section("Eliminar tablas existentes", tables.Reverse(), DdlPhase.DropExisting);
         }
 
-        Section("Tablas (sin llaves foráneas ni índices secundarios)", tables, DdlPhase.Table);
+        Section("Tablas (sin llaves foráneas ni índices secundarios)", tables, DdlPhase.Tables);
 
         if (options.CreateIndexes)
         {
@@ -674,7 +674,7 @@ public sealed class MigrationEngine
             Section("Llaves foráneas (se crean después de cargar los datos)", tables, DdlPhase.ForeignKeys);
         }
 
-        Section("Identity y secuencias (se ajustan después de cargar los datos)", tables, DdlPhase.Sequence);
+        Section("Identity y secuencias (se ajustan después de cargar los datos)", tables, DdlPhase.Sequences);
 
         return sb.ToString();
 
@@ -738,11 +738,11 @@ public sealed class MigrationEngine
 
     private static string PhaseLabel(DdlPhase phase) => phase switch
     {
-        DdlPhase.Drop => "Eliminar la tabla existente",
-        DdlPhase.Table => "Crear la tabla",
+        DdlPhase.DropExisting => "Eliminar la tabla existente",
+        DdlPhase.Tables => "Crear la tabla",
         DdlPhase.Indexes => "Crear los índices",
         DdlPhase.ForeignKeys => "Crear las llaves foráneas",
-        DdlPhase.Sequence => "Ajustar identity/secuencias",
+        DdlPhase.Sequences => "Ajustar identity/secuencias",
         _ => phase.ToString(),
     };
 

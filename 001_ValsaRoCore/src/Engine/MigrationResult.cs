@@ -8,9 +8,9 @@ public sealed record RejectedRow(
     long Position,
     string? PrimaryKey,
     IReadOnlyDictionary<string, string?> Values,
-    string Column,
+    string? Column,
     string Reason,
-    string Suggestion,
+    string? Suggestion,
     ColumnModel? SuggestedTarget = null);
 
 /// <summary>end-to-end proof that a copied table is really the source.</summary>

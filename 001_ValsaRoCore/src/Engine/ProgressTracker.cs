@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using ValsaRo.Abstractions;
 
 namespace ValsaRo.Core.Engine;
@@ -60,8 +61,8 @@ internal sealed class ProgressTracker
             foreach (var t in _tables.Values)
             {
                 copied += t.Copied;
-                if (t.Status is TableStatus.Completed or TableStatus.CompletedWithErrors
-                    or TableStatus.Failed or TableStatus.Skipped)
+                if (t.Status is TableStatus.Completed or TableStatus.CompletedWithWarnings
+                    or TableStatus.Failed or TableStatus.Cancelled)
                 {
                     finished++;
                 }

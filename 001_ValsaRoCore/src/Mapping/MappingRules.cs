@@ -69,17 +69,17 @@ public sealed class MappingRules
 {
     public IReadOnlyList<TypeRule> GlobalRules { get; init; } = Array.Empty<TypeRule>();
 
-    /// <summary>Reglas por tabla, indexadas por el nombre calificado (<c>esquema.tabla</c>).</summary>
+    /// <summary>Reglas por tabla, indexadas por el nombre de la tabla de origen (<c>tabla</c>, sin esquema).</summary>
     public IReadOnlyDictionary<string, TableRule> TableRules { get; init; }
         = new Dictionary<string, TableRule>(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Reglas por columna, indexadas por <c>esquema.tabla.columna</c>.</summary>
+    /// <summary>Reglas por columna, indexadas por <c>tabla.columna</c> (sin esquema).</summary>
     public IReadOnlyDictionary<string, ColumnRule> ColumnRules { get; init; }
         = new Dictionary<string, ColumnRule>(StringComparer.OrdinalIgnoreCase);
 
     public TableRule? FindTableRule(string table) => Find(TableRules, table);
     /// <summary>
-    /// The table is expected as schema.table, so the key becomes schema.table.column.
+    /// The table is the unqualified source name, so the key becomes table.column.
     /// </summary>
     public ColumnRule? FindColumnRule(string table, string column) => Find(ColumnRules, table + "." + column);
 

@@ -27,8 +27,11 @@ public sealed class SchemaMapper
             if (!usedByTableTarget.TryGetValue(schema, out var usedTables)) { usedTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase); usedByTableTarget[schema] = usedTables; }
             var tableLimit = Math.Min(maxLength, target.Dialect.MaxTableNameLength);
             var naturalName = rename?.TargetName ?? target.Dialect.NormalizeIdentifier(source.Name);
-            var targetName = Unique(Identifiers.Fit(naturalName, tableLimit), usedTables, tableLimit);
-            if (!string.Equals(targetName, naturalName, StringComparison.Ordinal)) warnings.Add($"La tabla {source.QualifiedName} se renombró a '{targetName}' por la longitud máxima del destino ({tableLimit}).");
+            var fitted = Identifiers.Fit(naturalName, tableLimit);
+            var targetName = Unique(fitted, usedTables, tableLimit);
+            if (!string.Equals(targetName, naturalName, StringComparison.Ordinal)) warnings.Add(fitted != naturalName
+                ? $"La tabla {source.QualifiedName} se renombró a '{targetName}' por la longitud máxima del destino ({tableLimit})."
+                : $"La tabla {source.QualifiedName} se renombró a '{targetName}' porque el nombre ya existía en el destino.");
             tableNames[source.QualifiedName] = (schema, targetName);
             var colMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             columnNames[source.QualifiedName] = colMap;
@@ -94,7 +97,7 @@ public sealed class SchemaMapper
         }
         // A default written for the source type may not suit the new type, so it is dropped.
         if (mapped.Type != source.Type) mapped = mapped with { DefaultExpression = null };
-        if (mapped.IsIdentity && mapped.Type is not (CanonicalType.Int32 or CanonicalType.Int64 or CanonicalType.Numeric or CanonicalType.Decimal)) mapped = mapped with { IsIdentity = false };
+        if (mapped.IsIdentity && mapped.Type is not (CanonicalType.Int32 or CanonicalType.Int64 or CanonicalType.Decimal)) mapped = mapped with { IsIdentity = false };
         // A name from a column rule skips dialect normalization but is still fitted and made
         // unique.
         var colName = Unique(Identifiers.Fit(columnRule?.TargetName ?? target.Dialect.NormalizeIdentifier(mapped.Name), maxLength), usedColumns, maxLength);
@@ -121,12 +124,12 @@ public sealed class SchemaMapper
         // Ranks order the integer-like types, so Int64 to Int32 is narrower and Int32 to Int64 is
         // not.
         if (sr > 0 && tr > 0) return tr < sr;
-        // Any other type change needs review unless the target is Text, Float or Double.
-        return t.Type != CanonicalType.Text && t.Type is not (CanonicalType.Float or CanonicalType.Double);
+        // Any other type change needs review unless the target is Text, Single or Double.
+        return t.Type != CanonicalType.Text && t.Type is not (CanonicalType.Single or CanonicalType.Double);
     }
 
-    private static bool IsText(CanonicalType t) => t is CanonicalType.Character or CanonicalType.Varchar or CanonicalType.Text;
-    private static int IntegerRank(CanonicalType t) => t switch { CanonicalType.Int16 => 1, CanonicalType.Int32 => 2, CanonicalType.Int64 => 3, CanonicalType.Numeric => 4, CanonicalType.Decimal => 5, _ => 0 };
+    private static bool IsText(CanonicalType t) => t is CanonicalType.FixedString or CanonicalType.String or CanonicalType.Text;
+    private static int IntegerRank(CanonicalType t) => t switch { CanonicalType.Int16 => 1, CanonicalType.Int32 => 2, CanonicalType.Int64 => 3, CanonicalType.Decimal => 5, _ => 0 };
 
     private static string Rename(IReadOnlyDictionary<string, string> map, string name) => map.TryGetValue(name, out var renamed) ? renamed : name;
 

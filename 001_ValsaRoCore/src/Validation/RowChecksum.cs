@@ -102,7 +102,7 @@ public sealed class RowChecksum
             case string s:
                 // Only spaces are trimmed, and only for Char columns; trailing spaces in any other
                 // string column still count.
-                AppendTagged(5, type == CanonicalType.Char ? s.TrimEnd(' ') : s);
+                AppendTagged(5, type == CanonicalType.FixedString ? s.TrimEnd(' ') : s);
                 break;
 
             // Microsecond precision: finer ticks are dropped so that engines keeping more precision don't cause a false mismatch.

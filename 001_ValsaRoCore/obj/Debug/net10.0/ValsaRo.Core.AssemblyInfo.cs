@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("ValsaRo.Core")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+3fea218343dd480a5481a719f11aa05002d1e6c2")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+58af07bae4935b6700c8badc012983675642fe79")]
 [assembly: System.Reflection.AssemblyProductAttribute("ValsaRo.Core")]
 [assembly: System.Reflection.AssemblyTitleAttribute("ValsaRo.Core")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
