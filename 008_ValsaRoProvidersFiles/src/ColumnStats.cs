@@ -22,6 +22,52 @@ internal sealed class ColumnStats
 
     public string Name { get; }
 
+    /// <summary>
+    /// Cuenta un valor de la columna: apaga los tipos que no lo admiten, como los leerá ValueText.Parse.
+    /// </summary>
+    public void Add(string? value, FileSource source)
+    {
+        // A blank cell is NULL and says nothing about the type.
+        if (string.IsNullOrEmpty(value)) return;
+
+        _values++;
+        _maxLength = Math.Max(_maxLength, value.Length);
+        var t = value.Trim();
+
+        _bool &= ValueText.ParseBoolean(t) is not null;
+
+        if (_integer && long.TryParse(t, NumberStyles.Integer, source.Numbers, out var n))
+        {
+            _min = _values == 1 ? n : Math.Min(_min, n);
+            _max = _values == 1 ? n : Math.Max(_max, n);
+        }
+        else
+        {
+            _integer = false;
+        }
+
+        if (_decimal && decimal.TryParse(t, NumberStyles.Float, source.Numbers, out var d))
+        {
+            // The digits left of the separator, without leading zeros: 0.5 has none.
+            var whole = decimal.Truncate(Math.Abs(d));
+            _intDigits = Math.Max(_intDigits, whole == 0 ? 0 : whole.ToString(CultureInfo.InvariantCulture).Length);
+            _scale = Math.Max(_scale, d.Scale);
+        }
+        else
+        {
+            _decimal = false;
+        }
+
+        if (_date && ValueText.ParseDate(t, source.DayFirst) is { } day)
+        {
+            _onlyMidnight &= day.TimeOfDay == TimeSpan.Zero;
+        }
+        else
+        {
+            _date = false;
+        }
+    }
+
     public NativeColumnInfo ToNative()
     {
         var c = CultureInfo.InvariantCulture;
@@ -67,7 +113,7 @@ internal sealed class ColumnStats
             type = "texto";
         }
 
-        return new NativeColumnInfo(Name, type, length, precision, scale, true, false);
+        return new NativeColumnInfo(Name, type, length, precision, scale, true, false, null, null);
     }
 
     internal static int RoundLength(int observed)

@@ -14,8 +14,8 @@ public sealed class FilesProvider : IDbProvider
 
     public string Id => ProviderId;
     public string DisplayName => "CSV / Excel";
-    public LicenseTier RequiredTier => LicenseTier.Free;
-    public SupportLevel SupportLevel => SupportLevel.Verified;
+    public LicenseTier RequiredTier => LicenseTier.Standard;
+    public SupportLevel SupportLevel => SupportLevel.Certified;
     /// <summary>
     /// Only Windows and Linux are listed.
     /// </summary>
@@ -82,21 +82,21 @@ public sealed class FilesProvider : IDbProvider
 
     /// <summary>
     /// Defaults are a comma delimiter, UTF-8, a point as decimal separator, day-first dates, and
-    /// 10000 sample rows, where 0 scans the whole file. The path field is a Directory kind, but its
-    /// filter also accepts .csv and .xlsx files.
+    /// 10000 sample rows, where 0 scans the whole file. The path field is a FilePath kind whose
+    /// "folder+" filter picks a folder and also accepts .csv and .xlsx files.
     /// </summary>
     public ConnectionField[] ConnectionFields { get; } =
     [
-        new("path", "Carpeta de CSV o libro de Excel", ConnectionFieldKind.Directory, true, null, null,
+        new("path", "Carpeta de CSV o libro de Excel", ConnectionFieldKind.FilePath, true, null, null,
             "Una carpeta: cada archivo .csv es una tabla. Un archivo .xlsx: cada hoja es una tabla. Como destino se crean si no existen.",
             "folder+CSV o Excel|*.csv;*.xlsx"),
-        new("delimiter", "Separador de campos (CSV)", ConnectionFieldKind.EditableList, false, ",",
+        new("delimiter", "Separador de campos (CSV)", ConnectionFieldKind.Select, false, ",",
             new[] { ",", ";", "Tabulador", "|" }),
-        new("encoding", "Codificación (CSV)", ConnectionFieldKind.EditableList, false, "UTF-8",
+        new("encoding", "Codificación (CSV)", ConnectionFieldKind.Select, false, "UTF-8",
             new[] { "UTF-8", "Windows-1252", "ISO-8859-1" },
             "Los CSV de Excel en español suelen venir en Windows-1252. Al escribir en UTF-8 se agrega la marca BOM para que Excel muestre bien las tildes."),
-        new("decimalSeparator", "Separador decimal (CSV)", ConnectionFieldKind.EditableList, false, ".", new[] { ".", "," }),
-        new("dateOrder", "Orden de las fechas", ConnectionFieldKind.EditableList, false, "Día/mes/año",
+        new("decimalSeparator", "Separador decimal (CSV)", ConnectionFieldKind.Select, false, ".", new[] { ".", "," }),
+        new("dateOrder", "Orden de las fechas", ConnectionFieldKind.Select, false, "Día/mes/año",
             new[] { "Día/mes/año", "Mes/día/año" },
             "Para fechas escritas como 05/03/2024. Las fechas 2024-03-05 se reconocen siempre."),
         new("sampleRows", "Filas a revisar para deducir tipos", ConnectionFieldKind.Number, false, "10000", null,

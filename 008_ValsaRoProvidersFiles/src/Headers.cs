@@ -1,4 +1,5 @@
 using System.Globalization;
+using ValsaRo.Abstractions;
 
 namespace ValsaRo.Providers.Files;
 

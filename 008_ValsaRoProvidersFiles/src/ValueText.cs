@@ -76,6 +76,42 @@ internal static class ValueText
     }
 
     /// <summary>
+    /// El valor que dice el texto, en el tipo de la columna (el de <see cref="FilesRowReader.ClrType"/>).
+    /// Una celda vacía es NULL; el texto se entrega tal cual, y lo demás sin los espacios de los extremos.
+    /// </summary>
+    public static object? Parse(string? text, ColumnModel column, FileSource o)
+    {
+        if (string.IsNullOrEmpty(text)) return null;
+
+        var t = text.Trim();
+        try
+        {
+            // Los números, con el separador decimal configurado y sin separador de millares, como
+            // los reconoce ColumnStats.
+            return column.Type switch
+            {
+                CanonicalType.Boolean => ParseBoolean(t) ?? throw new FormatException(),
+                CanonicalType.Int16 => short.Parse(t, NumberStyles.Integer, o.Numbers),
+                CanonicalType.Int32 => int.Parse(t, NumberStyles.Integer, o.Numbers),
+                CanonicalType.Int64 => long.Parse(t, NumberStyles.Integer, o.Numbers),
+                CanonicalType.Decimal => decimal.Parse(t, NumberStyles.Float, o.Numbers),
+                CanonicalType.Single => float.Parse(t, NumberStyles.Float, o.Numbers),
+                CanonicalType.Double => double.Parse(t, NumberStyles.Float, o.Numbers),
+                CanonicalType.Date or CanonicalType.DateTime => ParseDate(t, o.DayFirst) ?? throw new FormatException(),
+                CanonicalType.Time => ParseTime(t, o.DayFirst),
+                CanonicalType.DateTimeOffset => DateTimeOffset.Parse(t, Inv, DateTimeStyles.AllowWhiteSpaces),
+                CanonicalType.Binary => ParseBinary(t),
+                CanonicalType.Guid => Guid.Parse(t),
+                _ => (object)text,
+            };
+        }
+        catch (Exception ex) when (ex is FormatException or OverflowException)
+        {
+            throw new FormatException($"La columna {column.Name} espera {Describe(column.Type)}, pero trae «{Shorten(text)}».", ex);
+        }
+    }
+
+    /// <summary>
     /// Lo que dice el texto, o null si no se reconoce.
     /// </summary>
     public static bool? ParseBoolean(string t) => t.ToLowerInvariant() switch
@@ -123,7 +159,7 @@ internal static class ValueText
     {
         CanonicalType.Boolean => "un valor lógico",
         CanonicalType.Int16 or CanonicalType.Int32 or CanonicalType.Int64 => "un entero válido",
-        CanonicalType.Decimal8 or CanonicalType.Float4 or CanonicalType.Float8 => "un número válido (revise el separador decimal)",
+        CanonicalType.Decimal or CanonicalType.Single or CanonicalType.Double => "un número válido (revise el separador decimal)",
         CanonicalType.Date or CanonicalType.DateTime or CanonicalType.DateTimeOffset => "una fecha válida (revise el orden de las fechas)",
         CanonicalType.Time => "una hora válida",
         CanonicalType.Guid => "un GUID",
