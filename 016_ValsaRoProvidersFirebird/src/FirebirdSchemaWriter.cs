@@ -37,11 +37,11 @@ internal sealed class FirebirdSchemaWriter : ISchemaWriter
 
         return phase switch
         {
-            DdlPhase.Data => Drop(t),
-            DdlPhase.Table => CreateTable(t),
-            DdlPhase.EarlyIndexes => CreateIndexes(t),
+            DdlPhase.DropExisting => Drop(t),
+            DdlPhase.Tables => CreateTable(t),
+            DdlPhase.Indexes => CreateIndexes(t),
             DdlPhase.ForeignKeys => CreateForeignKeys(t),
-            DdlPhase.Finalize => RestartIdentity(t),
+            DdlPhase.Sequences => RestartIdentity(t),
             _ => string.Empty,
         };
     }
@@ -104,13 +104,13 @@ internal sealed class FirebirdSchemaWriter : ISchemaWriter
     }
 
     /// <summary>
-    /// Only the first identity column of Integer, BigInt or SmallInt type counts. Any other
+    /// Only the first identity column of Int32, Int64 or Int16 type counts. Any other
     /// identity column is created as a plain column and never restarted. Returns null when there is
     /// none.
     /// </summary>
     internal static ColumnModel? IdentityColumn(TableModel t) =>
         t.Columns.FirstOrDefault(c => c.IsIdentity
-            && c.Type is CanonicalType.Integer or CanonicalType.BigInt or CanonicalType.SmallInt);
+            && c.Type is CanonicalType.Int32 or CanonicalType.Int64 or CanonicalType.Int16);
 
     private string Table(TableModel t) => _dialect.QuoteIdentifier(t.Name);
 

@@ -11,12 +11,12 @@ public sealed class FirebirdTypeMapper : ITypeMapper
     {
         ArgumentNullException.ThrowIfNull(native);
         // The type name is trimmed and upper-cased so that matching ignores case, and this
-        // normalised form is stored as NativeType.
+        // normalised form is stored as SourceNativeType.
         var nt = native.NativeType.Trim().ToUpperInvariant();
         var paren = nt.IndexOf('(', StringComparison.Ordinal);
         // Only the text before the first parenthesis is kept, so "VARCHAR(50) CHARACTER SET
         // OCTETS" matches "VARCHAR". Names without parentheses must match an arm exactly, and
-        // anything unrecognised becomes StringMax.
+        // anything unrecognised becomes Text.
         var baseName = (paren >= 0 ? nt[..paren] : nt).Trim();
         // A zero or negative length is treated as no length at all.
         int? length = native.Length is > 0 ? native.Length : null;
@@ -33,16 +33,16 @@ public sealed class FirebirdTypeMapper : ITypeMapper
             "NUMERIC" or "DECIMAL" => (CanonicalType.Decimal, (int?)null, native.Precision ?? 18, native.Scale ?? 0),
             "FLOAT" => (CanonicalType.Single, (int?)null, (int?)null, (int?)null),
             "DECFLOAT" or "DOUBLE PRECISION" => (CanonicalType.Double, (int?)null, (int?)null, (int?)null),
-            "CHAR" => isOctets ? (CanonicalType.Binary, length, (int?)null, (int?)null) : (CanonicalType.StringFixed, length, (int?)null, (int?)null),
-            "VARCHAR" => isOctets ? (CanonicalType.Binary, length, (int?)null, (int?)null) : (CanonicalType.StringVariable, length, (int?)null, (int?)null),
-            "BLOB SUB_TYPE TEXT" => (CanonicalType.StringMax, (int?)null, (int?)null, (int?)null),
+            "CHAR" => isOctets ? (CanonicalType.Binary, length, (int?)null, (int?)null) : (CanonicalType.FixedString, length, (int?)null, (int?)null),
+            "VARCHAR" => isOctets ? (CanonicalType.Binary, length, (int?)null, (int?)null) : (CanonicalType.String, length, (int?)null, (int?)null),
+            "BLOB SUB_TYPE TEXT" => (CanonicalType.Text, (int?)null, (int?)null, (int?)null),
             "BLOB" or "BLOB SUB_TYPE BINARY" => (CanonicalType.Binary, (int?)null, (int?)null, (int?)null),
             "DATE" => (CanonicalType.Date, (int?)null, (int?)null, (int?)null),
             "TIME" => (CanonicalType.Time, (int?)null, (int?)null, 4),
             "TIMESTAMP" => (CanonicalType.DateTime, (int?)null, (int?)null, 4),
             "TIME WITH TIME ZONE" => (CanonicalType.Time, (int?)null, (int?)null, 4),
             "TIMESTAMP WITH TIME ZONE" => (CanonicalType.DateTimeOffset, (int?)null, (int?)null, 4),
-            _ => (CanonicalType.StringMax, (int?)null, (int?)null, (int?)null)
+            _ => (CanonicalType.Text, (int?)null, (int?)null, (int?)null)
         };
 
         return new ColumnModel(
@@ -54,7 +54,7 @@ public sealed class FirebirdTypeMapper : ITypeMapper
             native.Nullable,
             IsIdentity: native.IsIdentity,
             DefaultExpression: native.DefaultExpression,
-            NativeType: nt,
+            SourceNativeType: nt,
             Comment: native.Comment);
     }
 
@@ -79,13 +79,13 @@ public sealed class FirebirdTypeMapper : ITypeMapper
                 Math.Clamp(c.Scale ?? 0, 0, Math.Clamp(c.Precision ?? 18, 1, 18))),
             CanonicalType.Single => "FLOAT",
             CanonicalType.Double => "DOUBLE PRECISION",
-            CanonicalType.StringVariable => c.Length is > 0 and <= 8191
+            CanonicalType.String => c.Length is > 0 and <= 8191
                 ? string.Format(CultureInfo.InvariantCulture, "VARCHAR({0}) CHARACTER SET UTF8", c.Length)
                 : "BLOB SUB_TYPE TEXT CHARACTER SET UTF8",
-            CanonicalType.StringFixed => c.Length is > 0 and <= 8191
+            CanonicalType.FixedString => c.Length is > 0 and <= 8191
                 ? string.Format(CultureInfo.InvariantCulture, "CHAR({0}) CHARACTER SET UTF8", c.Length)
                 : "BLOB SUB_TYPE TEXT CHARACTER SET UTF8",
-            CanonicalType.StringMax or CanonicalType.StringJson or CanonicalType.StringXml =>
+            CanonicalType.Text or CanonicalType.Json or CanonicalType.Xml =>
                 "BLOB SUB_TYPE TEXT CHARACTER SET UTF8",
             CanonicalType.Date => "DATE",
             CanonicalType.Time => "TIME",
@@ -93,7 +93,7 @@ public sealed class FirebirdTypeMapper : ITypeMapper
             CanonicalType.Binary => c.Length is > 0 and <= 32765
                 ? string.Format(CultureInfo.InvariantCulture, "VARCHAR({0}) CHARACTER SET OCTETS", c.Length)
                 : "BLOB SUB_TYPE BINARY",
-            CanonicalType.Uuid => "CHAR(36) CHARACTER SET ASCII",
+            CanonicalType.Guid => "CHAR(36) CHARACTER SET ASCII",
             _ => "BLOB SUB_TYPE TEXT CHARACTER SET UTF8"
         };
     }
