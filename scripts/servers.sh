@@ -2,10 +2,10 @@
 # Installs (when missing) and starts the database servers the tests use, on 127.0.0.1 only:
 # PostgreSQL 15 (role valsaro/valsaro), MariaDB (user valsaro/valsaro) and Firebird 3
 # (SYSDBA, password in /etc/firebird/3.0/SYSDBA.password). Also the ODBC driver manager and
-# Xvfb for the desktop. Safe to run again.
+# Xvfb for the desktop; the SQLite ODBC driver stands in for an ODBC server in the Actian Zen tests. Safe to run again.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
-pkgs="postgresql mariadb-server firebird3.0-server firebird3.0-utils unixodbc xvfb xauth libice6 libsm6 libfontconfig1"
+pkgs="postgresql mariadb-server firebird3.0-server firebird3.0-utils unixodbc libsqliteodbc xvfb xauth libice6 libsm6 libfontconfig1"
 missing=$(dpkg-query -W -f='${Status} ${Package}\n' $pkgs 2>&1 | grep -v '^install ok installed' || true)
 if [ -n "$missing" ]; then
   apt-get update -qq

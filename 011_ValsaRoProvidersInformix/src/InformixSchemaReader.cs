@@ -202,7 +202,9 @@ internal sealed class InformixSchemaReader(ConnectionSettings settings, Informix
             precision,
             scale,
             InformixCatalogTypes.IsNullable(coltype),
-            InformixCatalogTypes.IsSerial(coltype));
+            InformixCatalogTypes.IsSerial(coltype),
+            null,
+            null);
     }
 
     /// <summary>

@@ -16,8 +16,8 @@ internal sealed class InformixSchemaWriter(ConnectionSettings settings, Informix
         // phases produce no text.
         return phase switch
         {
-            DdlPhase.Drop => "DROP TABLE IF EXISTS " + Table(t) + ";" + Environment.NewLine,
-            DdlPhase.Create => CreateTable(t),
+            DdlPhase.DropExisting => "DROP TABLE IF EXISTS " + Table(t) + ";" + Environment.NewLine,
+            DdlPhase.Tables => CreateTable(t),
             DdlPhase.Indexes => CreateIndexes(t),
             DdlPhase.ForeignKeys => CreateForeignKeys(t),
             _ => string.Empty,

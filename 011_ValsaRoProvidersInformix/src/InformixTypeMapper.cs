@@ -30,13 +30,13 @@ public sealed class InformixTypeMapper : ITypeMapper
             "DECIMAL" or "MONEY" => native.Scale is null
                 ? (CanonicalType.Double, (int?)null, (int?)null, (int?)null)
                 : (CanonicalType.Decimal, (int?)null, native.Precision, native.Scale),
-            // SMALLFLOAT = IEEE real (4-byte) -> Float
-            "SMALLFLOAT" => (CanonicalType.Float, (int?)null, (int?)null, (int?)null),
+            // SMALLFLOAT = IEEE real (4-byte) -> Single
+            "SMALLFLOAT" => (CanonicalType.Single, (int?)null, (int?)null, (int?)null),
             "FLOAT" => (CanonicalType.Double, (int?)null, (int?)null, (int?)null),
             // CHAR/NCHAR keep their length
-            "CHAR" or "NCHAR" => (CanonicalType.Char, length, (int?)null, (int?)null),
-            // VARCHAR/NVARCHAR/LVARCHAR -> Varchar with their length
-            "NVARCHAR" or "LVARCHAR" or "VARCHAR" => (CanonicalType.Varchar, length, (int?)null, (int?)null),
+            "CHAR" or "NCHAR" => (CanonicalType.FixedString, length, (int?)null, (int?)null),
+            // VARCHAR/NVARCHAR/LVARCHAR -> String with their length
+            "NVARCHAR" or "LVARCHAR" or "VARCHAR" => (CanonicalType.String, length, (int?)null, (int?)null),
             "TEXT" or "CLOB" => (CanonicalType.Text, (int?)null, (int?)null, (int?)null),
             "BLOB" or "BYTE" => (CanonicalType.Binary, (int?)null, (int?)null, (int?)null),
             "BOOLEAN" => (CanonicalType.Boolean, (int?)null, (int?)null, (int?)null),
@@ -44,7 +44,7 @@ public sealed class InformixTypeMapper : ITypeMapper
             // qualifier grammar, parsed by DateTimeType.
             "DATE" => (CanonicalType.Date, (int?)null, (int?)null, (int?)null),
             "DATETIME" => DateTimeType(upperName),
-            "INTERVAL" => (CanonicalType.Varchar, 40, (int?)null, (int?)null),
+            "INTERVAL" => (CanonicalType.String, 40, (int?)null, (int?)null),
             "JSON" or "BSON" => (CanonicalType.Json, (int?)null, (int?)null, (int?)null),
             _ => (CanonicalType.Text, (int?)null, (int?)null, (int?)null),
         };
@@ -58,8 +58,8 @@ public sealed class InformixTypeMapper : ITypeMapper
     {
         ArgumentNullException.ThrowIfNull(c);
         var inv = CultureInfo.InvariantCulture;
-        // Varchar lengths 1-255 give VARCHAR and 256-32739 give LVARCHAR. Any other length,
-        // including null, gives TEXT. A Guid is written as CHAR(36), which reads back as Char with
+        // String lengths 1-255 give VARCHAR and 256-32739 give LVARCHAR. Any other length,
+        // including null, gives TEXT. A Guid is written as CHAR(36), which reads back as FixedString with
         // length 36.
         return c.Type switch
         {
@@ -68,12 +68,12 @@ public sealed class InformixTypeMapper : ITypeMapper
             CanonicalType.Int32 => "INTEGER",
             CanonicalType.Int64 => "BIGINT",
             CanonicalType.Decimal => DecimalType(c),
-            // SMALLFLOAT (4-byte IEEE) lets a Float round-trip restore to Float.
-            CanonicalType.Float => "SMALLFLOAT",
+            // SMALLFLOAT (4-byte IEEE) lets a Single round-trip restore to Single.
+            CanonicalType.Single => "SMALLFLOAT",
             CanonicalType.Double => "FLOAT",
-            CanonicalType.Varchar => c.Length is > 0 and <= 255 ? string.Format(inv, "VARCHAR({0})", c.Length) :
+            CanonicalType.String => c.Length is > 0 and <= 255 ? string.Format(inv, "VARCHAR({0})", c.Length) :
                 c.Length is > 255 and <= 32739 ? string.Format(inv, "LVARCHAR({0})", c.Length) : "TEXT",
-            CanonicalType.Char => c.Length is > 0 and <= 32767 ?
+            CanonicalType.FixedString => c.Length is > 0 and <= 32767 ?
                     string.Format(inv, "CHAR({0})", c.Length) : "TEXT",
             CanonicalType.Text or CanonicalType.Json or CanonicalType.Xml => "TEXT",
             // DATE has no time-of-day part, so it round-trips as Date and not
@@ -132,9 +132,9 @@ public sealed class InformixTypeMapper : ITypeMapper
         {
             return (CanonicalType.Time, null, null, fraction);
         }
-        // Other ranges, such as DAY TO SECOND or YEAR TO MONTH, become Varchar(40), the same as
+        // Other ranges, such as DAY TO SECOND or YEAR TO MONTH, become String(40), the same as
         // INTERVAL.
-        return (CanonicalType.Varchar, 40, null, null);
+        return (CanonicalType.String, 40, null, null);
     }
 
     private static string DecimalType(ColumnModel c)

@@ -1,4 +1,5 @@
 using System.Data.Odbc;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using ValsaRo.Abstractions;
 using ValsaRo.Providers.Odbc;
@@ -18,7 +19,7 @@ public sealed class ActianZenProvider : IDbProvider
     public string DisplayName => "Actian Zen";
     public LicenseTier RequiredTier => LicenseTier.Pro;
     public IReadOnlySet<OSPlatform> Platforms { get; } = new HashSet<OSPlatform> { OSPlatform.Windows, OSPlatform.Linux };
-    public SupportLevel SupportLevel => SupportLevel.Preview;
+    public SupportLevel SupportLevel => SupportLevel.Beta;
     public ITypeMapper TypeMapper => Mapper;
     public IDialect Dialect => SqlDialect;
 
@@ -40,22 +41,25 @@ public sealed class ActianZenProvider : IDbProvider
     public async Task<ConnectionTestResult> TestConnectionAsync(ConnectionSettings s, CancellationToken ct)
     {
         // A raw "ConnectionString" setting, when present, is used as is, and the form fields are
-        // then ignored.
-        await using OdbcConnection connection = new(ZenConnectionFactory.BuildConnectionString(s));
-        // Only ODBC errors become a failed result. Cancellation and other exceptions still
-        // propagate to the caller.
-        try { await connection.OpenAsync(ct); }
-        catch (OdbcException ex) { return new ConnectionTestResult(false, ErrorMessages.Flatten(ex)); }
+        // then ignored. Settings (a missing database), driver-manager and ODBC errors become a
+        // failed result. Cancellation and other exceptions still propagate to the caller.
+        try
+        {
+            await using OdbcConnection connection = await OdbcSupport.OpenAsync(ZenConnectionFactory.BuildConnectionString(s), ct);
 
-        OdbcDbVersion version = OdbcDbVersion.Of(connection);
+            OdbcDbVersion version = OdbcDbVersion.Of(connection);
 
-        // The token given to Task.Run only stops the work before it starts. Once the synchronous
-        // table listing runs, it cannot be cancelled, so the token is checked here first.
-        ct.ThrowIfCancellationRequested();
-        // Task.Run keeps the blocking metadata call off the caller's thread.
-        int tables = await Task.Run(() => OdbcMetadata.Tables(connection).Count, ct);
+            // The token given to Task.Run only stops the work before it starts. Once the synchronous
+            // table listing runs, it cannot be cancelled, so the token is checked here first.
+            ct.ThrowIfCancellationRequested();
+            // Task.Run keeps the blocking metadata call off the caller's thread.
+            int tables = await Task.Run(() => OdbcMetadata.Tables(connection).Count, ct);
 
-        return new ConnectionTestResult(true, $"{version.Summary} ({tables} tables in '{connection.Database}')", version.Major, version.Minor);
+            return new ConnectionTestResult(true, $"{version.Summary} ({tables} tables in '{connection.Database}')",
+                string.Create(CultureInfo.InvariantCulture, $"{version.Major}.{version.Minor}"), tables);
+        }
+        catch (OdbcException ex) { return new ConnectionTestResult(false, OdbcSupport.Describe(ex)); }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { return new ConnectionTestResult(false, ex.Message); }
     }
 
     public ISchemaReader CreateSchemaReader(ConnectionSettings s) => new ZenSchemaReader(s, Mapper);
@@ -63,7 +67,7 @@ public sealed class ActianZenProvider : IDbProvider
     /// Only table creation follows the "unicode" checkbox, through a new mapper built per call.
     /// Reading and the TypeMapper property keep the shared non-Unicode one.
     /// </summary>
-    public ISchemaWriter CreateSchemaWriter(ConnectionSettings s) => new ZenSchemaWriter(s, SqlDialect, new ActianZenTypeMapper(s.GetFlag("unicode")));
+    public ISchemaWriter CreateSchemaWriter(ConnectionSettings s) => new ZenSchemaWriter(s, SqlDialect, new ActianZenTypeMapper(s.GetFlag("unicode", false)));
     public IRowReader CreateRowReader(ConnectionSettings s) => new ZenRowReader(s, SqlDialect);
     public IBulkWriter CreateBulkWriter(ConnectionSettings s) => new ZenBulkWriter(s, SqlDialect);
 
@@ -78,8 +82,8 @@ public sealed class ActianZenProvider : IDbProvider
             Help: "El nombre con que la base aparece en Zen Control Center (p. ej. DEMODATA), no la carpeta de los archivos."),
         new ConnectionField("user", "Usuario", ConnectionFieldKind.Text, Required: false,
             Help: "Solo si la base tiene seguridad activada."),
-        new ConnectionField("password", "Contraseña", ConnectionFieldKind.Secret, Required: false),
-        new ConnectionField("unicode", "Texto Unicode al crear tablas (Zen 13 o posterior)", ConnectionFieldKind.Checkbox, Required: false, DefaultValue: "false",
+        new ConnectionField("password", "Contraseña", ConnectionFieldKind.Password, Required: false),
+        new ConnectionField("unicode", "Texto Unicode al crear tablas (Zen 13 o posterior)", ConnectionFieldKind.Boolean, Required: false, DefaultValue: "false",
             Help: "Crea NVARCHAR/NCHAR. Sin marcar se usa VARCHAR con la página de códigos de la base (compatible con versiones viejas)."),
         new ConnectionField("driver", "Driver ODBC", ConnectionFieldKind.Text, Required: false,
             Help: "Vacío = detectar el driver de Zen o Pervasive."),

@@ -34,7 +34,7 @@ public sealed class ActianZenTypeMapper : ITypeMapper
         // and exceeds Int64, so it becomes DECIMAL(20,0).
         var mapped = baseName switch
         {
-            "BIT" or "LOGICAL" or "BOOLEAN" => (CanonicalType.Bool, (int?)null, (int?)null, (int?)null),
+            "BIT" or "LOGICAL" or "BOOLEAN" => (CanonicalType.Boolean, (int?)null, (int?)null, (int?)null),
 
             "TINYINT" or "UTINYINT" or "SMALLINT" or "SMALLIDENTITY" =>
                 (CanonicalType.Int16, null, null, null),
@@ -53,11 +53,11 @@ public sealed class ActianZenTypeMapper : ITypeMapper
 
             "CURRENCY" or "MONEY" => (CanonicalType.Decimal, null, 19, 4),
 
-            "BFLOAT4" or "REAL" => (CanonicalType.Float32, null, null, null),
+            "BFLOAT4" or "REAL" => (CanonicalType.Single, null, null, null),
 
-            "BFLOAT8" or "DOUBLE" or "FLOAT" => (CanonicalType.Float64, null, null, null),
+            "BFLOAT8" or "DOUBLE" or "FLOAT" => (CanonicalType.Double, null, null, null),
 
-            "NCHAR" or "CHAR" => (CanonicalType.Char, length, null, null),
+            "NCHAR" or "CHAR" => (CanonicalType.FixedString, length, null, null),
 
             "LSTRING" or "VARCHAR" or "ZSTRING" or "WSTRING" or "NVARCHAR" or "WZSTRING" =>
                 (CanonicalType.String, length, null, null),
@@ -69,11 +69,11 @@ public sealed class ActianZenTypeMapper : ITypeMapper
             "TIME" => (CanonicalType.Time, null, null, native.Scale),
 
             "DATETIME" or "TIMESTAMP" or "TIMESTAMP2" =>
-                (CanonicalType.TimestampTz, null, null, native.Scale),
+                (CanonicalType.DateTimeOffset, null, null, native.Scale),
 
-            "VARBINARY" or "BINARY" => (CanonicalType.Bytes, length, null, null),
+            "VARBINARY" or "BINARY" => (CanonicalType.Binary, length, null, null),
 
-            "LONGVARBINARY" or "BLOB" => (CanonicalType.Bytes, null, null, null),
+            "LONGVARBINARY" or "BLOB" => (CanonicalType.Binary, null, null, null),
 
             "GUID" or "UNIQUEIDENTIFIER" => (CanonicalType.Guid, null, null, null),
 
@@ -125,26 +125,26 @@ public sealed class ActianZenTypeMapper : ITypeMapper
         // length.
         return c.Type switch
         {
-            CanonicalType.Bool => "BIT",
+            CanonicalType.Boolean => "BIT",
             CanonicalType.Int16 => c.IsIdentity ? "SMALLIDENTITY" : "SMALLINT",
             CanonicalType.Int32 => c.IsIdentity ? "IDENTITY" : "INTEGER",
             CanonicalType.Int64 => c.IsIdentity ? "BIGIDENTITY" : "BIGINT",
             CanonicalType.Decimal => string.Format(ci, "DECIMAL({0},{1})", Math.Clamp(c.Precision ?? 18, 1, 38),
                 Math.Clamp(c.Scale ?? 0, 0, Math.Clamp(c.Precision ?? 18, 1, 38))),
-            CanonicalType.Float32 => "REAL",
-            CanonicalType.Float64 => "DOUBLE",
+            CanonicalType.Single => "REAL",
+            CanonicalType.Double => "DOUBLE",
             CanonicalType.String => c.Length is > 0 and <= 4000
                 ? string.Format(ci, "{0}VARCHAR({1})", prefix, c.Length)
                 : prefix + "LONGVARCHAR",
-            CanonicalType.Char => c.Length is > 0 and <= 4000
+            CanonicalType.FixedString => c.Length is > 0 and <= 4000
                 ? string.Format(ci, "{0}CHAR({1})", prefix, c.Length)
                 : prefix + "LONGVARCHAR",
             CanonicalType.Text => prefix + "LONGVARCHAR",
             CanonicalType.Json or CanonicalType.Xml => prefix + "LONGVARCHAR",
             CanonicalType.Date => "DATE",
             CanonicalType.Time => "TIME",
-            CanonicalType.Timestamp or CanonicalType.TimestampTz => "TIMESTAMP",
-            CanonicalType.Bytes => "LONGVARBINARY",
+            CanonicalType.DateTime or CanonicalType.DateTimeOffset => "TIMESTAMP",
+            CanonicalType.Binary => "LONGVARBINARY",
             CanonicalType.Guid => "UNIQUEIDENTIFIER",
             _ => prefix + "LONGVARCHAR"
         };

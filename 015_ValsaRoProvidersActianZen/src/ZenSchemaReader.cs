@@ -121,7 +121,7 @@ internal sealed class ZenSchemaReader(ConnectionSettings settings, ActianZenType
                 g.Select(f => f.RefColumn).ToList()))
             .ToList();
 
-        return new TableModel("zen", table.Name, columns, primaryKey, modeledIndexes, modeledForeignKeys);
+        return new TableModel("zen", table.Name, columns, primaryKey, modeledIndexes, modeledForeignKeys, null);
     }
 
     /// <summary>

@@ -32,14 +32,14 @@ internal sealed class ZenSchemaWriter(ConnectionSettings settings, ActianZenDial
 
         switch (phase)
         {
-            case DdlPhase.PreData:
-                // This phase runs before DataSchema, so the table is recreated from scratch each
+            case DdlPhase.DropExisting:
+                // This phase runs before Tables, so the table is recreated from scratch each
                 // time the phases run.
                 return "DROP TABLE " + dialect.QuoteIdentifier(t.Name) + ";" + eol;
 
             // IDENTITY is detected from the mapper's native text, which must end in upper-case
             // IDENTITY (ordinal comparison). Every other non-nullable column gets NOT NULL.
-            case DdlPhase.DataSchema:
+            case DdlPhase.Tables:
                 // Las columnas IDENTITY no llevan NOT NULL explícito.
                 List<string> parts = t.Columns
                     .Select(c => { string native = types.ToNative(c); bool ident = native.EndsWith("IDENTITY", StringComparison.Ordinal); return $"    {dialect.QuoteIdentifier(c.Name)} {native}{(c.Nullable || ident ? string.Empty : " NOT NULL")}"; })
@@ -55,7 +55,7 @@ internal sealed class ZenSchemaWriter(ConnectionSettings settings, ActianZenDial
                 // comma-separated, then );.
                 return $"CREATE TABLE {dialect.QuoteIdentifier(t.Name)} ({eol}{string.Join("," + eol, parts)}{eol});{eol}";
 
-            case DdlPhase.PostDataIndexes:
+            case DdlPhase.Indexes:
                 // Los índices por tabla se prefijan con el nombre de esta para que sean únicos y claros.
                 StringBuilder indexes = new();
                 foreach (IndexModel index in t.Indexes)
@@ -67,7 +67,7 @@ internal sealed class ZenSchemaWriter(ConnectionSettings settings, ActianZenDial
 
                 return indexes.ToString();
 
-            case DdlPhase.Constraints:
+            case DdlPhase.ForeignKeys:
                 StringBuilder constraints = new();
                 foreach (ForeignKeyModel fk in t.ForeignKeys)
                 {

@@ -122,7 +122,7 @@ internal sealed class AccessBulkWriter(
             case CanonicalType.Date:
             case CanonicalType.Time:
             case CanonicalType.DateTime:
-            case CanonicalType.DateTimeZone:
+            case CanonicalType.DateTimeOffset:
                 parameter.DbType = DbType.DateTime;
                 break;
             default:

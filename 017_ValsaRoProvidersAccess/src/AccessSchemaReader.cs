@@ -78,7 +78,7 @@ internal sealed class AccessSchemaReader(ConnectionSettings settings, AccessType
                 g.Key, [.. g.Select(f => f.Column)], "access",
                 g.First().RefTable, [.. g.Select(f => f.RefColumn)]))
             .ToList();
-        return new TableModel("access", table, columns, primaryKey, indexes, foreignKeys);
+        return new TableModel("access", table, columns, primaryKey, indexes, foreignKeys, null);
     }
 
     /// <summary>

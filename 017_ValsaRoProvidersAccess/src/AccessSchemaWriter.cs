@@ -18,7 +18,7 @@ internal sealed class AccessSchemaWriter(
         var nl = Environment.NewLine;
         switch (phase)
         {
-            case DdlPhase.Drop:
+            case DdlPhase.DropExisting:
                 return $"DROP TABLE {dialect.QuoteIdentifier(t.Name)};{nl}";
             case DdlPhase.Tables:
                 // COUNTER columns never get NOT NULL, even when the model marks them as
@@ -39,7 +39,7 @@ internal sealed class AccessSchemaWriter(
                         .Append("INDEX ").Append(dialect.QuoteIdentifier(i.Name)).Append(" ON ")
                         .Append(dialect.QuoteIdentifier(t.Name)).Append(" (").Append(Columns(i.Columns)).Append(");").Append(nl);
                 return indexes.ToString();
-            case DdlPhase.Constraints:
+            case DdlPhase.ForeignKeys:
                 var constraints = new System.Text.StringBuilder();
                 // These ALTER TABLE statements need the referencing and referenced tables to exist
                 // already, so this phase must run after Tables for every table.

@@ -103,7 +103,7 @@ namespace ValsaRo.Providers.Odbc
                 case 1: // SQL_CHAR
                     // A size that is absent, 0 or negative gives no length rather than a
                     // zero-length column.
-                    return (CanonicalType.Char, size is > 0 ? size : null, null, null);
+                    return (CanonicalType.FixedString, size is > 0 ? size : null, null, null);
                 case -9: // SQL_WVARCHAR
                 case 12: // SQL_VARCHAR
                     return (CanonicalType.String, size is > 0 ? size : null, null, null);

@@ -71,12 +71,14 @@ public static class OdbcSupport
      }
 
      /// <summary>
-     /// Indica si el error corresponde a la ausencia del driver ODBC en el sistema.
+     /// Indica si el error corresponde a la ausencia del driver ODBC en el sistema. unixODBC
+     /// informa un driver que no puede cargar con <c>01000</c> y el texto «Can't open lib».
      /// </summary>
      public static bool IsDriverMissing(OdbcException ex)
      {
           var sqlState = SqlState(ex);
-          return sqlState == "IM002" || sqlState == "IM003";
+          return sqlState == "IM002" || sqlState == "IM003"
+               || (sqlState == "01000" && ex.Message.Contains("Can't open lib", StringComparison.OrdinalIgnoreCase));
      }
 
      /// <summary>
