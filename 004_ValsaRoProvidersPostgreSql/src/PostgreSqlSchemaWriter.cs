@@ -25,11 +25,11 @@ internal sealed class PostgreSqlSchemaWriter : ISchemaWriter
         ArgumentNullException.ThrowIfNull(t);
         return phase switch
         {
-            DdlPhase.DropTable => "DROP TABLE IF EXISTS " + Table(t) + " CASCADE;" + Environment.NewLine,
-            DdlPhase.CreateTable => CreateTable(t),
-            DdlPhase.CreateIndexes => CreateIndexes(t),
+            DdlPhase.DropExisting => "DROP TABLE IF EXISTS " + Table(t) + " CASCADE;" + Environment.NewLine,
+            DdlPhase.Tables => CreateTable(t),
+            DdlPhase.Indexes => CreateIndexes(t),
             DdlPhase.ForeignKeys => CreateForeignKeys(t),
-            DdlPhase.ResetIdentity => ResetIdentity(t),
+            DdlPhase.Sequences => ResetIdentity(t),
             _ => string.Empty,
         };
     }

@@ -36,28 +36,29 @@ public sealed class PostgreSqlTypeMapper : ITypeMapper
         // unknown type.
         var n = native.NativeType.Trim().ToLowerInvariant();
 
-        (CanonicalType type, int? length, int? precision, int? scale) = n switch
+        (CanonicalType Type, int? Length, int? Precision, int? Scale) mapped = n switch
         {
-            "bool" => (CanonicalType.Bool, null, null, null),
+            "bool" => (CanonicalType.Boolean, null, null, null),
             "int2" => (CanonicalType.Int16, null, null, null),
             "int4" => (CanonicalType.Int32, null, null, null),
             "int8" => (CanonicalType.Int64, null, null, null),
             "numeric" => (CanonicalType.Decimal, null, native.Precision ?? 38, native.Precision is null ? 10 : native.Scale),
             "money" => (CanonicalType.Decimal, null, 19, 2),
-            "float4" => (CanonicalType.Float, null, null, null),
+            "float4" => (CanonicalType.Single, null, null, null),
             "float8" => (CanonicalType.Double, null, null, null),
             "varchar" => (native.Length is null ? CanonicalType.Text : CanonicalType.String, native.Length, null, null),
             "bpchar" => (CanonicalType.FixedString, native.Length ?? 1, null, null),
             "date" => (CanonicalType.Date, null, null, null),
             "time" => (CanonicalType.Time, null, null, native.Scale),
-            "timestamp" => (CanonicalType.TimeStamp, null, null, native.Scale),
-            "timestamptz" => (CanonicalType.TimeStampTimeZone, null, null, native.Scale),
+            "timestamp" => (CanonicalType.DateTime, null, null, native.Scale),
+            "timestamptz" => (CanonicalType.DateTimeOffset, null, null, native.Scale),
             "bytea" => (CanonicalType.Binary, null, null, null),
             "uuid" => (CanonicalType.Guid, null, null, null),
             "json" or "jsonb" => (CanonicalType.Json, null, null, null),
             "xml" => (CanonicalType.Xml, null, null, null),
             _ => (CanonicalType.Text, null, null, null),
         };
+        var (type, length, precision, scale) = mapped;
 
         // The native text keeps the declared modifiers, for example numeric(12,4) or varchar(50).
         return new ColumnModel(native.Name, type, length, precision, scale, native.Nullable,
@@ -74,14 +75,14 @@ public sealed class PostgreSqlTypeMapper : ITypeMapper
         // NUMERIC(10,10). A missing or zero length gives TEXT, and Json always becomes JSONB.
         return c.Type switch
         {
-            CanonicalType.Bool => "BOOLEAN",
+            CanonicalType.Boolean => "BOOLEAN",
             CanonicalType.Int16 => "SMALLINT",
             CanonicalType.Int32 => "INTEGER",
             CanonicalType.Int64 => "BIGINT",
             CanonicalType.Decimal => c.Precision is int p
                 ? string.Format(inv, "NUMERIC({0},{1})", Math.Clamp(p, 1, 1000), Math.Clamp(c.Scale ?? 0, 0, Math.Clamp(p, 1, 1000)))
                 : "NUMERIC",
-            CanonicalType.Float => "REAL",
+            CanonicalType.Single => "REAL",
             CanonicalType.Double => "DOUBLE PRECISION",
             CanonicalType.String => c.Length is > 0 ? string.Format(inv, "VARCHAR({0})", c.Length) : "TEXT",
             CanonicalType.FixedString => c.Length is > 0 ? string.Format(inv, "CHAR({0})", c.Length) : "TEXT",
@@ -90,8 +91,8 @@ public sealed class PostgreSqlTypeMapper : ITypeMapper
             CanonicalType.Xml => "XML",
             CanonicalType.Date => "DATE",
             CanonicalType.Time => string.Format(inv, "TIME({0})", Fraction(c.Scale)),
-            CanonicalType.TimeStamp => string.Format(inv, "TIMESTAMP({0})", Fraction(c.Scale)),
-            CanonicalType.TimeStampTimeZone => string.Format(inv, "TIMESTAMPTZ({0})", Fraction(c.Scale)),
+            CanonicalType.DateTime => string.Format(inv, "TIMESTAMP({0})", Fraction(c.Scale)),
+            CanonicalType.DateTimeOffset => string.Format(inv, "TIMESTAMPTZ({0})", Fraction(c.Scale)),
             CanonicalType.Binary => "BYTEA",
             CanonicalType.Guid => "UUID",
             _ => "TEXT",
@@ -103,12 +104,12 @@ public sealed class PostgreSqlTypeMapper : ITypeMapper
     /// </summary>
     internal static NpgsqlDbType DbType(ColumnModel c) => c.Type switch
     {
-        CanonicalType.Bool => NpgsqlDbType.Boolean,
+        CanonicalType.Boolean => NpgsqlDbType.Boolean,
         CanonicalType.Int16 => NpgsqlDbType.Smallint,
         CanonicalType.Int32 => NpgsqlDbType.Integer,
         CanonicalType.Int64 => NpgsqlDbType.Bigint,
         CanonicalType.Decimal => NpgsqlDbType.Numeric,
-        CanonicalType.Float => NpgsqlDbType.Real,
+        CanonicalType.Single => NpgsqlDbType.Real,
         CanonicalType.Double => NpgsqlDbType.Double,
         CanonicalType.String => c.Length is > 0 ? NpgsqlDbType.Varchar : NpgsqlDbType.Text,
         CanonicalType.FixedString => c.Length is > 0 ? NpgsqlDbType.Char : NpgsqlDbType.Text,
@@ -117,8 +118,8 @@ public sealed class PostgreSqlTypeMapper : ITypeMapper
         CanonicalType.Xml => NpgsqlDbType.Xml,
         CanonicalType.Date => NpgsqlDbType.Date,
         CanonicalType.Time => NpgsqlDbType.Time,
-        CanonicalType.TimeStamp => NpgsqlDbType.Timestamp,
-        CanonicalType.TimeStampTimeZone => NpgsqlDbType.TimestampTz,
+        CanonicalType.DateTime => NpgsqlDbType.Timestamp,
+        CanonicalType.DateTimeOffset => NpgsqlDbType.TimestampTz,
         CanonicalType.Binary => NpgsqlDbType.Bytea,
         CanonicalType.Guid => NpgsqlDbType.Uuid,
         // Cualquier otro tipo se guarda en TEXT (ToNative).

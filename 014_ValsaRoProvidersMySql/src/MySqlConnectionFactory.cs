@@ -50,7 +50,7 @@ internal static class MySqlConnectionFactory
             var database = DatabaseName(s);
             command.CommandText =
                 "CREATE DATABASE " + new MySqlDialect().QuoteIdentifier(database) +
-                " CHARACTER SET utf8mb4 COLLATE utf8mb4_0900_ai_ci;";
+                " CHARACTER SET utf8mb4;";
             await command.ExecuteNonQueryAsync(ct);
             // Retries once the database exists. If CREATE fails, its exception propagates and no
             // retry happens.

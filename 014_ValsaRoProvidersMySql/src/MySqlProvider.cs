@@ -25,8 +25,8 @@ public sealed class MySqlProvider : IDbProvider
 
     public string Id => ProviderId;
     public string DisplayName => "MySQL / MariaDB / TiDB";
-    public LicenseTier RequiredTier => LicenseTier.Free;
-    public SupportLevel SupportLevel => SupportLevel.Full;
+    public LicenseTier RequiredTier => LicenseTier.Standard;
+    public SupportLevel SupportLevel => SupportLevel.Certified;
     public IReadOnlySet<OSPlatform> Platforms { get; } = new HashSet<OSPlatform>
     {
         OSPlatform.Windows, OSPlatform.Linux
@@ -75,7 +75,7 @@ public sealed class MySqlProvider : IDbProvider
                 Success: true,
                 Message: $"Conexión exitosa · MySQL {version} · base {database} · {tableCount} tablas",
                 ServerVersion: version,
-                UserTableCount: tableCount);
+                TableCount: tableCount);
         }
         catch (MySqlException ex) when (ex.Number == MySqlConnectionFactory.UnknownDatabase)
         {
@@ -123,7 +123,7 @@ public sealed class MySqlProvider : IDbProvider
             return MySqlConnectionFactory.CreateDatabaseEnabled(s)
                 ? new ConnectionTestResult(
                     Success: true, Message: $"Conexión exitosa · MySQL {version} · la base {database} no existe todavía: se creará al migrar hacia ella.",
-                    ServerVersion: version, UserTableCount: 0)
+                    ServerVersion: version, TableCount: 0)
                 : new ConnectionTestResult(
                     Success: false,
                     Message: $"La base {database} no existe en ese servidor (el usuario y la contraseña sí son correctos). Créela vacía, o marque «Crear la base si no existe (destino)» para que se cree al migrar.");
@@ -157,17 +157,17 @@ public sealed class MySqlProvider : IDbProvider
             "port", "Puerto", ConnectionFieldKind.Number, Required: false, DefaultValue: "3306"),
         new ConnectionField(
             "database", "Base de datos", ConnectionFieldKind.Text,
-            HelpText: "En MySQL el esquema es la base de datos."),
+            Help: "En MySQL el esquema es la base de datos."),
         new ConnectionField("user", "Usuario", ConnectionFieldKind.Text, Required: true),
         new ConnectionField("password", "Contraseña", ConnectionFieldKind.Password),
         new ConnectionField(
-            "sslMode", "SSL", ConnectionFieldKind.Choice, Required: false,
-            DefaultValue: "Preferred", Choices: ["None", "Preferred", "Required"]),
+            "sslMode", "SSL", ConnectionFieldKind.Select, Required: false,
+            DefaultValue: "Preferred", Options: ["None", "Preferred", "Required"]),
         // Crear la base del destino al migrar si no existe. Viaja en los ajustes
         // (no como flag del comando de dominio).
         new ConnectionField(
-            "createDatabase", "Crear la base si no existe (destino)", ConnectionFieldKind.Checkbox,
+            "createDatabase", "Crear la base si no existe (destino)", ConnectionFieldKind.Boolean,
             DefaultValue: "true",
-            HelpText: "Si la base no existe, se crea al migrar (utf8mb4). Requiere permiso CREATE."),
+            Help: "Si la base no existe, se crea al migrar (utf8mb4). Requiere permiso CREATE."),
     ];
 }

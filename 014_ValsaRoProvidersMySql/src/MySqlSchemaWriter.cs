@@ -24,10 +24,10 @@ internal sealed class MySqlSchemaWriter : ISchemaWriter
 
         return phase switch
         {
-            DdlPhase.DropIfExists => $"SET FOREIGN_KEY_CHECKS = 0;{Environment.NewLine}DROP TABLE IF EXISTS {Table(t)};{Environment.NewLine}SET FOREIGN_KEY_CHECKS = 1;{Environment.NewLine}",
-            DdlPhase.CreateTables => CreateTable(t),
-            DdlPhase.CreateIndexes => CreateIndexes(t),
-            DdlPhase.CreateForeignKeys => CreateForeignKeys(t),
+            DdlPhase.DropExisting => $"SET FOREIGN_KEY_CHECKS = 0;{Environment.NewLine}DROP TABLE IF EXISTS {Table(t)};{Environment.NewLine}SET FOREIGN_KEY_CHECKS = 1;{Environment.NewLine}",
+            DdlPhase.Tables => CreateTable(t),
+            DdlPhase.Indexes => CreateIndexes(t),
+            DdlPhase.ForeignKeys => CreateForeignKeys(t),
             _ => string.Empty
         };
     }
