@@ -37,7 +37,7 @@ internal sealed class Db2LuwBulkWriter : IBulkWriter
                 MaxParameters = 2000,
                 MaxRowsPerStatement = 500,
                 MapValue = ToDb2,
-                ConfigureParameter = (p, c) => ParameterTyping.Configure(p, c, preserveNumericPrecision: true)
+                ConfigureParameter = (p, c) => ParameterTyping.Configure(p, c, booleanAsInt16: true)
             }, ct).ConfigureAwait(false);
             return new BulkResult(rows);
         }

@@ -23,7 +23,7 @@ public sealed class Db2LuwProvider : IDbProvider
 
     public LicenseTier RequiredTier => LicenseTier.Pro;
 
-    public SupportLevel SupportLevel => SupportLevel.Preview;
+    public SupportLevel SupportLevel => SupportLevel.Beta;
 
     public ITypeMapper TypeMapper => Mapper;
 
@@ -39,13 +39,13 @@ public sealed class Db2LuwProvider : IDbProvider
     /// </summary>
     public Task<DriverCheckResult> CheckDriverAsync(CancellationToken ct)
     {
-        // IBM no publica el driver para Linux ARM64.
+        // El driver que se distribuye (Net.IBM.Data.Db2-lnx) trae el clidriver de Linux x64 y nada más.
         if (OperatingSystem.IsLinux() && RuntimeInformation.ProcessArchitecture != Architecture.X64)
         {
             return Task.FromResult(new DriverCheckResult(
                 false,
-                "IBM no publica el driver de DB2 LUW para Linux ARM64.",
-                "Use ValsaRo en Linux x64 o en Windows para conectarse a DB2 LUW."));
+                $"El driver de DB2 LUW que trae ValsaRo solo funciona en Linux x64 (este equipo es {RuntimeInformation.ProcessArchitecture}).",
+                "Use ValsaRo en Linux x64 para conectarse a DB2 LUW."));
         }
 
         var clidriver = Path.Combine(AppContext.BaseDirectory, "clidriver");
@@ -137,12 +137,12 @@ public sealed class Db2LuwProvider : IDbProvider
     public ConnectionField[] ConnectionFields { get; } =
     [
         new("server", "Servidor", ConnectionFieldKind.Text, Required: true),
-        new("port", "Puerto", ConnectionFieldKind.Number, Default: "50000"),
+        new("port", "Puerto", ConnectionFieldKind.Number, DefaultValue: "50000"),
         new("database", "Base de datos", ConnectionFieldKind.Text, Required: true),
         new("user", "Usuario", ConnectionFieldKind.Text, Required: true),
         new("password", "Contraseña", ConnectionFieldKind.Password),
         new("schema", "Esquema", ConnectionFieldKind.Text,
-            HelpText: "Vacío = el del usuario, en mayúsculas."),
-        new("ssl", "Usar SSL", ConnectionFieldKind.Toggle, Default: "false"),
+            Help: "Vacío = el del usuario, en mayúsculas."),
+        new("ssl", "Usar SSL", ConnectionFieldKind.Boolean, DefaultValue: "false"),
     ];
 }

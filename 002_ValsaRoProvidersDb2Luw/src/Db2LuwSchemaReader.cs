@@ -94,8 +94,8 @@ ORDER BY i.TABNAME, i.INDNAME, u.COLSEQ";
                     Precision: typeName is "DECIMAL" or "NUMERIC" ? length : null,
                     Scale: scale,
                     Nullable: Text(reader, 5) == "Y",
-                    Identity: Text(reader, 6) == "Y",
-                    DefaultLiteral: null,
+                    IsIdentity: Text(reader, 6) == "Y",
+                    DefaultExpression: null,
                     Comment: Text(reader, 8) is { Length: > 0 } c ? c : null);
                 GetOrAdd(columns, Text(reader, 0)).Add(_mapper.ToCanonical(native));
             }, ct).ConfigureAwait(false);

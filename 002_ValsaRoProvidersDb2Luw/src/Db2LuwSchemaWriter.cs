@@ -16,7 +16,7 @@ internal sealed class Db2LuwSchemaWriter : ISchemaWriter
     public Db2LuwSchemaWriter(ConnectionSettings settings, Db2Dialect dialect, Db2LuwTypeMapper types)
     {
         _settings = settings;
-        _ddl = new Db2DdlBuilder(dialect, types.ToNative);
+        _ddl = new Db2DdlBuilder(dialect, types.ToNative, 254, false);
     }
 
     /// <inheritdoc />

@@ -24,23 +24,23 @@ public sealed class Db2LuwTypeMapper : ITypeMapper
         // gives VARCHAR, flagged as binary.
         var constructor = (paren >= 0 ? type[..paren] : type.Replace(" FOR BIT DATA", string.Empty, StringComparison.Ordinal)).Trim();
 
-        // Unrecognised types fall back to Clob. When unknown, DECIMAL scale defaults to 0 and
+        // Unrecognised types fall back to Text. When unknown, DECIMAL scale defaults to 0 and
         // TIMESTAMP scale to 6, while TIME always gets 0.
         var (canonical, mappedLength, precision, scale) = constructor switch
         {
-            "SMALLINT" => (CanonicalType.Int16, null, null, (int?)null),
+            "SMALLINT" => (CanonicalType.Int16, (int?)null, (int?)null, (int?)null),
             "INTEGER" => (CanonicalType.Int32, null, null, (int?)null),
             "BIGINT" => (CanonicalType.Int64, null, null, (int?)null),
             "DECIMAL" or "NUMERIC" => (CanonicalType.Decimal, null, native.Precision, native.Scale ?? 0),
             "DECFLOAT" => (CanonicalType.Double, null, null, (int?)null),
             "REAL" => (CanonicalType.Single, null, null, (int?)null),
             "DOUBLE" or "FLOAT" => (CanonicalType.Double, null, null, (int?)null),
-            "CHAR" or "CHARACTER" => (forBitData ? CanonicalType.Binary : CanonicalType.FixedLengthString, length, null, (int?)null),
+            "CHAR" or "CHARACTER" => (forBitData ? CanonicalType.Binary : CanonicalType.FixedString, length, null, (int?)null),
             "VARCHAR" => (forBitData ? CanonicalType.Binary : CanonicalType.String, length, null, (int?)null),
-            "LONG VARCHAR" => (forBitData ? CanonicalType.Binary : CanonicalType.Clob, null, null, (int?)null),
-            "GRAPHIC" => (CanonicalType.FixedLengthString, length, null, (int?)null),
+            "LONG VARCHAR" => (forBitData ? CanonicalType.Binary : CanonicalType.Text, null, null, (int?)null),
+            "GRAPHIC" => (CanonicalType.FixedString, length, null, (int?)null),
             "VARGRAPHIC" => (CanonicalType.String, length, null, (int?)null),
-            "DBCLOB" or "CLOB" or "LONG VARGRAPHIC" => (CanonicalType.Clob, null, null, (int?)null),
+            "DBCLOB" or "CLOB" or "LONG VARGRAPHIC" => (CanonicalType.Text, null, null, (int?)null),
             "BINARY" or "VARBINARY" => (CanonicalType.Binary, length, null, (int?)null),
             "BLOB" => (CanonicalType.Binary, null, null, (int?)null),
             "DATE" => (CanonicalType.Date, null, null, (int?)null),
@@ -48,7 +48,7 @@ public sealed class Db2LuwTypeMapper : ITypeMapper
             "TIMESTAMP" => (CanonicalType.DateTime, null, null, native.Scale ?? 6),
             "BOOLEAN" => (CanonicalType.Boolean, null, null, (int?)null),
             "XML" => (CanonicalType.Xml, null, null, (int?)null),
-            _ => (CanonicalType.Clob, null, null, (int?)null),
+            _ => (CanonicalType.Text, null, null, (int?)null),
         };
 
         return new ColumnModel(
@@ -83,12 +83,12 @@ public sealed class Db2LuwTypeMapper : ITypeMapper
             CanonicalType.String => c.Length is > 0 and <= 8168
                 ? string.Format(inv, "VARCHAR({0} CODEUNITS32)", c.Length)
                 : "CLOB(500M CODEUNITS32)",
-            CanonicalType.FixedLengthString => c.Length is > 0 and <= 63
+            CanonicalType.FixedString => c.Length is > 0 and <= 63
                 ? string.Format(inv, "CHAR({0} CODEUNITS32)", c.Length)
                 : c.Length is > 0 and <= 8168
                     ? string.Format(inv, "VARCHAR({0} CODEUNITS32)", c.Length)
                     : "CLOB(500M CODEUNITS32)",
-            CanonicalType.Clob or CanonicalType.Json or CanonicalType.Xml => "CLOB(500M CODEUNITS32)",
+            CanonicalType.Text or CanonicalType.Json or CanonicalType.Xml => "CLOB(500M CODEUNITS32)",
             CanonicalType.Date => "DATE",
             CanonicalType.Time => "TIME",
             CanonicalType.DateTime or CanonicalType.DateTimeOffset =>
@@ -96,7 +96,7 @@ public sealed class Db2LuwTypeMapper : ITypeMapper
             CanonicalType.Binary => c.Length is > 0 and <= 32672
                 ? string.Format(inv, "VARBINARY({0})", c.Length)
                 : "BLOB(1G)",
-            CanonicalType.Uuid => "CHAR(36)",
+            CanonicalType.Guid => "CHAR(36)",
             _ => "CLOB(500M CODEUNITS32)",
         };
     }

@@ -55,7 +55,7 @@ internal sealed class Db2iBulkWriter(ConnectionSettings settings, Db2Dialect dia
                     MaxParameters = 2000,
                     MaxRowsPerStatement = 500,
                     MapValue = (column, value) => ToDb2i(column, value, ebcdic),
-                    ConfigureParameter = (p, c) => ParameterTyping.Configure(p, c, adaptive: true, bytesByDefault: true),
+                    ConfigureParameter = (p, c) => ParameterTyping.Configure(p, c, booleanAsInt16: true, dateTimeAsText: true),
                     IgnoreRowCountOverflow = true
                 },
                 ct);
@@ -117,7 +117,7 @@ internal sealed class Db2iBulkWriter(ConnectionSettings settings, Db2Dialect dia
     /// <summary>
     /// Whether a canonical type is character data the column encoding can hold.
     /// </summary>
-    static bool IsText(ColumnModel c) => c.Type is CanonicalType.Char or CanonicalType.String or CanonicalType.Text or CanonicalType.Json or CanonicalType.Xml;
+    static bool IsText(ColumnModel c) => c.Type is CanonicalType.FixedString or CanonicalType.String or CanonicalType.Text or CanonicalType.Json or CanonicalType.Xml;
 
     /// <summary>
     /// The EBCDIC encoding of a CCSID, replacing what it cannot map with <c>?</c>.

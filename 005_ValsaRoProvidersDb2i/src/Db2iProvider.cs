@@ -1,3 +1,4 @@
+using System.Data.Odbc;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using ValsaRo.Abstractions;
@@ -16,7 +17,7 @@ public sealed class Db2iProvider : IDbProvider
     public string Id => ProviderId;
     public string DisplayName => "DB2 for i (AS/400)";
     public LicenseTier RequiredTier => LicenseTier.Pro;
-    public SupportLevel SupportLevel => SupportLevel.Supported;
+    public SupportLevel SupportLevel => SupportLevel.Certified;
     public IReadOnlySet<OSPlatform> Platforms { get; } =
         new HashSet<OSPlatform> { OSPlatform.Windows, OSPlatform.Linux };
 
@@ -60,6 +61,75 @@ public sealed class Db2iProvider : IDbProvider
         // Instructions are null only when a driver was found.
         return Task.FromResult(new DriverCheckResult(true, $"Driver detectado: {driver.Name}.", null));
     }
+
+    /// <summary>
+    /// Settings, driver-manager and ODBC errors come back as a failed result; cancellation and any
+    /// other exception propagate. A missing driver returns its install steps to copy.
+    /// </summary>
+    public async Task<ConnectionTestResult> TestConnectionAsync(ConnectionSettings s, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(s);
+        try
+        {
+            // Read first so a bad CCSID or port is reported as a setting before connecting.
+            Db2iOptions.From(s);
+            Port(s);
+            // With no driver named, the factory falls back to IBM's name; unixODBC reports that
+            // missing driver only as a library it can't open (01000), not as IM002.
+            if (s.Get(ConnectionSettings.ConnectionStringKey) is null && s.Get("driver") is null && Db2iDrivers.Detect() is null)
+            {
+                return DriverMissing("No se encontró el driver ODBC de IBM i Access.");
+            }
+            await using var connection = await OdbcSupport.OpenAsync(Db2iConnectionFactory.BuildConnectionString(s), ct);
+            await using var command = connection.CreateCommand();
+            // With SQL naming the library given in DBQ is the current schema; without one it is
+            // the user's. Only physical tables are counted, as the schema reader lists them.
+            command.CommandText =
+                "SELECT CURRENT SCHEMA, (SELECT COUNT(*) FROM QSYS2.SYSTABLES WHERE TABLE_SCHEMA = CURRENT SCHEMA " +
+                "AND TABLE_TYPE IN ('T', 'P') AND FILE_TYPE = 'D') FROM SYSIBM.SYSDUMMY1";
+            await using var reader = await command.ExecuteReaderAsync(ct);
+            await reader.ReadAsync(ct);
+            var library = reader.GetString(0).Trim();
+            var tables = Convert.ToInt32(reader.GetValue(1), CultureInfo.InvariantCulture);
+            var version = FormatVersion(connection.ServerVersion);
+            return new ConnectionTestResult(true,
+                $"Conexión exitosa · IBM i {version} · biblioteca {library} · {tables} tablas",
+                ServerVersion: version, TableCount: tables);
+        }
+        catch (OdbcException ex) when (OdbcSupport.IsDriverMissing(ex))
+        {
+            return DriverMissing($"No se encontró el driver ODBC de IBM i Access ({OdbcSupport.Describe(ex)}).");
+        }
+        catch (OdbcException ex)
+        {
+            // The port is probed only now, to tell a system that can't be reached apart from one
+            // that answered with an error.
+            var unreachable = s.Get("server") is { } server
+                ? await OdbcSupport.CheckTcpAsync(server, Port(s), TimeSpan.FromSeconds(5), ct)
+                : null;
+            return new ConnectionTestResult(false, unreachable is null
+                ? $"IBM i respondió con error: {OdbcSupport.Describe(ex)} Verifique usuario, contraseña y biblioteca."
+                : $"{unreachable} ({OdbcSupport.Describe(ex)})");
+        }
+        catch (InvalidOperationException ex)
+        {
+            // OdbcSupport.OpenAsync reports a missing driver manager this way.
+            return DriverMissing(ex.Message);
+        }
+        catch (Exception ex) when (ex is ArgumentException or FormatException or OverflowException)
+        {
+            return new ConnectionTestResult(false, $"Configuración de conexión inválida: {ex.Message}");
+        }
+    }
+
+    /// <summary>The driver doctor: a failed test whose install steps can be copied.</summary>
+    private static ConnectionTestResult DriverMissing(string message) =>
+        new(false, message + " Instálelo y vuelva a probar.",
+            CopyText: Db2iDrivers.InstallInstructions(), CopyLabel: "Copiar instrucciones de instalación");
+
+    /// <summary>The port field, 8471 when blank; only the reachability probe uses it.</summary>
+    private static int Port(ConnectionSettings s) =>
+        int.Parse(s.Get("port") ?? "8471", NumberStyles.None, CultureInfo.InvariantCulture);
 
     public ISchemaReader CreateSchemaReader(ConnectionSettings s)
     {
@@ -113,35 +183,35 @@ public sealed class Db2iProvider : IDbProvider
     /// </summary>
     public ConnectionField[] ConnectionFields { get; } =
     [
-        new ConnectionField("server", "Servidor (IBM i)", ConnectionFieldKind.String, Required: true,
+        new ConnectionField("server", "Servidor (IBM i)", ConnectionFieldKind.Text, Required: true,
             Help: "Nombre o dirección IP del sistema IBM i."),
 
-        new ConnectionField("port", "Puerto", ConnectionFieldKind.Port, Required: false, DefaultValue: "8471",
+        new ConnectionField("port", "Puerto", ConnectionFieldKind.Number, Required: false, DefaultValue: "8471",
             Help: "Puerto del servidor de base de datos (8471, o 9471 con SSL). Solo se usa para verificar que el sistema responda."),
 
-        new ConnectionField("user", "Usuario", ConnectionFieldKind.String, Required: true),
+        new ConnectionField("user", "Usuario", ConnectionFieldKind.Text, Required: true),
 
         new ConnectionField("password", "Contraseña", ConnectionFieldKind.Password),
 
-        new ConnectionField("library", "Biblioteca", ConnectionFieldKind.String,
+        new ConnectionField("library", "Biblioteca", ConnectionFieldKind.Text,
             Help: "La biblioteca hace de esquema (p. ej. VENTAS)."),
 
-        new ConnectionField("ccsid", "CCSID", ConnectionFieldKind.String, DefaultValue: "284",
+        new ConnectionField("ccsid", "CCSID", ConnectionFieldKind.Text, DefaultValue: "284",
             Help: "CCSID con que se convierten a texto las columnas sin etiqueta (65535). 284 = español, 37 = EE. UU., 1145 = español con euro."),
 
-        new ConnectionField("unicodeText", "Crear el texto en Unicode (NVARCHAR, CCSID 1200)", ConnectionFieldKind.Bool, DefaultValue: "false",
+        new ConnectionField("unicodeText", "Crear el texto en Unicode (NVARCHAR, CCSID 1200)", ConnectionFieldKind.Boolean, DefaultValue: "false",
             Help: "Al migrar HACIA el AS/400. Desmarcado, el texto se crea en CHAR/VARCHAR con el CCSID de arriba, que es lo que leen RPG, Query/400 y DSPPFM. Unicode guarda cualquier carácter, pero esas herramientas lo muestran como basura."),
 
-        new ConnectionField("convert65535", "Convertir columnas CCSID 65535 a texto", ConnectionFieldKind.Bool, DefaultValue: "true"),
+        new ConnectionField("convert65535", "Convertir columnas CCSID 65535 a texto", ConnectionFieldKind.Boolean, DefaultValue: "true"),
 
-        new ConnectionField("trimChar", "Recortar espacios a la derecha en CHAR", ConnectionFieldKind.Bool, DefaultValue: "true"),
+        new ConnectionField("trimChar", "Recortar espacios a la derecha en CHAR", ConnectionFieldKind.Boolean, DefaultValue: "true"),
 
-        new ConnectionField("zeroDateNull", "Tratar 0001-01-01 como fecha vacía (NULL)", ConnectionFieldKind.Bool, DefaultValue: "true"),
+        new ConnectionField("zeroDateNull", "Tratar 0001-01-01 como fecha vacía (NULL)", ConnectionFieldKind.Boolean, DefaultValue: "true"),
 
-        new ConnectionField("rawDecimal", "Leer DECIMAL/NUMERIC en crudo", ConnectionFieldKind.Bool, DefaultValue: "false",
+        new ConnectionField("rawDecimal", "Leer DECIMAL/NUMERIC en crudo", ConnectionFieldKind.Boolean, DefaultValue: "false",
             Help: "Decodifica packed y zoned en el cliente: un valor con datos decimales no válidos queda en NULL en lugar de detener la lectura."),
 
-        new ConnectionField("driver", "Driver ODBC", ConnectionFieldKind.String,
+        new ConnectionField("driver", "Driver ODBC", ConnectionFieldKind.Text,
             Help: "Vacío = detectar automáticamente el driver de IBM i Access."),
 
     ];

@@ -164,11 +164,11 @@ internal sealed class Db2iRowReader(ConnectionSettings settings, Db2Dialect dial
             var baseType = Db2iTypeMapper.BaseType(upper);
 
             var bitData = upper.Contains("FOR BIT DATA", StringComparison.Ordinal);
-            var blob = c.Type is CanonicalType.Char or CanonicalType.String or CanonicalType.Text;
+            var blob = c.Type is CanonicalType.FixedString or CanonicalType.String or CanonicalType.Text;
 
             return new ColumnPlan(
                 Decode: bitData && options.Convert65535 && blob,
-                Trim: options.TrimChar && c.Type == CanonicalType.String,
+                Trim: options.TrimChar && c.Type == CanonicalType.FixedString,
                 ZeroDate: options.ZeroDateAsNull && c.Type is CanonicalType.Date or CanonicalType.DateTime,
                 RawDecimal: options.RawDecimal && (baseType is "DECIMAL" or "NUMERIC") && c.Type == CanonicalType.Decimal,
                 Zoned: baseType == "NUMERIC",

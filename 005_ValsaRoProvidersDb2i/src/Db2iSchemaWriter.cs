@@ -37,18 +37,18 @@ internal sealed class Db2iSchemaWriter : ISchemaWriter
     }
 
     /// <summary>
-    /// En la fase posterior a la tabla, si el texto lleva CCSID forzado se ajustan las columnas
+    /// En la fase de creación de la tabla, si el texto lleva CCSID forzado se ajustan las columnas
     /// de texto a la fila (<see cref="FitTextToRow"/>); después se añade el registro por diario.
     /// </summary>
     public string GenerateDdl(TableModel t, DdlPhase phase)
     {
-        // Only the post-table phase is rewritten; every other phase gets the model exactly as
+        // Only the Tables phase is rewritten; every other phase gets the model exactly as
         // passed in.
-        if (phase != DdlPhase.PostTable) return _ddl.Generate(t, phase);
+        if (phase != DdlPhase.Tables) return _ddl.Generate(t, phase);
         // Without a forced CCSID the text columns are left alone and the fitted model is never
         // built.
         var usable = _types.TextCcsid is null ? t : FitTextToRow(t);
-        // Journaling is appended to whichever model was used, so it follows the post-table DDL of
+        // Journaling is appended to whichever model was used, so it follows the CREATE TABLE of
         // every table.
         return _ddl.Generate(usable, phase) + Journal(usable);
     }
@@ -64,14 +64,14 @@ internal sealed class Db2iSchemaWriter : ISchemaWriter
         if (grow == 0) return tbl;
 
         int fixedBytes = tbl.Columns.Where(c => !ShouldGrow(c)).Sum(RowBytes);
-        // Each grown column also needs a 2-byte length prefix, as RowBytes counts for NVarChar.
-        // For example, with INTEGER NOT NULL (4) plus a nullable NVarChar(100) (103), fixedBytes
+        // Each grown column also needs a 2-byte length prefix, as RowBytes counts for String.
+        // For example, with INTEGER NOT NULL (4) plus a nullable String(100) (103), fixedBytes
         // is 107 and two grown columns give (32766 - 107 - 64) / 2 - 2 = 16295 each.
         int each = Math.Min(MaxVarchar, (MaxRowBytes - fixedBytes - 64) / grow - 2);
         if (each < 256) return tbl;
 
         return tbl with { Columns = tbl.Columns.Select(c =>
-            ShouldGrow(c) ? c with { Type = CanonicalType.NVarChar, Length = each } : c).ToList() };
+            ShouldGrow(c) ? c with { Type = CanonicalType.String, Length = each } : c).ToList() };
     }
 
     /// <summary>
@@ -80,16 +80,16 @@ internal sealed class Db2iSchemaWriter : ISchemaWriter
     /// </summary>
     private static int RowBytes(ColumnModel c) => (c.Type switch
     {
-        CanonicalType.Bool or CanonicalType.I16 => 2,
-        CanonicalType.I32 or CanonicalType.F32 or CanonicalType.Date => 4,
-        CanonicalType.I64 or CanonicalType.F64 => 8,
+        CanonicalType.Boolean or CanonicalType.Int16 => 2,
+        CanonicalType.Int32 or CanonicalType.Single or CanonicalType.Date => 4,
+        CanonicalType.Int64 or CanonicalType.Double => 8,
         CanonicalType.Time => 3,
         CanonicalType.DateTime or CanonicalType.DateTimeOffset => 13,
         CanonicalType.Decimal => (c.Precision ?? 31) / 2 + 1,
-        CanonicalType.NVarChar => (c.Length ?? 0) + 2,
-        CanonicalType.NChar => c.Length ?? 1,
-        CanonicalType.UniqueId => 36,
-        CanonicalType.VarBinary => c.Length is > 0 and <= 32_739 ? c.Length.Value + 2 : 64,
+        CanonicalType.String => (c.Length ?? 0) + 2,
+        CanonicalType.FixedString => c.Length ?? 1,
+        CanonicalType.Guid => 36,
+        CanonicalType.Binary => c.Length is > 0 and <= 32_739 ? c.Length.Value + 2 : 64,
         _ => 64,
     }) + (c.Nullable != false ? 1 : 0);
 
@@ -138,7 +138,7 @@ internal sealed class Db2iSchemaWriter : ISchemaWriter
     // Columnas que irían como LOB: texto largo, JSON, XML o texto sin una longitud que quepa
     // en VARCHAR/CHAR.
     internal static bool ShouldGrow(ColumnModel c) =>
-        c.Type is CanonicalType.NClob or CanonicalType.Json or CanonicalType.Xml
-        || c.Type == CanonicalType.NVarChar && c.Length is not (> 0 and <= MaxVarchar)
-        || c.Type == CanonicalType.NChar && c.Length is not (> 0 and <= MaxRowBytes);
+        c.Type is CanonicalType.Text or CanonicalType.Json or CanonicalType.Xml
+        || c.Type == CanonicalType.String && c.Length is not (> 0 and <= MaxVarchar)
+        || c.Type == CanonicalType.FixedString && c.Length is not (> 0 and <= MaxRowBytes);
 }

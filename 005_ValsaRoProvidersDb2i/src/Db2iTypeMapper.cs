@@ -29,34 +29,34 @@ public sealed class Db2iTypeMapper : ITypeMapper
         // A length of zero or less becomes null, so ToNative falls back to the LOB form.
         var len = native.Length is > 0 ? native.Length : null;
 
-        // Any base name not listed maps to NClob. SMALLINT maps to I16, so a Bool written as
-        // SMALLINT reads back as I16.
+        // Any base name not listed maps to Text. SMALLINT maps to Int16, so a Boolean written as
+        // SMALLINT reads back as Int16.
         var (type, length, precision, scale) = baseName switch
         {
-            "SMALLINT" => (CanonicalType.I16, (int?)null, (int?)null, (int?)null),
-            "INTEGER" or "INT" => (CanonicalType.I32, null, null, null),
-            "BIGINT" => (CanonicalType.I64, null, null, null),
+            "SMALLINT" => (CanonicalType.Int16, (int?)null, (int?)null, (int?)null),
+            "INTEGER" or "INT" => (CanonicalType.Int32, null, null, null),
+            "BIGINT" => (CanonicalType.Int64, null, null, null),
             "DECIMAL" or "NUMERIC" => (CanonicalType.Decimal, null, native.Precision, native.Scale ?? 0),
-            "DECFLOAT" => (CanonicalType.F64, null, null, null),
-            "REAL" => (CanonicalType.F32, null, null, null),
-            "DOUBLE" or "FLOAT" => (CanonicalType.F64, null, null, null),
+            "DECFLOAT" => (CanonicalType.Double, null, null, null),
+            "REAL" => (CanonicalType.Single, null, null, null),
+            "DOUBLE" or "FLOAT" => (CanonicalType.Double, null, null, null),
             // FOR BIT DATA sólo se trata como binario si no se convierte el CCSID 65535.
-            "CHAR" or "CHARACTER" when bit && !_convert65535 => (CanonicalType.VarBinary, len, null, null),
-            "CHAR" or "CHARACTER" => (CanonicalType.NChar, len, null, null),
-            "VARCHAR" when bit && !_convert65535 => (CanonicalType.VarBinary, len, null, null),
-            "VARCHAR" => (CanonicalType.NVarChar, len, null, null),
-            "GRAPHIC" or "NCHAR" => (CanonicalType.NChar, len, null, null),
-            "NVARCHAR" or "VARG" or "VARGRAPHIC" => (CanonicalType.NVarChar, len, null, null),
-            "DBCLOB" or "CLOB" or "NCLOB" => (CanonicalType.NClob, null, null, null),
-            "BINARY" or "VARBIN" or "VARBINARY" => (CanonicalType.VarBinary, len, null, null),
-            "BLOB" => (CanonicalType.VarBinary, null, null, null),
-            "ROWID" => (CanonicalType.VarBinary, 40, null, null),
+            "CHAR" or "CHARACTER" when bit && !_convert65535 => (CanonicalType.Binary, len, null, null),
+            "CHAR" or "CHARACTER" => (CanonicalType.FixedString, len, null, null),
+            "VARCHAR" when bit && !_convert65535 => (CanonicalType.Binary, len, null, null),
+            "VARCHAR" => (CanonicalType.String, len, null, null),
+            "GRAPHIC" or "NCHAR" => (CanonicalType.FixedString, len, null, null),
+            "NVARCHAR" or "VARG" or "VARGRAPHIC" => (CanonicalType.String, len, null, null),
+            "DBCLOB" or "CLOB" or "NCLOB" => (CanonicalType.Text, null, null, null),
+            "BINARY" or "VARBIN" or "VARBINARY" => (CanonicalType.Binary, len, null, null),
+            "BLOB" => (CanonicalType.Binary, null, null, null),
+            "ROWID" => (CanonicalType.Binary, 40, null, null),
             "DATE" => (CanonicalType.Date, null, null, null),
             "TIME" => (CanonicalType.Time, null, null, 0),
             "TIMESTMP" or "TIMESTAMP" => (CanonicalType.DateTime, null, null, native.Scale ?? 6),
-            "BOOLEAN" => (CanonicalType.Bool, null, null, null),
+            "BOOLEAN" => (CanonicalType.Boolean, null, null, null),
             "XML" => (CanonicalType.Xml, null, null, null),
-            _ => (CanonicalType.NClob, null, null, null),
+            _ => (CanonicalType.Text, null, null, null),
         };
         return new ColumnModel(native.Name, type, length, precision, scale, native.Nullable,
             native.IsIdentity, native.DefaultExpression, origin, native.Comment);
@@ -67,14 +67,14 @@ public sealed class Db2iTypeMapper : ITypeMapper
         ArgumentNullException.ThrowIfNull(c);
         var inv = CultureInfo.InvariantCulture;
         // Con CCSID forzado, todo el texto se declara con ese CCSID.
-        if (_textCcsid is int ccsid && c.Type is CanonicalType.NVarChar or CanonicalType.NChar
-            or CanonicalType.NClob or CanonicalType.Json or CanonicalType.Xml)
+        if (_textCcsid is int ccsid && c.Type is CanonicalType.String or CanonicalType.FixedString
+            or CanonicalType.Text or CanonicalType.Json or CanonicalType.Xml)
         {
             return c.Type switch
             {
-                CanonicalType.NVarChar when c.Length is > 0 and <= Db2iSchemaWriter.MaxVarchar
+                CanonicalType.String when c.Length is > 0 and <= Db2iSchemaWriter.MaxVarchar
                     => string.Format(inv, "VARCHAR({0}) CCSID {1}", c.Length, ccsid),
-                CanonicalType.NChar when c.Length is > 0 and <= Db2iSchemaWriter.MaxRowBytes
+                CanonicalType.FixedString when c.Length is > 0 and <= Db2iSchemaWriter.MaxRowBytes
                     => string.Format(inv, "CHAR({0}) CCSID {1}", c.Length, ccsid),
                 _ => string.Format(inv, "CLOB(500M) CCSID {0}", ccsid),
             };
@@ -83,24 +83,24 @@ public sealed class Db2iTypeMapper : ITypeMapper
         // limits: 16369 * 2 = 32738 and 16383 * 2 = 32766.
         return c.Type switch
         {
-            CanonicalType.Bool => "SMALLINT",
-            CanonicalType.I16 => "SMALLINT",
-            CanonicalType.I32 => "INTEGER",
-            CanonicalType.I64 => "BIGINT",
+            CanonicalType.Boolean => "SMALLINT",
+            CanonicalType.Int16 => "SMALLINT",
+            CanonicalType.Int32 => "INTEGER",
+            CanonicalType.Int64 => "BIGINT",
             CanonicalType.Decimal => DecimalType(c, 63),
-            CanonicalType.F32 => "REAL",
-            CanonicalType.F64 => "DOUBLE",
-            CanonicalType.NVarChar => c.Length is > 0 and <= 16_369
+            CanonicalType.Single => "REAL",
+            CanonicalType.Double => "DOUBLE",
+            CanonicalType.String => c.Length is > 0 and <= 16_369
                 ? string.Format(inv, "NVARCHAR({0})", c.Length) : "NCLOB(500M)",
-            CanonicalType.NChar => c.Length is > 0 and <= 16_383
+            CanonicalType.FixedString => c.Length is > 0 and <= 16_383
                 ? string.Format(inv, "NCHAR({0})", c.Length) : "NCLOB(500M)",
-            CanonicalType.NClob or CanonicalType.Json or CanonicalType.Xml => "NCLOB(500M)",
+            CanonicalType.Text or CanonicalType.Json or CanonicalType.Xml => "NCLOB(500M)",
             CanonicalType.Date => "DATE",
             CanonicalType.Time => "TIME",
             CanonicalType.DateTime or CanonicalType.DateTimeOffset => "TIMESTAMP",
-            CanonicalType.VarBinary => c.Length is > 0 and <= 32_739
+            CanonicalType.Binary => c.Length is > 0 and <= 32_739
                 ? string.Format(inv, "VARBINARY({0})", c.Length) : "BLOB(1G)",
-            CanonicalType.UniqueId => "CHAR(36)",
+            CanonicalType.Guid => "CHAR(36)",
             _ => "NCLOB(500M)",
         };
     }

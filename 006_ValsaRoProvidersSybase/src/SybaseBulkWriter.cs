@@ -108,13 +108,6 @@ internal sealed class SybaseBulkWriter : IBulkWriter
                 // "xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx".
                 parameter.DbType = DbType.AnsiString;
                 break;
-            case CanonicalType.Enum:
-            case CanonicalType.Set:
-                // Native types starting with "uni", in any case, go as Unicode. All others go as
-                // ANSI.
-                parameter.DbType = column.SourceNativeType.StartsWith("uni", StringComparison.OrdinalIgnoreCase)
-                    ? DbType.String : DbType.AnsiString;
-                break;
             default:
                 ParameterTyping.Configure(parameter, column, column.Nullable, false);
                 break;

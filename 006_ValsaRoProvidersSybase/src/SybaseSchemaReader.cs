@@ -95,7 +95,9 @@ internal sealed class SybaseSchemaReader : ISchemaReader, ISchemaLister
                     Int(r, 5),
                     Int(r, 6),
                     ((Int(r, 7) ?? 0) & 0x08) != 0,
-                    ((Int(r, 7) ?? 0) & 0x80) != 0);
+                    ((Int(r, 7) ?? 0) & 0x80) != 0,
+                    null,
+                    null);
 
                 // Rows arrive ordered by colid, so each table's list keeps the declared column
                 // order.
@@ -155,7 +157,8 @@ internal sealed class SybaseSchemaReader : ISchemaReader, ISchemaLister
                     Indexes: indexes.TryGetValue(name, out var ix)
                         ? ix.Select(p => new IndexModel(p.Key, p.Value.Columns, p.Value.Unique)).ToList()
                         : new List<IndexModel>(),
-                    ForeignKeys: foreignKeys.TryGetValue(name, out var fk) ? fk : new List<ForeignKeyModel>()))
+                    ForeignKeys: foreignKeys.TryGetValue(name, out var fk) ? fk : new List<ForeignKeyModel>(),
+                    EstimatedRows: null))
                 .ToList();
 
             return new SchemaModel(owner, tables);

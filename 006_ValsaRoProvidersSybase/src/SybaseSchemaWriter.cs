@@ -29,7 +29,7 @@ internal sealed class SybaseSchemaWriter : ISchemaWriter
 
         return phase switch
         {
-            DdlPhase.Drop => $"IF OBJECT_ID({SybaseDialect.Literal(t.Schema + "." + t.Name)}) IS NOT NULL DROP TABLE {Table(t)};{NL}",
+            DdlPhase.DropExisting => $"IF OBJECT_ID({SybaseDialect.Literal(t.Schema + "." + t.Name)}) IS NOT NULL DROP TABLE {Table(t)};{NL}",
             DdlPhase.Tables => BuildCreateTable(t, NL),
             DdlPhase.Indexes => BuildIndexes(t, NL),
             DdlPhase.ForeignKeys => BuildForeignKeys(t, NL),

@@ -38,10 +38,10 @@ public sealed class SybaseTypeMapper : ITypeMapper
                 (CanonicalType.Decimal, null, Math.Clamp(native.Precision ?? 18, 1, 38), native.Scale ?? 0),
             "moneyn" or "money" => (CanonicalType.Decimal, null, 19, 4),
             "smallmoney" => (CanonicalType.Decimal, null, 10, 4),
-            "real" => (CanonicalType.Float, null, null, null),
-            "float" when native.Length == 4 => (CanonicalType.Float, null, null, null),
+            "real" => (CanonicalType.Single, null, null, null),
+            "float" when native.Length == 4 => (CanonicalType.Single, null, null, null),
             "float" or "floatn" or "double precision" => (CanonicalType.Double, null, null, null),
-            "unichar" or "nchar" or "char" => (CanonicalType.Char, len, null, null),
+            "unichar" or "nchar" or "char" => (CanonicalType.FixedString, len, null, null),
             "varchar" or "sysname" or "nvarchar" or "univarchar" or "longsysname" =>
                 (CanonicalType.String, len, null, null),
             "unitext" or "text" => (CanonicalType.Text, null, null, null),
@@ -51,9 +51,9 @@ public sealed class SybaseTypeMapper : ITypeMapper
             "daten" or "date" => (CanonicalType.Date, null, null, null),
             "timen" or "time" => (CanonicalType.Time, null, null, 3),
             "bigtime" => (CanonicalType.Time, null, null, 6),
-            "smalldatetime" => (CanonicalType.Timestamp, null, null, 0),
-            "datetime" or "datetimn" => (CanonicalType.Timestamp, null, null, 3),
-            "bigdatetime" => (CanonicalType.Timestamp, null, null, 6),
+            "smalldatetime" => (CanonicalType.DateTime, null, null, 0),
+            "datetime" or "datetimn" => (CanonicalType.DateTime, null, null, 3),
+            "bigdatetime" => (CanonicalType.DateTime, null, null, 6),
             _ => (CanonicalType.Text, null, null, null),
         };
         // The trimmed, lowercased native text, with any size suffix, is kept alongside the mapped
@@ -72,7 +72,7 @@ public sealed class SybaseTypeMapper : ITypeMapper
         var u = unicode ? "uni" : string.Empty;
         // A nullable Boolean becomes tinyint, which maps back as Int16, so it does not round-trip.
         // Decimal scale is clamped to the clamped precision: precision 50 with scale 40 gives
-        // numeric(38,38). String and Binary lengths outside 1..1000, and Char lengths outside
+        // numeric(38,38). String and Binary lengths outside 1..1000, and FixedString lengths outside
         // 1..255, including null, fall back to text or image.
         return c.Type switch
         {
@@ -82,15 +82,15 @@ public sealed class SybaseTypeMapper : ITypeMapper
             CanonicalType.Int64 => "bigint",
             CanonicalType.Decimal => string.Format(ci, "numeric({0},{1})",
                 Math.Clamp(c.Precision ?? 18, 1, 38), Math.Clamp(c.Scale ?? 0, 0, Math.Clamp(c.Precision ?? 18, 1, 38))),
-            CanonicalType.Float => "real",
+            CanonicalType.Single => "real",
             CanonicalType.Double => "double precision",
             CanonicalType.String => c.Length is > 0 and <= 1000 ? string.Format(ci, "{0}varchar({1})", u, c.Length) : u + "text",
-            CanonicalType.Char => c.Length is > 0 and <= 255 ? string.Format(ci, "{0}char({1})", u, c.Length) : u + "text",
+            CanonicalType.FixedString => c.Length is > 0 and <= 255 ? string.Format(ci, "{0}char({1})", u, c.Length) : u + "text",
             CanonicalType.Text or CanonicalType.Json or CanonicalType.Xml => u + "text",
             CanonicalType.Date => "date",
             CanonicalType.Time => c.Scale is > 3 ? "bigtime" : "time",
-            CanonicalType.Timestamp => c.Scale is > 3 ? "bigdatetime" : "datetime",
-            CanonicalType.TimestampTz => "bigdatetime",
+            CanonicalType.DateTime => c.Scale is > 3 ? "bigdatetime" : "datetime",
+            CanonicalType.DateTimeOffset => "bigdatetime",
             CanonicalType.Binary => c.Length is > 0 and <= 1000 ? string.Format(ci, "varbinary({0})", c.Length) : "image",
             CanonicalType.Guid => "char(36)",
             _ => u + "text",
