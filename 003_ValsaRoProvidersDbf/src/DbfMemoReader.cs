@@ -5,7 +5,7 @@ namespace ValsaRo.Providers.Dbf;
 /// <summary>
 /// Lee los archivos de memo asociados a una tabla: el <c>.DBT</c> de dBase y
 /// el <c>.FPT</c> de Visual FoxPro.
-/// Solo lectura, igual que el resto del proveedor.
+/// Solo lectura; los escribe <see cref="DbfTableWriter"/>.
 /// </summary>
 internal sealed class DbfMemoReader : IDisposable
 {

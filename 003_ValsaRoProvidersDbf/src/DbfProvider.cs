@@ -7,6 +7,82 @@ using ValsaRo.Abstractions.Helpers;
 
 namespace ValsaRo.Providers.Dbf;
 
+/// <summary>
+/// Proveedor integrado de tablas DBF (dBase, Clipper, FoxPro): una carpeta de archivos
+/// <c>.dbf</c>, una tabla por archivo. Como destino escribe tablas de Visual FoxPro.
+/// </summary>
+public sealed class DbfProvider : IDbProvider
+{
+    public const string ProviderId = "dbf";
+
+    private static readonly DbfTypeMapper Mapper = new();
+    private static readonly DbfDialect FileDialect = new();
+
+    public string Id => ProviderId;
+    public string DisplayName => "FoxPro / DBF";
+    public LicenseTier RequiredTier => LicenseTier.Standard;
+    public SupportLevel SupportLevel => SupportLevel.Certified;
+    public IReadOnlySet<System.Runtime.InteropServices.OSPlatform> Platforms { get; } =
+        new HashSet<System.Runtime.InteropServices.OSPlatform>
+        {
+            System.Runtime.InteropServices.OSPlatform.Windows,
+            System.Runtime.InteropServices.OSPlatform.Linux
+        };
+    public ITypeMapper TypeMapper => Mapper;
+    public IDialect Dialect => FileDialect;
+
+    /// <summary>Las claves que lee <see cref="DbfSource"/>.</summary>
+    public ConnectionField[] ConnectionFields { get; } =
+    [
+        new("path", "Carpeta de las tablas (o un .dbf)", ConnectionFieldKind.FilePath, true, null, null,
+            "Cada archivo .dbf de la carpeta es una tabla; los memos .fpt/.dbt se leen solos. Como destino se crea la carpeta si no existe.",
+            "folder+DBF|*.dbf"),
+        new("codePage", "Página de códigos", ConnectionFieldKind.Select, false, "Automática",
+            new[] { "Automática", "850", "437", "1252" },
+            "Automática usa la que declara cada tabla. Las tablas de Clipper o FoxPro para DOS sin declarar suelen ser 850 o 437."),
+        new("includeDeleted", "Incluir registros borrados (marcados con *)", ConnectionFieldKind.Boolean, false, "false"),
+        new("trimText", "Quitar espacios a la derecha de los textos", ConnectionFieldKind.Boolean, false, "true"),
+    ];
+
+    /// <summary>No hay driver: los archivos se leen y escriben directamente.</summary>
+    public Task<DriverCheckResult> CheckDriverAsync(CancellationToken ct) =>
+        Task.FromResult(new DriverCheckResult(true, "Integrado (lectura y escritura directa de .dbf)."));
+
+    public Task<ConnectionTestResult> TestConnectionAsync(ConnectionSettings s, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(s);
+        try
+        {
+            var source = DbfSource.From(s);
+            if (source.SingleFile is not null && !File.Exists(source.SingleFile))
+                return Task.FromResult(new ConnectionTestResult(false, $"No existe el archivo {source.SingleFile}."));
+            // A missing folder passes: as a target it is created when migrating.
+            if (!Directory.Exists(source.Folder))
+                return Task.FromResult(new ConnectionTestResult(true,
+                    $"La carpeta {source.Folder} no existe: se creará al migrar hacia ella.", null, 0));
+
+            var files = source.Files();
+            // Each header is read, so a file that is not a DBF table fails the test here.
+            foreach (var file in files)
+            {
+                using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                DbfHeader.Read(stream);
+            }
+            return Task.FromResult(new ConnectionTestResult(true, $"Carpeta lista · {files.Count} tablas DBF", "DBF", files.Count));
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidDataException or IOException
+                                         or UnauthorizedAccessException)
+        {
+            return Task.FromResult(new ConnectionTestResult(false, $"No se pudo abrir: {ex.Message}"));
+        }
+    }
+
+    public ISchemaReader CreateSchemaReader(ConnectionSettings s) => new DbfSchemaReader(s, Mapper);
+    public ISchemaWriter CreateSchemaWriter(ConnectionSettings s) => new DbfSchemaWriter(s, Mapper);
+    public IRowReader CreateRowReader(ConnectionSettings s) => new DbfRowReader(s);
+    public IBulkWriter CreateBulkWriter(ConnectionSettings s) => new DbfBulkWriter(s);
+}
+
 /// <summary>Reads a dBASE folder schema from the <c>.dbf</c> file headers.</summary>
 internal sealed class DbfSchemaReader(ConnectionSettings settings, DbfTypeMapper mapper) : ISchemaReader
 {
@@ -98,7 +174,7 @@ internal sealed partial class DbfSchemaWriter(ConnectionSettings settings, DbfTy
     {
         ArgumentNullException.ThrowIfNull(t);
         // Only the table definition is rendered; no other phase applies to a .dbf.
-        if (phase != DdlPhase.Definition) return string.Empty;
+        if (phase != DdlPhase.Tables) return string.Empty;
 
         var columns = string.Join(", ", t.Columns.Select(c =>
             $"{Dialect.QuoteIdentifier(DbfNames.Field(c.Name))} {types.ToNative(c)} {(c.Nullable ? "NULL" : "NOT NULL")}"));
@@ -311,6 +387,8 @@ internal sealed class DbfBulkWriter(ConnectionSettings settings) : IBulkWriter
             copied++;
             if (copied % every == 0) progress?.Report(copied);
         }
+        // Without this the rows appended are discarded when the file is closed, as a failed batch must be.
+        file.Commit();
         // A final report covers the rows after the last multiple of the interval.
         progress?.Report(copied);
         return copied;

@@ -30,7 +30,7 @@ public sealed class DbfTypeMapper : ITypeMapper
 
         (CanonicalType Type, int? Length, int? Precision, int? Scale) mapped = type switch
         {
-            'C' or 'V' => (CanonicalType.Text, length, null, null),
+            'C' or 'V' => (CanonicalType.String, length, null, null),
             'F' or 'N' when decimals == 0 => length <= 4 ? (CanonicalType.Int16, null, null, null)
                 : length <= 9 ? (CanonicalType.Int32, null, null, null)
                 : length <= 18 ? (CanonicalType.Int64, null, null, null)
@@ -39,12 +39,12 @@ public sealed class DbfTypeMapper : ITypeMapper
             '+' or 'I' => (CanonicalType.Int32, null, null, null),
             'Y' => (CanonicalType.Decimal, null, 19, 4),
             'B' when text.Contains("MEMO", StringComparison.Ordinal) => (CanonicalType.Binary, null, null, null),
-            'B' or 'O' => (CanonicalType.Float, null, null, null),
+            'B' or 'O' => (CanonicalType.Double, null, null, null),
             'D' => (CanonicalType.Date, null, null, null),
             '@' or 'T' => (CanonicalType.DateTime, null, null, 3),
             'L' => (CanonicalType.Boolean, null, null, null),
             'M' when text.Contains("BINARIO", StringComparison.Ordinal) => (CanonicalType.Binary, null, null, null),
-            'M' => (CanonicalType.LongText, null, null, null),
+            'M' => (CanonicalType.Text, null, null, null),
             'Q' => (CanonicalType.Binary, length, null, null),
             _ => (CanonicalType.Binary, null, null, null)
         };
@@ -79,8 +79,8 @@ public sealed class DbfTypeMapper : ITypeMapper
             CanonicalType.Int16 or CanonicalType.Int32 => ('I', 4, 0),
             CanonicalType.Int64 => ('N', 20, 0),
             CanonicalType.Decimal => DecimalSpec(c.Precision ?? 18, c.Scale ?? 0),
-            CanonicalType.Single or CanonicalType.Float => ('B', 8, 0),
-            CanonicalType.Text or CanonicalType.FixedText when c.Length is > 0 and <= 254 =>
+            CanonicalType.Single or CanonicalType.Double => ('B', 8, 0),
+            CanonicalType.String or CanonicalType.FixedString when c.Length is > 0 and <= 254 =>
                 ('C', c.Length.Value, 0),
             CanonicalType.Date => ('D', 8, 0),
             CanonicalType.DateTime or CanonicalType.DateTimeOffset => ('T', 8, 0),
