@@ -21,9 +21,9 @@ public sealed class SqlServerProvider : IDbProvider
     /// <inheritdoc />
     public string DisplayName => "SQL Server / Azure SQL";
     /// <inheritdoc />
-    public LicenseTier RequiredTier => LicenseTier.Free;
+    public LicenseTier RequiredTier => LicenseTier.Standard;
     /// <inheritdoc />
-    public SupportLevel SupportLevel => SupportLevel.Stable;
+    public SupportLevel SupportLevel => SupportLevel.Certified;
     /// <inheritdoc />
     public IReadOnlySet<OSPlatform> Platforms { get; } =
         new HashSet<OSPlatform> { OSPlatform.Windows, OSPlatform.Linux };

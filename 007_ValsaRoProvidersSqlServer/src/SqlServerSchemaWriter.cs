@@ -34,11 +34,11 @@ internal sealed partial class SqlServerSchemaWriter : ISchemaWriter
         if (AzureSqlDatabase) t = AzureDdl.Adapt(t);
         var body = phase switch
         {
-            DdlPhase.DropTable => DropTable(t),
-            DdlPhase.CreateTable => CreateTable(t),
-            DdlPhase.CreateIndexes => CreateIndexes(t),
-            DdlPhase.CreateForeignKeys => CreateForeignKeys(t),
-            DdlPhase.ResetIdentity => ReseedIdentity(t),
+            DdlPhase.DropExisting => DropTable(t),
+            DdlPhase.Tables => CreateTable(t),
+            DdlPhase.Indexes => CreateIndexes(t),
+            DdlPhase.ForeignKeys => CreateForeignKeys(t),
+            DdlPhase.Sequences => ReseedIdentity(t),
             _ => string.Empty
         };
 

@@ -13,7 +13,7 @@ public sealed class SqlServerTypeMapper : ITypeMapper
         // The (max) types take no length. They become Text, or Binary with a null length.
         var max = native.Length == -1;
         
-        (var canonical, var length, var precision, var scale) = type switch
+        (CanonicalType Type, int? Length, int? Precision, int? Scale) mapped = type switch
         {
             "bit" => (CanonicalType.Boolean, (int?)null, (int?)null, (int?)null),
             "tinyint" or "smallint" => (CanonicalType.Int16, null, null, null),
@@ -22,10 +22,10 @@ public sealed class SqlServerTypeMapper : ITypeMapper
             "decimal" or "numeric" => (CanonicalType.Decimal, (int?)null, native.Precision, native.Scale),
             "money" => (CanonicalType.Decimal, null, 19, 4),
             "smallmoney" => (CanonicalType.Decimal, null, 10, 4),
-            "real" => (CanonicalType.Float32, null, null, null),
-            "float" => ((native.Precision is > 0 and <= 24) ? CanonicalType.Float32 : CanonicalType.Float64, null, null, null),
-            "nchar" or "char" => (max ? CanonicalType.Text : CanonicalType.StringNFixed, max ? null : native.Length, null, null),
-            "varchar" or "nvarchar" => (max ? CanonicalType.Text : CanonicalType.StringN, max ? null : native.Length, null, null),
+            "real" => (CanonicalType.Single, null, null, null),
+            "float" => ((native.Precision is > 0 and <= 24) ? CanonicalType.Single : CanonicalType.Double, null, null, null),
+            "nchar" or "char" => (max ? CanonicalType.Text : CanonicalType.FixedString, max ? null : native.Length, null, null),
+            "varchar" or "nvarchar" => (max ? CanonicalType.Text : CanonicalType.String, max ? null : native.Length, null, null),
             "ntext" or "text" => (CanonicalType.Text, null, null, null),
             "date" => (CanonicalType.Date, null, null, null),
             "time" => (CanonicalType.Time, null, null, native.Scale),
@@ -39,6 +39,7 @@ public sealed class SqlServerTypeMapper : ITypeMapper
             "json" => (CanonicalType.Json, null, null, null),
             _ => (CanonicalType.Text, null, null, null)
         };
+        var (canonical, length, precision, scale) = mapped;
 
         return new ColumnModel(native.Name, canonical, length, precision, scale, native.Nullable, native.IsIdentity,
             native.DefaultExpression, FormatNative(type, native), native.Comment);
@@ -55,10 +56,10 @@ public sealed class SqlServerTypeMapper : ITypeMapper
             CanonicalType.Int32 => "INT",
             CanonicalType.Int64 => "BIGINT",
             CanonicalType.Decimal => DecimalType(c),
-            CanonicalType.Float32 => "REAL",
-            CanonicalType.Float64 => "FLOAT",
-            CanonicalType.StringN => c.Length is > 0 and <= 4000 ? string.Format(invariant, "NVARCHAR({0})", c.Length) : "NVARCHAR(MAX)",
-            CanonicalType.StringNFixed => c.Length is > 0 and <= 4000 ? string.Format(invariant, "NCHAR({0})", c.Length) : "NVARCHAR(MAX)",
+            CanonicalType.Single => "REAL",
+            CanonicalType.Double => "FLOAT",
+            CanonicalType.String => c.Length is > 0 and <= 4000 ? string.Format(invariant, "NVARCHAR({0})", c.Length) : "NVARCHAR(MAX)",
+            CanonicalType.FixedString => c.Length is > 0 and <= 4000 ? string.Format(invariant, "NCHAR({0})", c.Length) : "NVARCHAR(MAX)",
             CanonicalType.Text or CanonicalType.Json => "NVARCHAR(MAX)",
             CanonicalType.Xml => "XML",
             CanonicalType.Date => "DATE",

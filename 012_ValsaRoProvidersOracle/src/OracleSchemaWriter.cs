@@ -33,11 +33,11 @@ internal sealed class OracleSchemaWriter : ISchemaWriter
 
         return phase switch
         {
-            DdlPhase.DropTable => Drop(t),
-            DdlPhase.CreateTable => EnsureSchema(t) + CreateTable(t),
-            DdlPhase.CreateIndexes => CreateIndexes(t),
-            DdlPhase.CreateForeignKeys => CreateForeignKeys(t),
-            DdlPhase.ResetSequence => RestartIdentity(t),
+            DdlPhase.DropExisting => Drop(t),
+            DdlPhase.Tables => EnsureSchema(t) + CreateTable(t),
+            DdlPhase.Indexes => CreateIndexes(t),
+            DdlPhase.ForeignKeys => CreateForeignKeys(t),
+            DdlPhase.Sequences => RestartIdentity(t),
             _ => string.Empty
         };
     }

@@ -13,25 +13,26 @@ public sealed class OracleTypeMapper : ITypeMapper
         // Zero, negative and missing lengths all become null.
         int? length = native.Length is > 0 ? native.Length : null;
         // Guarded arms must stay above their unguarded twins. TIMESTAMP with "TIME ZONE" anywhere,
-        // LOCAL TIME ZONE included, maps to TimestampTz. RAW of exactly 16 bytes maps to Uuid.
-        // Unknown names fall back to Text.
+        // LOCAL TIME ZONE included, maps to DateTimeOffset. RAW of exactly 16 bytes maps to Guid.
+        // INTERVAL DAY TO SECOND is a duration, read as a TimeSpan: Time, with at most the 7
+        // fraction digits a TimeSpan holds. Unknown names fall back to Text.
         var (type, columnLength, precision, scale) = baseType switch
         {
             "NUMBER" => Number(native.Precision, native.Scale),
             "INTEGER" or "INT" or "SMALLINT" => (CanonicalType.Decimal, (int?)null, (int?)38, (int?)0),
-            "FLOAT" => (CanonicalType.Float64, (int?)null, (int?)null, (int?)null),
-            "BINARY_FLOAT" => (CanonicalType.Float32, (int?)null, (int?)null, (int?)null),
-            "BINARY_DOUBLE" => (CanonicalType.Float64, (int?)null, (int?)null, (int?)null),
+            "FLOAT" => (CanonicalType.Double, (int?)null, (int?)null, (int?)null),
+            "BINARY_FLOAT" => (CanonicalType.Single, (int?)null, (int?)null, (int?)null),
+            "BINARY_DOUBLE" => (CanonicalType.Double, (int?)null, (int?)null, (int?)null),
             "BOOLEAN" => (CanonicalType.Boolean, (int?)null, (int?)null, (int?)null),
             "VARCHAR" or "VARCHAR2" or "NVARCHAR2" => (CanonicalType.String, length, (int?)null, (int?)null),
             "NCHAR" or "CHAR" => (CanonicalType.FixedString, length, (int?)null, (int?)null),
             "NCLOB" or "CLOB" or "LONG" => (CanonicalType.Text, (int?)null, (int?)null, (int?)null),
-            "DATE" => (CanonicalType.Timestamp, (int?)null, (int?)null, (int?)0),
-            "TIMESTAMP" when full.Contains("TIME ZONE", StringComparison.Ordinal) => (CanonicalType.TimestampTz, (int?)null, (int?)null, (int?)FractionDigits(full)),
-            "TIMESTAMP" => (CanonicalType.Timestamp, (int?)null, (int?)null, (int?)FractionDigits(full)),
-            "INTERVAL DAY" => (CanonicalType.Interval, (int?)null, (int?)null, (int?)Math.Min(FractionDigits(full), 7)),
+            "DATE" => (CanonicalType.DateTime, (int?)null, (int?)null, (int?)0),
+            "TIMESTAMP" when full.Contains("TIME ZONE", StringComparison.Ordinal) => (CanonicalType.DateTimeOffset, (int?)null, (int?)null, (int?)FractionDigits(full)),
+            "TIMESTAMP" => (CanonicalType.DateTime, (int?)null, (int?)null, (int?)FractionDigits(full)),
+            "INTERVAL DAY" => (CanonicalType.Time, (int?)null, (int?)null, (int?)Math.Min(FractionDigits(full), 7)),
             "INTERVAL YEAR" => (CanonicalType.String, (int?)30, (int?)null, (int?)null),
-            "RAW" when native.Length == 16 => (CanonicalType.Uuid, (int?)null, (int?)null, (int?)null),
+            "RAW" when native.Length == 16 => (CanonicalType.Guid, (int?)null, (int?)null, (int?)null),
             "RAW" => (CanonicalType.Binary, length, (int?)null, (int?)null),
             "LONG RAW" or "BLOB" => (CanonicalType.Binary, (int?)null, (int?)null, (int?)null),
             "ROWID" => (CanonicalType.String, (int?)18, (int?)null, (int?)null),
@@ -48,7 +49,7 @@ public sealed class OracleTypeMapper : ITypeMapper
     {
         ArgumentNullException.ThrowIfNull(c);
         var invariant = CultureInfo.InvariantCulture;
-        // DATE read in becomes Timestamp with scale 0, so it is written back as TIMESTAMP(0), not
+        // DATE read in becomes DateTime with scale 0, so it is written back as TIMESTAMP(0), not
         // DATE. A missing timestamp or interval scale means 6, clamped to 0..9. Strings over 4000
         // or with no length become CLOB, and CHAR is used only up to 2000.
         return c.Type switch
@@ -58,8 +59,8 @@ public sealed class OracleTypeMapper : ITypeMapper
             CanonicalType.Int32 => "NUMBER(10)",
             CanonicalType.Int64 => "NUMBER(19)",
             CanonicalType.Decimal => DecimalType(c.Precision, c.Scale),
-            CanonicalType.Float32 => "BINARY_FLOAT",
-            CanonicalType.Float64 => "BINARY_DOUBLE",
+            CanonicalType.Single => "BINARY_FLOAT",
+            CanonicalType.Double => "BINARY_DOUBLE",
             CanonicalType.String => c.Length is > 0 and <= 4000 ? string.Format(invariant, "VARCHAR2({0} CHAR)", c.Length) : "CLOB",
             CanonicalType.FixedString => c.Length switch
             {
@@ -68,11 +69,11 @@ public sealed class OracleTypeMapper : ITypeMapper
                 _ => "CLOB"
             },
             CanonicalType.Date => "DATE",
-            CanonicalType.Timestamp => string.Format(invariant, "TIMESTAMP({0})", Math.Clamp(c.Scale ?? 6, 0, 9)),
-            CanonicalType.TimestampTz => string.Format(invariant, "TIMESTAMP({0}) WITH TIME ZONE", Math.Clamp(c.Scale ?? 6, 0, 9)),
-            CanonicalType.Interval => string.Format(invariant, "INTERVAL DAY(0) TO SECOND({0})", Math.Clamp(c.Scale ?? 6, 0, 9)),
+            CanonicalType.DateTime => string.Format(invariant, "TIMESTAMP({0})", Math.Clamp(c.Scale ?? 6, 0, 9)),
+            CanonicalType.DateTimeOffset => string.Format(invariant, "TIMESTAMP({0}) WITH TIME ZONE", Math.Clamp(c.Scale ?? 6, 0, 9)),
+            CanonicalType.Time => string.Format(invariant, "INTERVAL DAY(0) TO SECOND({0})", Math.Clamp(c.Scale ?? 6, 0, 9)),
             CanonicalType.Binary => c.Length is > 0 and <= 2000 ? string.Format(invariant, "RAW({0})", c.Length) : "BLOB",
-            CanonicalType.Uuid => "RAW(16)",
+            CanonicalType.Guid => "RAW(16)",
             _ => "CLOB" // Text, Json, Xml, and anything unknown
         };
     }
@@ -88,13 +89,13 @@ public sealed class OracleTypeMapper : ITypeMapper
             CanonicalType.Int32 => global::Oracle.ManagedDataAccess.Client.OracleDbType.Int32,
             CanonicalType.Int64 => global::Oracle.ManagedDataAccess.Client.OracleDbType.Int64,
             CanonicalType.Decimal => global::Oracle.ManagedDataAccess.Client.OracleDbType.Decimal,
-            CanonicalType.Float32 => global::Oracle.ManagedDataAccess.Client.OracleDbType.BinaryFloat,
-            CanonicalType.Float64 => global::Oracle.ManagedDataAccess.Client.OracleDbType.BinaryDouble,
+            CanonicalType.Single => global::Oracle.ManagedDataAccess.Client.OracleDbType.BinaryFloat,
+            CanonicalType.Double => global::Oracle.ManagedDataAccess.Client.OracleDbType.BinaryDouble,
             CanonicalType.Date => global::Oracle.ManagedDataAccess.Client.OracleDbType.Date,
-            CanonicalType.Timestamp => global::Oracle.ManagedDataAccess.Client.OracleDbType.TimeStamp,
-            CanonicalType.TimestampTz => global::Oracle.ManagedDataAccess.Client.OracleDbType.TimeStampTZ,
-            CanonicalType.Interval => global::Oracle.ManagedDataAccess.Client.OracleDbType.IntervalDS,
-            CanonicalType.Uuid => global::Oracle.ManagedDataAccess.Client.OracleDbType.Raw,
+            CanonicalType.DateTime => global::Oracle.ManagedDataAccess.Client.OracleDbType.TimeStamp,
+            CanonicalType.DateTimeOffset => global::Oracle.ManagedDataAccess.Client.OracleDbType.TimeStampTZ,
+            CanonicalType.Time => global::Oracle.ManagedDataAccess.Client.OracleDbType.IntervalDS,
+            CanonicalType.Guid => global::Oracle.ManagedDataAccess.Client.OracleDbType.Raw,
             CanonicalType.Binary => target.StartsWith("RAW", StringComparison.Ordinal) ? global::Oracle.ManagedDataAccess.Client.OracleDbType.Raw : global::Oracle.ManagedDataAccess.Client.OracleDbType.Blob,
             _ => target == "CLOB" ? global::Oracle.ManagedDataAccess.Client.OracleDbType.Clob : global::Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2
         };

@@ -131,7 +131,7 @@ internal sealed class AzureSqlBulkWriter : IBulkWriter, IAdaptiveBatchWriter
         {
             // The batch size is the whole buffer, so the rows commit together inside the
             // transaction. It is at least 1 so that an empty buffer still passes a positive size.
-            using var copy = SqlServerBulkWriter.CreateBulkCopy(connection, transaction, target, o with { BatchSize = Math.Max(1, batch.Rows.Count) }, _dialect, checkConstraints: false);
+            using var copy = SqlServerBulkWriter.CreateBulkCopy(connection, transaction, target, o with { BatchSize = Math.Max(1, batch.Rows.Count) }, _dialect, internalTransaction: false);
             // RowsCopied is cumulative within this attempt and is reported as is.
             copy.SqlRowsCopied += (_, e) => progress?.Report(e.RowsCopied);
             await copy.WriteToServerAsync(batch, ct);

@@ -25,6 +25,12 @@ internal static partial class AzureSqlErrors
             ? [ex.Number]
             : [.. ex.Errors.Cast<SqlError>().Select(e => e.Number).Prepend(ex.Number).Distinct()];
 
+    /// <summary>Whether a retry can cure the failure: one of its numbers is a transient error of the platform.</summary>
+    public static bool IsTransient(IReadOnlyList<int> numbers) => numbers.Any(AzureSqlConnection.TransientErrors.Contains);
+
+    /// <summary>Whether the target answered that it is busy, the only case that argues for a smaller batch.</summary>
+    public static bool IsThrottling(IReadOnlyList<int> numbers) => numbers.Any(AzureSqlConnection.ThrottlingErrors.Contains);
+
     /// <summary>
     /// Whether this is a sign-in failure rather than a dead connection: the
     /// kind a DBA has to fix, and which a retry only spends time reporting.
