@@ -36,6 +36,20 @@ public static class Program
             var providers = ProviderRegistry.Create(new IDbProvider[]
             {
                 new ValsaRo.Providers.Sqlite.SqliteProvider(),
+                new ValsaRo.Providers.SqlServer.SqlServerProvider(),
+                new ValsaRo.Providers.SqlServer.AzureSqlProvider(),
+                new ValsaRo.Providers.Oracle.OracleProvider(),
+                new ValsaRo.Providers.Files.FilesProvider(),
+                new ValsaRo.Providers.Sybase.SybaseProvider(),
+                new ValsaRo.Providers.Db2Luw.Db2LuwProvider(),
+                new ValsaRo.Providers.Db2i.Db2iProvider(),
+                new ValsaRo.Providers.Access.AccessProvider(),
+                new ValsaRo.Providers.Informix.InformixProvider(),
+                new ValsaRo.Providers.ActianZen.ActianZenProvider(),
+                new ValsaRo.Providers.Firebird.FirebirdProvider(),
+                new ValsaRo.Providers.PostgreSql.PostgreSqlProvider(),
+                new ValsaRo.Providers.MySql.MySqlProvider(),
+                new ValsaRo.Providers.Dbf.DbfProvider(),
             }, Path.Combine(AppContext.BaseDirectory, "providers"));
 
             var request = new MigrationRequest
