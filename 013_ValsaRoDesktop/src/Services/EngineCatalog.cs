@@ -36,22 +36,22 @@ public static class EngineCatalog
     /// </summary>
     public static IReadOnlyList<EngineDescriptor> All { get; } =
     [
-        new("sqlserver",  "SQL Server",       "sqlserver",  LicenseTier.Free, false, "dbo"),
-        new("azuresql",   "Azure SQL",        "azuresql",   LicenseTier.Free, false, "dbo", "Azure SQL"),
-        new("mysql",      "MySQL",            "mysql",      LicenseTier.Free, false, ""),
-        new("mariadb",    "MariaDB",          "mysql",      LicenseTier.Free, false, ""),
-        new("postgresql", "PostgreSQL",       "postgresql", LicenseTier.Free, false, "public"),
-        new("sqlite",     "SQLite",           "sqlite",     LicenseTier.Free, false, "main"),
-        new("firebird",   "Firebird",         "firebird",   LicenseTier.Free, false, "FIREBIRD"),
+        new("sqlserver",  "SQL Server",       "sqlserver",  LicenseTier.Standard, false, "dbo"),
+        new("azuresql",   "Azure SQL",        "azuresql",   LicenseTier.Standard, false, "dbo", "Azure SQL"),
+        new("mysql",      "MySQL",            "mysql",      LicenseTier.Standard, false, ""),
+        new("mariadb",    "MariaDB",          "mysql",      LicenseTier.Standard, false, ""),
+        new("postgresql", "PostgreSQL",       "postgresql", LicenseTier.Standard, false, "public"),
+        new("sqlite",     "SQLite",           "sqlite",     LicenseTier.Standard, false, "main"),
+        new("firebird",   "Firebird",         "firebird",   LicenseTier.Standard, false, "FIREBIRD"),
         new("oracle",     "Oracle",           "oracle",           LicenseTier.Pro, false, ""),
         new("db2i",       "DB2 for i (AS/400)","db2i",            LicenseTier.Pro, false, "", "IBM DB2"),
         new("db2luw",     "DB2 LUW",          "db2luw",           LicenseTier.Pro, false, "", "IBM DB2"),
         new("sybase",     "Sybase ASE",       "sybase",           LicenseTier.Pro, false, "dbo"),
         new("informix",   "Informix",         "informix",         LicenseTier.Pro, false, "informix"),
         new("actianzen",  "Actian Zen",       "actianzen",        LicenseTier.Pro, false, "zen"),
-        new("access",     "Access",           "access",   LicenseTier.Free, true,  "access", "Microsoft Access"),
-        new("dbf",        "FoxPro / DBF",     "dbf",      LicenseTier.Free, false, "dbf", "Visual FoxPro"),
-        new("csvexcel",   "CSV / Excel",      "csvexcel", LicenseTier.Free, false, "archivos", "Excel"),
+        new("access",     "Access",           "access",   LicenseTier.Standard, true,  "access", "Microsoft Access"),
+        new("dbf",        "FoxPro / DBF",     "dbf",      LicenseTier.Standard, false, "dbf", "Visual FoxPro"),
+        new("csvexcel",   "CSV / Excel",      "csvexcel", LicenseTier.Standard, false, "archivos", "Excel"),
         new("clickhouse", "ClickHouse",       "clickhouse", LicenseTier.Enterprise, false, "default"),
     ];
 

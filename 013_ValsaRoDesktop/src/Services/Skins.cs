@@ -7,12 +7,6 @@ using Avalonia.Styling;
 
 namespace ValsaRo.Desktop.Services
 {
-    /// <summary>Una apariencia completa de la interfaz. Las claves son como se llaman en
-    /// <c>Estilos.axaml</c>; el fichero declara los mismos nombres con los colores del tema
-    /// original, y al elegir uno estos venzan sobre ellos. Un tema que no incluya un color
-    /// conserva el valor original en lugar de faltar el recurso y romper el arranque.</summary>
-    public sealed record Skin(string Key, string NameKey, string DescriptionKey, bool IsDark, IReadOnlyDictionary<string, string> Colors);
-
     /// <summary>Los temas disponibles y el guardado de la elección. Un tema cambia los
     /// mismos recursos que los estilos usan, y Avalonia vuelve a resolverlos de forma
     /// reactiva: los botones, la barra de la ventana y el selector de fechas cambian

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using ValsaRo.Core;
 using ValsaRo.Core.Engine;
 using ValsaRo.Core.Projects;
-using ValsaRo.Core.Providers;
 using ValsaRo.Desktop.Services;
 
 namespace ValsaRo.Desktop.ViewModels;

@@ -35,9 +35,9 @@ public sealed partial class FieldViewModel : LocalizedObject
     public ConnectionField Field { get; }
     public string Key => Field.Key;
     public string Label => Field.Required ? L.T(Field.Label) + " *" : L.T(Field.Label);
-    public bool IsText => Field.Kind is ConnectionFieldKind.String or ConnectionFieldKind.OptionalString or ConnectionFieldKind.Path;
-    public bool IsPassword => Field.Kind == ConnectionFieldKind.Secret;
-    public bool IsSelect => Field.Kind == ConnectionFieldKind.Choice;
+    public bool IsText => Field.Kind is ConnectionFieldKind.Text or ConnectionFieldKind.Number or ConnectionFieldKind.FilePath;
+    public bool IsPassword => Field.Kind == ConnectionFieldKind.Password;
+    public bool IsSelect => Field.Kind == ConnectionFieldKind.Select;
     public bool IsBoolean => Field.Kind == ConnectionFieldKind.Boolean;
     public bool ShowLabel => !IsBoolean;
     public IReadOnlyList<string> Options => Field.Options ?? Array.Empty<string>();
@@ -82,7 +82,7 @@ public sealed partial class FieldViewModel : LocalizedObject
     }
 
     // Caminos. Solo se ofrecen los diálogos cuando hay quien los abra.
-    public bool IsPath => Field.Kind == ConnectionFieldKind.Path && _paths is not null;
+    public bool IsPath => Field.Kind == ConnectionFieldKind.FilePath && _paths is not null;
     public bool CanPickFile => IsPath && PathFilter.Parse(Field.FileFilter).AllowsFile;
     public bool CanPickFolder => IsPath && PathFilter.Parse(Field.FileFilter).AllowsFolder;
 
@@ -136,7 +136,7 @@ public sealed partial class FieldViewModel : LocalizedObject
     // Al cambiar avisa a su dueño, que recalcula lo que falta del formulario.
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsChecked), nameof(SelectedOption))]
-    public partial string? Value { get; set; }
+    private string? _value;
 
     /// <summary>
     /// This fires on every change, including those from the pickers, the checkbox and the dropdown.

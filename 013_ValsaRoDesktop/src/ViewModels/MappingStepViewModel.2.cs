@@ -68,7 +68,7 @@ public sealed partial class ColumnRowViewModel : LocalizedObject
     {
         _edited = edited;
         SourceName = mapping.Source.Name;
-        SourceType = mapping.Source.SourceNativeType;
+        SourceType = mapping.Source.SourceNativeType ?? string.Empty;
         TargetName = mapping.Target.Name;
         TargetType = mapping.Target.Type;
         SizeText = FormatSize(mapping.Target);
@@ -86,7 +86,7 @@ public sealed partial class ColumnRowViewModel : LocalizedObject
     /// <summary>Refresca el estado, tipo nativo y regla mostrados tras un recálculo.</summary>
     internal void Update(ColumnMapping mapping)
     {
-        TargetNative = mapping.Target.SourceNativeType;
+        TargetNative = mapping.Target.SourceNativeType ?? string.Empty;
         IsDirect = mapping.Status == MappingStatus.Direct;
         IsConverted = mapping.Status == MappingStatus.Converted;
         IsReview = mapping.Status == MappingStatus.Review;
@@ -128,14 +128,13 @@ public sealed partial class ColumnRowViewModel : LocalizedObject
                         parts.Length > 1 && int.TryParse(parts[1], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var s) ? s : null);
             }
             case CanonicalType.String:
-            case CanonicalType.StringFixed:
-            case CanonicalType.StringUnicode:
+            case CanonicalType.FixedString:
                 // "max" moderna (NVARCHAR(MAX)) se codifica como Length=0 (ambiente sin tope asumido).
                 if (t.Equals("max", StringComparison.OrdinalIgnoreCase)) return (0, null, null);
                 return (int.TryParse(t, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var l) ? l : null, null, null);
             case CanonicalType.DateTime:
             case CanonicalType.Time:
-            case CanonicalType.Timestamp:
+            case CanonicalType.DateTimeOffset:
                 // Date and time sizes hold fractional-second digits, so the number goes into
                 // Scale, e.g. "3" gives (null, null, 3).
                 return (null, null, int.TryParse(t, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : null);
@@ -147,9 +146,9 @@ public sealed partial class ColumnRowViewModel : LocalizedObject
     private static string FormatSize(ColumnModel c) => c.Type switch
     {
         CanonicalType.Decimal when c.Precision is { } => string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{c.Precision},{c.Scale ?? 0}"),
-        CanonicalType.String or CanonicalType.StringFixed or CanonicalType.StringUnicode
+        CanonicalType.String or CanonicalType.FixedString
             => c.Length is > 0 and var l ? l.ToString(System.Globalization.CultureInfo.InvariantCulture) : "max",
-        CanonicalType.DateTime or CanonicalType.Time or CanonicalType.Timestamp
+        CanonicalType.DateTime or CanonicalType.Time or CanonicalType.DateTimeOffset
             when c.Scale is { } => c.Scale.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
         _ => string.Empty,
     };

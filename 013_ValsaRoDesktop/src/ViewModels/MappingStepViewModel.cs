@@ -30,14 +30,14 @@ public sealed partial class MappingStepViewModel : StepViewModel
     private bool _loading;
 
     public MappingStepViewModel(ShellViewModel shell, AppServices services, SourceSnapshot snapshot,
-        MigrationRequest baseRequest, bool packagePreselected)
+        MigrationRequest baseRequest)
     {
         _shell = shell;
         _services = services;
         _snapshot = snapshot;
         _baseRequest = baseRequest;
         ProjectName = BuildProjectName(baseRequest);
-        Tables = snapshot.Tables.Select(t => new TableItemViewModel(t, OnTableChanged)).ToList();
+        Tables = snapshot.Schema.Tables.Select(t => new TableItemViewModel(t, OnTableChanged)).ToList();
         FilteredTables = new ObservableCollection<TableItemViewModel>();
         Columns = new ObservableCollection<ColumnRowViewModel>();
         GlobalRules = new ObservableCollection<GlobalRuleViewModel>(
@@ -65,6 +65,18 @@ public sealed partial class MappingStepViewModel : StepViewModel
     public override string Subtitle =>
         L.T("Revisa cómo se convierte cada tabla y columna, y ajusta lo que necesites antes de migrar.");
     public string ProjectName { get; }
+
+    /// <summary>
+    /// Nombre sugerido del proyecto, "origen → destino": la base o el archivo de cada lado, o el
+    /// motor cuando no hay ninguno.
+    /// </summary>
+    private static string BuildProjectName(MigrationRequest request)
+        => Side(request.Source, request.SourceProviderId) + " → " + Side(request.Target, request.TargetProviderId);
+
+    private static string Side(ConnectionSettings settings, string providerId)
+        => settings.Get("database")
+           ?? (settings.Get("path") is { } path ? Path.GetFileNameWithoutExtension(path) : null)
+           ?? providerId;
 
     public IReadOnlyList<TableItemViewModel> Tables { get; }
     public ObservableCollection<TableItemViewModel> FilteredTables { get; }
@@ -566,7 +578,7 @@ public sealed partial class MappingStepViewModel : StepViewModel
     {
         var included = Tables.Where(t => t.IsIncluded).ToList();
         // Only columns in the plan are counted; excluded tables add nothing.
-        int lossy = _plan?.Tables.Sum(t => t.Columns.Count(c => c.Status == MappingStatus.Lossy)) ?? 0;
+        int lossy = _plan?.Tables.Sum(t => t.Columns.Count(c => c.Status == MappingStatus.Review)) ?? 0;
         FooterSummary = string.Format(Es, L.T("{0} de {1} tablas · {2:N0} filas · {3} columnas por revisar"),
             included.Count, Tables.Count, included.Sum(t => t.Model.EstimatedRows ?? 0), lossy);
 

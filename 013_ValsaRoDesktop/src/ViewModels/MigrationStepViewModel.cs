@@ -117,7 +117,7 @@ public sealed partial class MigrationStepViewModel : StepViewModel
             RemainingText = "00:00:00";
             StatusLine = result.Status switch
             {
-                MigrationStatus.Success => L.T("Migración completada. Revisa la validación."),
+                MigrationStatus.Completed => L.T("Migración completada. Revisa la validación."),
                 MigrationStatus.CompletedWithWarnings => L.T("Migración completada con advertencias. Revisa la validación."),
                 _ => L.T("La migración terminó con errores. Revisa la validación."),
             };

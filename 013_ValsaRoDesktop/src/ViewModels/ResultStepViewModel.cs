@@ -31,15 +31,15 @@ public sealed partial class ResultStepViewModel : StepViewModel
         _result = result;
         _plan = plan;
 
-        IsSuccess = result.Status == MigrationStatus.Success;
-        IsWarning = result.Status == MigrationStatus.SuccessWithWarnings;
+        IsSuccess = result.Status == MigrationStatus.Completed;
+        IsWarning = result.Status == MigrationStatus.CompletedWithWarnings;
         IsFailed = result.Status == MigrationStatus.Failed;
         // Success with warnings never shows zero: if Warnings is empty, the headline still reports
         // 1.
         Headline = result.Status switch
         {
-            MigrationStatus.Success => L.T("Migración completada"),
-            MigrationStatus.SuccessWithWarnings =>
+            MigrationStatus.Completed => L.T("Migración completada"),
+            MigrationStatus.CompletedWithWarnings =>
                 string.Format(Es, L.T("Migración completada con {0:N0} advertencias"),
                     Math.Max(1, result.Warnings.Count)),
             _ => L.T("La migración terminó con errores"),
@@ -188,7 +188,7 @@ public sealed class TableResultRowViewModel
 
         // The checks run in order of precedence: error, then not validated or cancelled, then
         // match, then mismatch.
-        if (t.Status == TableStatus.Error)
+        if (t.Status == TableStatus.Failed)
         {
             Outcome = "Error";
             Detail = t.Error ?? string.Empty;

@@ -115,7 +115,7 @@ public sealed partial class SkinOptionViewModel : LocalizedObject
     [RelayCommand]
     private void Apply()
     {
-        Skins.Apply(_skin, persist: true);
+        Skins.Apply(_skin, save: true);
         foreach (var sibling in Siblings)
         {
             sibling.IsCurrent = sibling == this;

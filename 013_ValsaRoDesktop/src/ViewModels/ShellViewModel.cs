@@ -9,7 +9,6 @@ using ValsaRo.Core.Projects;
 using ValsaRo.Desktop.Services;
 using ValsaRo.Desktop.Services.Licensing;
 using ValsaRo.Desktop.Views;
-using ValsaRo.Desktop.Views.LicenseInfo;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -433,7 +432,7 @@ public sealed partial class ShellViewModel : LocalizedObject
     internal async Task<string?> OpenProjectAsync()
     {
         var path = await _services.Paths.PickFileAsync(
-            L.T("Abrir proyecto"), L.T("Proyecto de ValsaRo"), "*.omproj");
+            L.T("Abrir proyecto"), L.T("Proyecto de ValsaRo"), ["*.omproj"]);
         // Returns null when the picker is cancelled. Otherwise it returns the error text, or null
         // on success.
         return path is null ? null : await OpenProjectAsync(path);

@@ -48,7 +48,7 @@ public sealed partial class TableProgressViewModel : LocalizedObject
         CountText = string.Format(Es, "{0:N0} / {1:N0}", result.RowsCopied, Math.Max(result.RowsRead, result.RowsCopied));
         // Only successful outcomes jump to 100%. Cancelled or failed tables keep the last
         // percentage reached.
-        Percent = result.Status is TableStatus.Success or TableStatus.SuccessWithRejections
+        Percent = result.Status is TableStatus.Completed or TableStatus.CompletedWithWarnings
             ? 100 : Percent;
         SetStatus(result.Status);
     }
@@ -59,15 +59,15 @@ public sealed partial class TableProgressViewModel : LocalizedObject
         // earlier status never linger.
         IsQueued = status == TableStatus.Queued;
         IsRunning = status == TableStatus.Running;
-        IsDone = status == TableStatus.Success;
-        IsWarning = status is TableStatus.SuccessWithRejections or TableStatus.Cancelled;
-        IsError = status == TableStatus.Error;
+        IsDone = status == TableStatus.Completed;
+        IsWarning = status is TableStatus.CompletedWithWarnings or TableStatus.Cancelled;
+        IsError = status == TableStatus.Failed;
         StatusText = status switch
         {
             TableStatus.Queued => L.T("En cola"),
             TableStatus.Running => L.T("En curso"),
-            TableStatus.Success => L.T("Completada"),
-            TableStatus.SuccessWithRejections => L.T("Con rechazos"),
+            TableStatus.Completed => L.T("Completada"),
+            TableStatus.CompletedWithWarnings => L.T("Con rechazos"),
             TableStatus.Cancelled => L.T("Cancelada"),
             _ => "Error",
         };

@@ -20,10 +20,10 @@ namespace ValsaRo.Desktop.ViewModels;
 public sealed partial class UpdateViewModel(UpdateChecker? checker = null) : LocalizedObject
 {
     /// <summary>
-    /// Without an injected checker, a default one is built, so the parameterless constructor still
-    /// works.
+    /// Without an injected checker, a default one is built from the preferences, so the
+    /// parameterless constructor still works.
     /// </summary>
-    private readonly UpdateChecker _checker = checker ?? new UpdateChecker(UpdateOptions.Default, null);
+    private readonly UpdateChecker _checker = checker ?? new UpdateChecker(UpdateOptions.FromPreferences(), null);
 
     /// <summary>
     /// Every property derived from the outcome is listed so bindings refresh when a new result is

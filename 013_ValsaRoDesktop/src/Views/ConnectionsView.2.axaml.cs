@@ -12,12 +12,8 @@ using AvaloniaEdit;
 using AvaloniaEdit.Document;
 using AvaloniaEdit.Editing;
 using AvaloniaEdit.Folding;
-using AvaloniaEdit.TextMate;
 using Dravonix.Licencias.Cliente;
-using ValsaRo.Desktop.Editing;
-using ValsaRo.Desktop.Tooling;
 using ValsaRo.Desktop.ViewModels;
-using TextMateSharp.Grammars;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ValsaRo.Desktop.Views;

@@ -11,7 +11,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using ValsaRo.Desktop.ViewModels;
-using ValsaRo.Desktop.Views.Search;
 
 namespace ValsaRo.Desktop.Views;
 

@@ -140,10 +140,4 @@ public partial class ConnectionsView : UserControl
         button.Content = content;
         return button;
     }
-
-    /// <summary>
-    /// Called outside XAML, so no service provider is passed. The Spanish caption itself serves as
-    /// the translation key.
-    /// </summary>
-    private static Binding Tr(string key) => new TrExtension(key).ProvideValue(null!);
 }

@@ -7,9 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Messaging;
-using ValsaRo.Core.Models;
-using ValsaRo.Desktop.Controls;
-using ValsaRo.Desktop.Theme;
 using ValsaRo.Desktop.ViewModels;
 using ValsaRo.Desktop.Services;
 using Path = Avalonia.Controls.Shapes.Path;
@@ -18,76 +15,6 @@ namespace ValsaRo.Desktop.Views;
 
 public partial class ConnectionsView : UserControl
 {
-    public ConnectionsView()
-    {
-        InitializeComponent();
-    }
-
-    private void NewConnection(object? sender, RoutedEventArgs e)
-    {
-        if (TryGetViewModel(sender, out var vm)) vm.StartNewProfile();
-    }
-
-    private void EditConnection(object? sender, RoutedEventArgs e)
-    {
-        if (TryGetViewModel(sender, out var vm)) vm.EditSelectedProfile();
-    }
-
-    private void SetSource(object? sender, RoutedEventArgs e)
-    {
-        if (TryGetViewModel(sender, out var vm)) vm.SetSelectedAsSource();
-    }
-
-    private void SetTarget(object? sender, RoutedEventArgs e)
-    {
-        if (TryGetViewModel(sender, out var vm)) vm.SetSelectedAsTarget();
-    }
-
-    private async void DeleteConnection(object? sender, RoutedEventArgs e)
-    {
-        // Without a selected profile no confirmation dialog is shown, since its text needs the
-        // profile name.
-        if (!TryGetViewModel(sender, out var vm) || vm.SelectedProfile is null) return;
-
-        var confirmed = await DravonixMessageBox.ShowConfirmationAsync(
-            TopLevel.GetTopLevel(this),
-            vm.Language.T("Conexiones/Eliminar conexión ...", true) + " - " + vm.Language.T("Atención"),
-            vm.Language.T("La conexión {0} se va a eliminar ¿Continuar?", true, vm.SelectedProfile.Name));
-
-        // The profile is deleted only on an explicit confirmation. Cancelling or closing the
-        // dialog keeps it.
-        if (confirmed)
-            vm.DeleteSelectedProfile();
-    }
-
-    private void TestConnection(object? sender, RoutedEventArgs e)
-    {
-        if (TryGetViewModel(sender, out var vm)) vm.TestSelectedConnection();
-    }
-
-    /// <summary>
-    /// This runs on every attach to the visual tree. Profiles load only when credential setup or
-    /// PIN unlock reports success; otherwise the list stays unloaded.
-    /// </summary>
-    protected override async void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
-    {
-        base.OnAttachedToVisualTree(e);
-
-        // Configura el broker de credenciales y, si hace falta el PIN, abre el diálogo de setup/desbloqueo.
-        if (await App.InitializeCredentialsAsync(TopLevel.GetTopLevel(this)))
-        {
-            (DataContext as ConnectionsViewModel)?.LoadProfiles();
-        }
-    }
-
-    private bool TryGetViewModel(object? sender, out ConnectionsViewModel vm)
-    {
-        // The null-forgiving cast lets the out value be null. Callers must use vm only when this
-        // returns true.
-        vm = (DataContext as ConnectionsViewModel)!;
-        return vm is not null;
-    }
-
     private static Control BuildProfileNameItem()
     {
         return new TextBlock { [!TextBlock.TextProperty] = new Binding("Name") };

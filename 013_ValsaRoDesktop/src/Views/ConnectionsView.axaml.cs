@@ -318,4 +318,14 @@ public partial class ConnectionsView : UserControl
             }
         }
     };
+
+    // Las piezas de las otras partes, con los nombres con que se piden aquí y en DetailTemplates.
+    // TrExtension no lee el proveedor de servicios, así que se les pasa null.
+    private static Control BuildConnectionPanel() => (Control)DetailTemplates.BuildConnectionCard(null!);
+    private static Panel BuildSavedConnectionsItemsPanel() => (Panel)BuildProfilesPanel();
+    private static Control BuildSavedConnectionItem() => BuildProfileChip(null!);
+    private static Control BuildEnginesPanel(IServiceProvider services) => new WrapPanel();
+    private static Control BuildEngineOptionItem(IServiceProvider services) => CreateEngineButton();
+    private static Control BuildFieldItem(IServiceProvider services) => BuildFieldEditor();
+    private static Control BuildOptionItem() => new TextBlock { [!TextBlock.TextProperty] = new Binding("Text") };
 }

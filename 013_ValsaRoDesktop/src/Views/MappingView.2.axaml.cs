@@ -10,11 +10,6 @@ namespace ValsaRo.Desktop.Views;
 
 public partial class MappingView : UserControl
 {
-    public MappingView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Both templates build a new row for every item and ignore their arguments. Bindings resolve
     /// against the row's DataContext by name only, so items must expose IsSelected, Name and

@@ -53,6 +53,21 @@ namespace ValsaRo.Desktop.Services.Updates
                 ? defaultFeed : null);
 
         /// <summary>
+        /// La preferencia que apunta el feed a uno de este mismo equipo, para probar sin el sitio.
+        /// </summary>
+        public const string FeedPreference = "feedActualizaciones";
+
+        /// <summary>
+        /// <see cref="Default"/>, salvo que la preferencia <see cref="FeedPreference"/> lleve la
+        /// dirección de un feed en este equipo (127.0.0.1 o localhost); cualquier otra se ignora.
+        /// </summary>
+        public static UpdateOptions FromPreferences()
+            => AppPreferences.Get(FeedPreference) is { } text
+               && Uri.TryCreate(text, UriKind.Absolute, out Uri? feed) && feed.IsLoopback
+                ? Default with { FeedUrl = feed }
+                : Default;
+
+        /// <summary>
         /// Si hay ya un destino donde mirar. El feed del sitio basta por sí solo; el manifiesto
         /// necesita además la llave PEM.
         /// </summary>

@@ -2,8 +2,8 @@ using System;
 
 namespace ValsaRo.Desktop.Services.Updates
 {
-    /// <summary>Qué ha ocurrido: el servicio caído, nada nuevo, una actualización o una ya en marcha.</summary>
-    public enum UpdateState { Unavailable, UpToDate, Available, InProgress }
+    /// <summary>Qué ha ocurrido: el servicio caído, nada nuevo, una actualización, una obligatoria o una ya en marcha.</summary>
+    public enum UpdateState { Unavailable, UpToDate, Available, Required, InProgress }
 
     /// <summary>El resultado de comprobar. Los detalles siguen en el log del proceso.</summary>
     public sealed record UpdateOutcome(
@@ -13,10 +13,10 @@ namespace ValsaRo.Desktop.Services.Updates
         string Message)
     {
         /// <summary>
-        /// InProgress counts as having an update too, so callers that test only HasUpdate treat
-        /// both states alike.
+        /// Required and InProgress count as having an update too, so callers that test only
+        /// HasUpdate treat these states alike.
         /// </summary>
-        public bool HasUpdate => State is UpdateState.Available or UpdateState.InProgress;
+        public bool HasUpdate => State is UpdateState.Available or UpdateState.Required or UpdateState.InProgress;
 
         /// <summary>La versión de la oferta, o vacío si no la hay.</summary>
         public string Version => Latest?.Version ?? string.Empty;
