@@ -1,21 +1,9 @@
-using Microsoft.Data.Sqlite;
+using static ValsaRo.Tests.EngineTestKit;
 
 namespace ValsaRo.Core.Tests;
 
 public class CliTests
 {
-    private static List<string> Rows(string path, string sql)
-    {
-        using var c = new SqliteConnection($"Data Source={path};Pooling=False");
-        c.Open();
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = sql;
-        using var r = cmd.ExecuteReader();
-        var rows = new List<string>();
-        while (r.Read()) rows.Add(string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? "NULL" : Convert.ToString(r.GetValue(i) is byte[] b ? Convert.ToHexString(b) : r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture))));
-        return rows;
-    }
-
     [Fact]
     public async Task Runs_a_sqlite_project_into_a_new_file()
     {

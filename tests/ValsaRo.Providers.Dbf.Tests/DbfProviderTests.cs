@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 using ValsaRo.Abstractions;
 using ValsaRo.Core;
 using ValsaRo.Core.Engine;
-using ValsaRo.Providers.Sqlite;
+using static ValsaRo.Tests.EngineTestKit;
 
 namespace ValsaRo.Providers.Dbf.Tests;
 
@@ -19,38 +19,14 @@ public sealed class DbfProviderTests : IDisposable
     private static ConnectionSettings Settings(string id, string path) =>
         new(id, new Dictionary<string, string> { ["path"] = path });
 
-    private static Task<MigrationResult> Migrate(ConnectionSettings source, ConnectionSettings target, int batchSize = 50_000)
-    {
-        var registry = ProviderRegistry.Create(new IDbProvider[] { new SqliteProvider(), new DbfProvider() }, "/nonexistent-plugins");
-        return new MigrationEngine(registry).RunAsync(new MigrationRequest
-        {
-            SourceProviderId = source.ProviderId, Source = source, SourceSchema = source.ProviderId == "sqlite" ? "main" : "dbf",
-            TargetProviderId = target.ProviderId, Target = target,
-            Options = new MigrationOptions { BatchSize = batchSize },
-        }, null, null, CancellationToken.None);
-    }
-
-    private static List<string> Query(string db, string sql)
-    {
-        using var c = new SqliteConnection("Data Source=" + db);
-        c.Open();
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = sql;
-        using var r = cmd.ExecuteReader();
-        var rows = new List<string>();
-        while (r.Read())
-            rows.Add(string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? "<null>" : Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture))));
-        return rows;
-    }
+    private static Task<MigrationResult> Migrate(ConnectionSettings source, ConnectionSettings target, int batchSize = 50_000) =>
+        MigrateAsync(new DbfProvider(), source, source.ProviderId == "sqlite" ? "main" : "dbf", target,
+            options: new MigrationOptions { BatchSize = batchSize });
 
     private string Source(string sql)
     {
         var db = Path.Combine(_dir, "src.db");
-        using var c = new SqliteConnection("Data Source=" + db);
-        c.Open();
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
+        Rows(db, sql);
         return db;
     }
 
@@ -88,8 +64,8 @@ public sealed class DbfProviderTests : IDisposable
         Assert.Equal((CanonicalType.Text, "M"), (columns["NOTAS"].Type, columns["NOTAS"].SourceNativeType));
 
         const string select = "SELECT id, importe, alta, activo, nombre, notas FROM clientes ORDER BY id";
-        var expected = Query(src, select);
-        Assert.Equal(expected, Query(back, select));
+        var expected = Rows(src, select, "<null>");
+        Assert.Equal(expected, Rows(back, select, "<null>"));
         Assert.Equal("3|<null>|<null>|<null>|<null>|<null>", expected[2]);
     }
 
@@ -109,7 +85,7 @@ public sealed class DbfProviderTests : IDisposable
         Assert.Equal((2, 1), (table.RowsCopied, table.RowsRejected));
         Assert.Contains("no cabe", Assert.Single(result.RejectedRows).Reason);
         var back = await Migrate(Settings("dbf", folder), Settings("sqlite", Path.Combine(_dir, "back.db")));
-        Assert.Equal(["1|10", "3|30"], Query(Path.Combine(_dir, "back.db"), "SELECT id, valor FROM cifras ORDER BY id"));
+        Assert.Equal(["1|10", "3|30"], Rows(Path.Combine(_dir, "back.db"), "SELECT id, valor FROM cifras ORDER BY id"));
         Assert.Equal(2, back.Tables.Single().RowsCopied);
     }
 

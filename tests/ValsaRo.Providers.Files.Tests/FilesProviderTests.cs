@@ -4,7 +4,7 @@ using ValsaRo.Abstractions;
 using ValsaRo.Core;
 using ValsaRo.Core.Engine;
 using ValsaRo.Providers.Files;
-using ValsaRo.Providers.Sqlite;
+using static ValsaRo.Tests.EngineTestKit;
 
 namespace ValsaRo.Providers.Files.Tests;
 
@@ -21,15 +21,8 @@ public sealed class FilesProviderTests : IDisposable
     private static ConnectionSettings Settings(string id, params (string Key, string Value)[] values) =>
         new(id, values.ToDictionary(v => v.Key, v => v.Value));
 
-    private static Task<MigrationResult> Migrate(ConnectionSettings source, ConnectionSettings target)
-    {
-        var registry = ProviderRegistry.Create(new IDbProvider[] { new SqliteProvider(), new FilesProvider() }, "/nonexistent-plugins");
-        return new MigrationEngine(registry).RunAsync(new MigrationRequest
-        {
-            SourceProviderId = source.ProviderId, Source = source, SourceSchema = source.ProviderId == "sqlite" ? "main" : "archivos",
-            TargetProviderId = target.ProviderId, Target = target,
-        }, null, null, CancellationToken.None);
-    }
+    private static Task<MigrationResult> Migrate(ConnectionSettings source, ConnectionSettings target) =>
+        MigrateAsync(new FilesProvider(), source, source.ProviderId == "sqlite" ? "main" : "archivos", target);
 
     private static List<object?[]> Query(string db, string sql)
     {
@@ -94,14 +87,8 @@ public sealed class FilesProviderTests : IDisposable
     public async Task SqliteMigratesIntoFilesThatReadBackTheSameRows(string target)
     {
         var db = Path.Combine(_dir, "origen.db");
-        using (var c = new SqliteConnection("Data Source=" + db))
-        {
-            c.Open();
-            using var cmd = c.CreateCommand();
-            cmd.CommandText = "CREATE TABLE productos (id INTEGER PRIMARY KEY, nombre TEXT, precio DECIMAL(10,2), alta DATE, activo BOOLEAN);"
-                + "INSERT INTO productos VALUES (1, 'Mesa, \"grande\"', 12.5, '2024-03-05', 1), (2, 'Silla', NULL, '2023-01-31', 0);";
-            cmd.ExecuteNonQuery();
-        }
+        Rows(db, "CREATE TABLE productos (id INTEGER PRIMARY KEY, nombre TEXT, precio DECIMAL(10,2), alta DATE, activo BOOLEAN);"
+            + "INSERT INTO productos VALUES (1, 'Mesa, \"grande\"', 12.5, '2024-03-05', 1), (2, 'Silla', NULL, '2023-01-31', 0);");
         var files = Settings("csvexcel", ("path", Path.Combine(_dir, target)));
 
         var result = await Migrate(Settings("sqlite", ("path", db)), files);

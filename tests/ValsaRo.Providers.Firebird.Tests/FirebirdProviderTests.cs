@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 using ValsaRo.Abstractions;
 using ValsaRo.Core;
 using ValsaRo.Core.Engine;
-using ValsaRo.Providers.Sqlite;
+using static ValsaRo.Tests.EngineTestKit;
 
 namespace ValsaRo.Providers.Firebird.Tests;
 
@@ -22,33 +22,9 @@ public sealed class FirebirdProviderTests
         ["user"] = "SYSDBA", ["password"] = password ?? SysdbaPassword(), ["charset"] = "UTF8",
     });
 
-    private static ConnectionSettings Lite(string path) => new("sqlite", new Dictionary<string, string> { ["path"] = path });
-
-    private static MigrationEngine Engine() => new(ProviderRegistry.Create(
-        new IDbProvider[] { new SqliteProvider(), new FirebirdProvider() }, "/nonexistent-providers"));
-
-    private static List<string> Dump(string path, string sql)
+    private static async Task<MigrationResult> Run(ConnectionSettings source, string schema, ConnectionSettings target, bool drop = false)
     {
-        using var c = new SqliteConnection($"Data Source={path}");
-        c.Open();
-        using var cmd = c.CreateCommand();
-        cmd.CommandText = sql;
-        using var r = cmd.ExecuteReader();
-        var rows = new List<string>();
-        while (r.Read())
-        {
-            rows.Add(string.Join("|", Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? "NULL" : Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture))));
-        }
-        return rows;
-    }
-
-    private static async Task<MigrationResult> Run(string from, ConnectionSettings source, string schema, string to, ConnectionSettings target, bool drop = false)
-    {
-        var result = await Engine().RunAsync(new MigrationRequest
-        {
-            SourceProviderId = from, Source = source, SourceSchema = schema,
-            TargetProviderId = to, Target = target, Options = new MigrationOptions { DropExistingTables = drop },
-        }, null, null, CancellationToken.None);
+        var result = await MigrateAsync(new FirebirdProvider(), source, schema, target, options: new MigrationOptions { DropExistingTables = drop });
         Assert.NotEqual(MigrationStatus.Failed, result.Status);
         Assert.All(result.Tables, t => Assert.True(t.Validation is { Matches: true }, t.SourceTable + ": " + t.Error));
         return result;
@@ -61,36 +37,30 @@ public sealed class FirebirdProviderTests
         var source = Path.Combine(Path.GetTempPath(), $"fb-src-{id}.db");
         var back = Path.Combine(Path.GetTempPath(), $"fb-back-{id}.db");
         var fdb = Path.Combine(Folder, $"rt-{id}.fdb");
-        using (var c = new SqliteConnection($"Data Source={source}"))
-        {
-            c.Open();
-            using var cmd = c.CreateCommand();
-            cmd.CommandText = $"""
-                CREATE TABLE {LongTable} (id INTEGER PRIMARY KEY, name VARCHAR(40) NOT NULL, balance DECIMAL(12,2),
-                  rating REAL, active BOOLEAN, born DATE, notes TEXT, photo BLOB);
-                CREATE INDEX ix_born ON {LongTable} (born);
-                CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER NOT NULL REFERENCES {LongTable} (id), amount DECIMAL(10,2));
-                INSERT INTO {LongTable} VALUES (1, 'Peña', 1234.50, 4.25, 1, '1980-02-29', 'línea larga', x'00FF10');
-                INSERT INTO {LongTable} VALUES (2, 'Zoë', NULL, NULL, 0, NULL, NULL, NULL);
-                INSERT INTO orders VALUES (10, 1, 99.99), (11, 1, 0.01), (12, 2, NULL);
-                """;
-            cmd.ExecuteNonQuery();
-        }
+        Rows(source, $"""
+            CREATE TABLE {LongTable} (id INTEGER PRIMARY KEY, name VARCHAR(40) NOT NULL, balance DECIMAL(12,2),
+              rating REAL, active BOOLEAN, born DATE, notes TEXT, photo BLOB);
+            CREATE INDEX ix_born ON {LongTable} (born);
+            CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER NOT NULL REFERENCES {LongTable} (id), amount DECIMAL(10,2));
+            INSERT INTO {LongTable} VALUES (1, 'Peña', 1234.50, 4.25, 1, '1980-02-29', 'línea larga', x'00FF10');
+            INSERT INTO {LongTable} VALUES (2, 'Zoë', NULL, NULL, 0, NULL, NULL, NULL);
+            INSERT INTO orders VALUES (10, 1, 99.99), (11, 1, 0.01), (12, 2, NULL);
+            """);
 
         try
         {
-            var there = await Run("sqlite", Lite(source), "main", "firebird", Fb(fdb));
+            var there = await Run(SqliteSettings(source), "main", Fb(fdb));
             Assert.Equal(new long[] { 2, 3 }, there.Tables.Select(t => t.RowsCopied).Order());
             var fitted = Assert.Single(there.Tables, t => t.SourceTable.EndsWith(LongTable, StringComparison.Ordinal)).TargetTable.Split('.').Last();
             Assert.True(fitted.Length <= 31, fitted);
             // Tables that already exist (FK between them, connections used by the first run) are dropped and recreated.
-            await Run("sqlite", Lite(source), "main", "firebird", Fb(fdb), drop: true);
+            await Run(SqliteSettings(source), "main", Fb(fdb), drop: true);
 
-            await Run("firebird", Fb(fdb), "FIREBIRD", "sqlite", Lite(back));
+            await Run(Fb(fdb), "FIREBIRD", SqliteSettings(back));
             const string Cols = "id, name, CAST(balance AS TEXT), rating, active, born, notes, hex(photo)";
-            Assert.Equal(Dump(source, $"SELECT {Cols} FROM {LongTable} ORDER BY id"), Dump(back, $"SELECT {Cols} FROM \"{fitted}\" ORDER BY id"));
+            Assert.Equal(Rows(source, $"SELECT {Cols} FROM {LongTable} ORDER BY id"), Rows(back, $"SELECT {Cols} FROM \"{fitted}\" ORDER BY id"));
             const string Orders = "SELECT id, customer_id, CAST(amount AS TEXT) FROM orders ORDER BY id";
-            Assert.Equal(Dump(source, Orders), Dump(back, Orders));
+            Assert.Equal(Rows(source, Orders), Rows(back, Orders));
         }
         finally
         {

@@ -1,10 +1,8 @@
 using Microsoft.Data.Sqlite;
 using Npgsql;
 using ValsaRo.Abstractions;
-using ValsaRo.Core;
-using ValsaRo.Core.Engine;
 using ValsaRo.Providers.PostgreSql;
-using ValsaRo.Providers.Sqlite;
+using static ValsaRo.Tests.EngineTestKit;
 
 namespace ValsaRo.Providers.PostgreSql.Tests;
 
@@ -17,43 +15,6 @@ public sealed class PostgreSqlProviderTests
 
     private static string Cs(string database) => $"Host=127.0.0.1;Username=valsaro;Password=valsaro;Database={database}";
 
-    private static ConnectionSettings Lite(string path) => new("sqlite", new Dictionary<string, string> { ["path"] = path });
-
-    private static async Task<MigrationResult> MigrateAsync(string from, ConnectionSettings source, string schema, string to, ConnectionSettings target, string? targetSchema)
-    {
-        var registry = ProviderRegistry.Create(new IDbProvider[] { new SqliteProvider(), new PostgreSqlProvider() }, "/nonexistent-providers");
-        var request = new MigrationRequest
-        {
-            SourceProviderId = from, Source = source, SourceSchema = schema,
-            TargetProviderId = to, Target = target, TargetSchema = targetSchema,
-        };
-        return await new MigrationEngine(registry).RunAsync(request, null, null, CancellationToken.None);
-    }
-
-    private static List<string> Dump(string path, string sql)
-    {
-        using var connection = new SqliteConnection($"Data Source={path}");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        using var reader = command.ExecuteReader();
-        var rows = new List<string>();
-        while (reader.Read())
-            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) switch
-            {
-                byte[] b => Convert.ToHexString(b),
-                var v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture),
-            })));
-        return rows;
-    }
-
-    private static void AssertMigrated(MigrationResult result, int tables)
-    {
-        Assert.True(result.Status == MigrationStatus.Completed, string.Join("\n", result.Warnings));
-        Assert.Equal(tables, result.Tables.Count);
-        Assert.All(result.Tables, t => Assert.True(t.Validation is { Matches: true }, t.SourceTable + ": " + t.Error));
-    }
-
     [Fact]
     public async Task RoundTrip_SqliteToNewPostgreSqlAndBack_KeepsRows()
     {
@@ -63,23 +24,17 @@ public sealed class PostgreSqlProviderTests
         var back = Path.Combine(dir.FullName, "back.db");
         try
         {
-            using (var c = new SqliteConnection($"Data Source={src}"))
-            {
-                c.Open();
-                using var cmd = c.CreateCommand();
-                cmd.CommandText = """
-                    CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT NOT NULL, balance DECIMAL(10,2),
-                                            created TIMESTAMP, active BOOLEAN, photo BLOB);
-                    CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER REFERENCES customers(id), total DECIMAL(10,2));
-                    INSERT INTO customers VALUES (1, 'Ana Peña', 12.34, '2024-05-06 07:08:09', 1, x'00FF10'),
-                                                 (2, 'Luis', NULL, NULL, 0, NULL);
-                    INSERT INTO orders VALUES (10, 1, 99.5), (11, 2, NULL), (12, NULL, 0.01);
-                    """;
-                cmd.ExecuteNonQuery();
-            }
+            Rows(src, """
+                CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT NOT NULL, balance DECIMAL(10,2),
+                                        created TIMESTAMP, active BOOLEAN, photo BLOB);
+                CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER REFERENCES customers(id), total DECIMAL(10,2));
+                INSERT INTO customers VALUES (1, 'Ana Peña', 12.34, '2024-05-06 07:08:09', 1, x'00FF10'),
+                                             (2, 'Luis', NULL, NULL, 0, NULL);
+                INSERT INTO orders VALUES (10, 1, 99.5), (11, 2, NULL), (12, NULL, 0.01);
+                """);
 
             // "database" does not exist yet: the test connection accepts it and the first DDL creates it.
-            AssertMigrated(await MigrateAsync("sqlite", Lite(src), "main", "postgresql", Pg(database), "public"), 2);
+            AssertMigrated(await MigrateAsync(new PostgreSqlProvider(), SqliteSettings(src), "main", Pg(database), "public"), 2);
 
             // A table of a type the schema reader marks text-cast: (ARRAY) must arrive as its text.
             await using (var pg = new NpgsqlConnection(Cs(database)))
@@ -90,11 +45,11 @@ public sealed class PostgreSqlProviderTests
                 await cmd.ExecuteNonQueryAsync();
             }
 
-            AssertMigrated(await MigrateAsync("postgresql", Pg(database), "public", "sqlite", Lite(back), null), 3);
+            AssertMigrated(await MigrateAsync(new PostgreSqlProvider(), Pg(database), "public", SqliteSettings(back)), 3);
             foreach (var sql in new[] { "SELECT * FROM customers ORDER BY id", "SELECT * FROM orders ORDER BY id" })
-                Assert.Equal(Dump(src, sql), Dump(back, sql));
-            Assert.Equal(["1|{1,2}"], Dump(back, "SELECT * FROM tags"));
-            Assert.Equal(["customers"], Dump(back, "SELECT \"table\" FROM pragma_foreign_key_list('orders')"));
+                Assert.Equal(Rows(src, sql), Rows(back, sql));
+            Assert.Equal(["1|{1,2}"], Rows(back, "SELECT * FROM tags"));
+            Assert.Equal(["customers"], Rows(back, "SELECT \"table\" FROM pragma_foreign_key_list('orders')"));
         }
         finally
         {

@@ -1,0 +1,53 @@
+using System.Globalization;
+using Microsoft.Data.Sqlite;
+using ValsaRo.Abstractions;
+using ValsaRo.Core;
+using ValsaRo.Core.Engine;
+using ValsaRo.Providers.Sqlite;
+
+namespace ValsaRo.Tests;
+
+// Helpers shared by the test projects that run migrations through the engine and check SQLite files.
+internal static class EngineTestKit
+{
+    public static ConnectionSettings SqliteSettings(string path) => new("sqlite", new Dictionary<string, string> { ["path"] = path });
+
+    // A registry of SQLite and the provider under test, built like the programs build theirs.
+    public static Task<MigrationResult> MigrateAsync(IDbProvider provider, ConnectionSettings source, string sourceSchema,
+        ConnectionSettings target, string? targetSchema = null, MigrationOptions? options = null)
+    {
+        var registry = ProviderRegistry.Create(new IDbProvider[] { new SqliteProvider(), provider }, "/nonexistent-providers");
+        return new MigrationEngine(registry).RunAsync(new MigrationRequest
+        {
+            SourceProviderId = source.ProviderId, Source = source, SourceSchema = sourceSchema,
+            TargetProviderId = target.ProviderId, Target = target, TargetSchema = targetSchema,
+            Options = options ?? new MigrationOptions(),
+        }, null, null, CancellationToken.None);
+    }
+
+    public static void AssertMigrated(MigrationResult result, int tables)
+    {
+        Assert.True(result.Status == MigrationStatus.Completed, string.Join("\n", result.Warnings));
+        Assert.Equal(tables, result.Tables.Count);
+        Assert.All(result.Tables, t => Assert.True(t.Validation is { Matches: true }, t.SourceTable + ": " + t.Error));
+    }
+
+    // Runs the SQL on a SQLite file; each row comes back as its values joined by "|", blobs in hex.
+    public static List<string> Rows(string path, string sql, string nullText = "NULL")
+    {
+        using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        using var reader = command.ExecuteReader();
+        var rows = new List<string>();
+        while (reader.Read())
+            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i) switch
+            {
+                DBNull => nullText,
+                byte[] bytes => Convert.ToHexString(bytes),
+                var value => Convert.ToString(value, CultureInfo.InvariantCulture),
+            })));
+        return rows;
+    }
+}
