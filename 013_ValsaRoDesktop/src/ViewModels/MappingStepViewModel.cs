@@ -218,7 +218,8 @@ public sealed partial class MappingStepViewModel : StepViewModel
     {
         // Suppresses rebuilds while tables and options are restored; one Rebuild runs at the end.
         _loading = true;
-        var included = project.IncludeTables is null
+        // "All tables" is saved as null and comes back from the file as an empty list.
+        var included = project.IncludeTables is null or { Count: 0 }
             ? null
             : new HashSet<string>(project.IncludeTables, StringComparer.OrdinalIgnoreCase);
         foreach (var table in Tables)
