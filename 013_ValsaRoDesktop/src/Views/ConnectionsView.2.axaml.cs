@@ -199,7 +199,9 @@ public partial class ConnectionsView : UserControl
                                 new Border
                                 {
                                     Classes = { "status" },
-                                    [!Visual.IsVisibleProperty] = new Binding("HasSuggestion"),
+                                    // Nothing in the app produces a connection suggestion
+                                    // (ConnectionPanelViewModel has none), so the box stays hidden.
+                                    IsVisible = false,
                                     Child = new StackPanel
                                     {
                                         Spacing = 8,

@@ -100,10 +100,10 @@ public partial class ConnectionsView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        icon.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("IconGeometry"));
+        icon.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("Icon"));
         // HasLogo and its negation show exactly one of logo or outline icon in the shared cell.
         icon.Bind(Visual.IsVisibleProperty, new Binding("!HasLogo"));
-        icon.Bind(Avalonia.Controls.Shapes.Shape.StrokeProperty, new Binding("AccentBrush"));
+        icon.Bind(Avalonia.Controls.Shapes.Shape.StrokeProperty, new Binding("IconBrush"));
         chipContent.Children.Add(icon);
 
         var name = new TextBlock
@@ -117,7 +117,7 @@ public partial class ConnectionsView : UserControl
         // The name gets what is left of the tile: 132 minus margins 7 and 6 leaves 119, minus the
         // 36 icon column leaves 83 wide, so longer names wrap.
         Grid.SetColumn(name, 1);
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         grid.Children.Add(name);
 
         return button;

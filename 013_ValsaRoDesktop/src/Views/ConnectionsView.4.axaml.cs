@@ -69,14 +69,14 @@ public partial class ConnectionsView : UserControl
         panel.Children.Add(text);
 
         var pickers = new WrapPanel();
-        // This row needs IsPath, and each button inside also needs IsFile or IsFolder, so a button
-        // shows only when both hold.
+        // This row needs IsPath, and each button inside also needs CanPickFile or CanPickFolder,
+        // so a button shows only when both hold.
         pickers.Bind(Visual.IsVisibleProperty, new Binding("IsPath"));
-        pickers.Children.Add(PickerButton("BrowseFileCommand", "IsFile", "blue", "Icon.Search", "Buscar archivo…"));
-        var newFile = PickerButton("NewFileCommand", "IsFile", "teal", "Icon.FilePlus", "Archivo nuevo…");
+        pickers.Children.Add(PickerButton("PickFileCommand", "CanPickFile", "blue", "Icon.Search", "Buscar archivo…"));
+        var newFile = PickerButton("NewFileCommand", "CanPickFile", "teal", "Icon.FilePlus", "Archivo nuevo…");
         newFile.Bind(ToolTip.TipProperty, Tr("Para un destino que todavía no existe."));
         pickers.Children.Add(newFile);
-        pickers.Children.Add(PickerButton("PickFolderCommand", "IsFolder", "amber", "Icon.Folder", "Elegir carpeta…"));
+        pickers.Children.Add(PickerButton("PickFolderCommand", "CanPickFolder", "amber", "Icon.Folder", "Elegir carpeta…"));
         panel.Children.Add(pickers);
 
         var password = new TextBox();
@@ -89,18 +89,18 @@ public partial class ConnectionsView : UserControl
         panel.Children.Add(password);
 
         var options = new ComboBox();
-        options.Bind(ComboBox.ItemsSourceProperty, new Binding("Options"));
+        options.Bind(ComboBox.ItemsSourceProperty, new Binding("OptionItems"));
         options.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedOption"));
-        options.Bind(Visual.IsVisibleProperty, new Binding("IsChoice"));
+        options.Bind(Visual.IsVisibleProperty, new Binding("IsSelect"));
         options.HorizontalAlignment = HorizontalAlignment.Stretch;
         options.ItemTemplate = new FuncDataTemplate<OptionItemViewModel>((_, _) => BuildOptionItem());
         panel.Children.Add(options);
 
         var flag = new CheckBox();
-        flag.Bind(CheckBox.IsCheckedProperty, new Binding("BoolValue"));
+        flag.Bind(CheckBox.IsCheckedProperty, new Binding("IsChecked"));
         // The checkbox shows Label as its own content rather than relying on the label above it.
         flag.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        flag.Bind(Visual.IsVisibleProperty, new Binding("IsBool"));
+        flag.Bind(Visual.IsVisibleProperty, new Binding("IsBoolean"));
         panel.Children.Add(flag);
 
         var help = new TextBlock { FontSize = 11.5 };

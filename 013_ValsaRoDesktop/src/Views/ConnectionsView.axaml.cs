@@ -73,9 +73,9 @@ public partial class ConnectionsView : UserControl
                         new TextBlock
                         {
                             // Binds to the hosting Window's DataContext, not this view's, so the
-                            // text stays empty until the view sits inside a Window. StatusText
+                            // text stays empty until the view sits inside a Window. FooterText
                             // below comes from the view's own DataContext.
-                            [!TextBlock.TextProperty] = new Binding("DataContext.CurrentStepTitle")
+                            [!TextBlock.TextProperty] = new Binding("DataContext.CurrentPage.Title")
                             {
                                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                                 {
@@ -88,7 +88,7 @@ public partial class ConnectionsView : UserControl
                         {
                             Classes = { "muted" },
                             FontSize = 12.5,
-                            [!TextBlock.TextProperty] = new Binding("StatusText")
+                            [!TextBlock.TextProperty] = new Binding("FooterText")
                         }
                     }
                 },
@@ -255,12 +255,12 @@ public partial class ConnectionsView : UserControl
     };
 
     /// <summary>
-    /// Shown only while IsLoadingSchema is true. Its background border is hit-testable, so it takes
+    /// Shown only while IsBusy is true. Its background border is hit-testable, so it takes
     /// pointer input meant for the footer buttons and connection panels under it.
     /// </summary>
     private static Control BuildLoadingOverlay() => new Panel
     {
-        [!Visual.IsVisibleProperty] = new Binding("IsLoadingSchema"),
+        [!Visual.IsVisibleProperty] = new Binding("IsBusy"),
         Children =
         {
             new Border

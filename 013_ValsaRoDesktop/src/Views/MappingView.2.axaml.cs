@@ -12,8 +12,8 @@ public partial class MappingView : UserControl
 {
     /// <summary>
     /// Both templates build a new row for every item and ignore their arguments. Bindings resolve
-    /// against the row's DataContext by name only, so items must expose IsSelected, Name and
-    /// DataType, or Name and RemoveCommand.
+    /// against the row's DataContext by name only, so items must expose IsIncluded, Name and
+    /// RowsText (the table list), or Description and RemoveCommand (the global rules).
     /// </summary>
     internal static readonly FuncDataTemplate<object> SelectableColumnTemplate =
         new((_, _) => BuildSelectableColumnRow());
@@ -35,8 +35,8 @@ public partial class MappingView : UserControl
             MinWidth = 0,
             Margin = new Thickness(0, 0, 6, 0)
         };
-        // IsChecked binds two-way by default, so ticking writes IsSelected back to the item.
-        check.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
+        // IsChecked binds two-way by default, so ticking writes IsIncluded back to the item.
+        check.Bind(CheckBox.IsCheckedProperty, new Binding("IsIncluded"));
         grid.Children.Add(check);
 
         var name = new TextBlock();
@@ -53,7 +53,7 @@ public partial class MappingView : UserControl
         };
         Grid.SetColumn(type, 2);
         type.Classes.Add("muted");
-        type.Bind(TextBlock.TextProperty, new Binding("DataType"));
+        type.Bind(TextBlock.TextProperty, new Binding("RowsText"));
         grid.Children.Add(type);
 
         return grid;
@@ -72,7 +72,7 @@ public partial class MappingView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         text.Classes.Add("mono");
-        text.Bind(TextBlock.TextProperty, new Binding("Name"));
+        text.Bind(TextBlock.TextProperty, new Binding("Description"));
         grid.Children.Add(text);
 
         var button = new Button();

@@ -63,19 +63,19 @@ public partial class MappingView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(typePanel, 3);
-        // Shows the same TypeHint tooltip as the notes column.
-        typePanel.Bind(ToolTip.TipProperty, new Binding("TypeHint"));
+        // Shows the same TargetNative tooltip as the notes column.
+        typePanel.Bind(ToolTip.TipProperty, new Binding("TargetNative"));
         grid.Children.Add(typePanel);
 
         var targetType = new ComboBox { Width = 140 };
-        targetType.Bind(ComboBox.ItemsSourceProperty, new Binding("TargetTypes"));
-        targetType.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedTargetType"));
+        targetType.Bind(ComboBox.ItemsSourceProperty, new Binding("TypeOptions"));
+        targetType.Bind(ComboBox.SelectedItemProperty, new Binding("TargetType"));
         typePanel.Children.Add(targetType);
 
         var targetSize = new TextBox { Width = 60 };
         targetSize.Classes.Add("mono");
         targetSize.Bind(TextBox.WatermarkProperty, new TrExtension("tam.").ProvideValue(serviceProvider));
-        targetSize.Bind(TextBox.TextProperty, new Binding("TargetSize"));
+        targetSize.Bind(TextBox.TextProperty, new Binding("SizeText"));
         typePanel.Children.Add(targetSize);
 
         var badge = new Border
@@ -87,8 +87,8 @@ public partial class MappingView : UserControl
         badge.Classes.Add("badge");
         // The two classes bind separately, so both apply when both flags are true and neither
         // applies when both are false.
-        badge.BindClass("ok", new Binding("IsOk"), null);
-        badge.BindClass("warn", new Binding("IsWarn"), null);
+        badge.BindClass("ok", new Binding("IsDirect"), null);
+        badge.BindClass("warn", new Binding("IsReview"), null);
         grid.Children.Add(badge);
 
         var status = new TextBlock();
@@ -99,8 +99,8 @@ public partial class MappingView : UserControl
         Grid.SetColumn(notes, 5);
         notes.Classes.Add("td");
         notes.Classes.Add("muted");
-        notes.Bind(TextBlock.TextProperty, new Binding("Notes"));
-        notes.Bind(ToolTip.TipProperty, new Binding("TypeHint"));
+        notes.Bind(TextBlock.TextProperty, new Binding("RuleText"));
+        notes.Bind(ToolTip.TipProperty, new Binding("TargetNative"));
         grid.Children.Add(notes);
 
         return row;

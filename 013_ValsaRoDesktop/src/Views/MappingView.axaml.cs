@@ -1,6 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
+using ValsaRo.Desktop.ViewModels;
 
 namespace ValsaRo.Desktop.Views;
 
@@ -13,5 +15,9 @@ public partial class MappingView : UserControl
     {
         // Loads the XAML content; named controls are null before this runs.
         InitializeComponent();
+        // Las filas se arman en código (MappingView.2/.3); TrExtension no lee el proveedor.
+        TableList.ItemTemplate = SelectableColumnTemplate;
+        ColumnList.ItemTemplate = new FuncDataTemplate<ColumnRowViewModel>((_, _) => BuildMappingRow(null!));
+        RuleList.ItemTemplate = RemovableItemTemplate;
     }
 }
