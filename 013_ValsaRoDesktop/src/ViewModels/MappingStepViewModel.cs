@@ -55,7 +55,7 @@ public sealed partial class MappingStepViewModel : StepViewModel
         CreateIndexes = baseRequest.Options.CreateIndexes;
         CreateForeignKeys = baseRequest.Options.CreateForeignKeys;
         _loading = false;
-        ApplyFilter();
+        OnSearchTextChanged(SearchText);
         Rebuild();
         LoadColumns();
     }
@@ -284,11 +284,17 @@ public sealed partial class MappingStepViewModel : StepViewModel
     [ObservableProperty] private bool _createIndexes;
     [ObservableProperty] private bool _createForeignKeys;
 
+    partial void OnBatchSizeChanged(decimal? value) => Rebuild();
+    partial void OnParallelTablesChanged(decimal? value) => Rebuild();
     partial void OnDropExistingChanged(bool value) => Rebuild();
+    partial void OnValidateChanged(bool value) => Rebuild();
     partial void OnCreateIndexesChanged(bool value) => Rebuild();
     partial void OnCreateForeignKeysChanged(bool value) => Rebuild();
 
     private bool HasPlan() => _plan is not null;
+
+    /// <summary>El plan que Iniciar entrega al shell.</summary>
+    internal MigrationPlan? Plan => _plan;
 
     // ----------------------------------------------------- reintentar una columna
 
