@@ -129,7 +129,7 @@ public sealed partial class ConnectionsStepViewModel : StepViewModel
     }
 
     /// <summary>Valores de conexión planos, los mismos que acepta el motor por contrato.</summary>
-    private MigrationRequest BuildRequest() => new()
+    internal MigrationRequest BuildRequest() => new()
     {
         SourceProviderId = Source.ProviderId,
         Source = Source.BuildSettings(),
