@@ -119,7 +119,8 @@ public class PagesTests
             "Completed", 2, 10, 0, TimeSpan.FromSeconds(3)));
         var page = new HistoryPageViewModel(new ShellViewModel(services), services);
         await Until(() => page.HasItems);
-        Assert.Equal("Completada", Assert.Single(page.Items).Outcome);
+        // Other tests of this run may have added runs of their own to the shared data folder.
+        Assert.Equal("Completada", Assert.Single(page.Items, r => r.Route.StartsWith("SQLite · a", StringComparison.Ordinal)).Outcome);
 
         page.AskClearCommand.Execute(null);
         Assert.True(page.ConfirmingClear);
