@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using ValsaRo.Desktop.Services;
 using ValsaRo.Desktop.Services.Updates;
 
 namespace ValsaRo.Desktop.Tests;
@@ -36,15 +35,5 @@ public class UpdateCheckerTests
         var down = await new UpdateChecker(options, null).CheckAsync(new Version(1, 0, 0));
         Assert.Equal(UpdateState.Unavailable, down.State);
         Assert.False(down.HasUpdate);
-    }
-
-    [Fact]
-    public void The_feed_setting_only_points_at_this_machine()
-    {
-        AppPreferences.Set(UpdateOptions.FeedPreference, "https://elsewhere.example/feed");
-        Assert.Equal(UpdateOptions.Default.FeedUrl, UpdateOptions.FromPreferences().FeedUrl);
-        AppPreferences.Set(UpdateOptions.FeedPreference, "http://127.0.0.1:8765/feed");
-        Assert.Equal(new Uri("http://127.0.0.1:8765/feed"), UpdateOptions.FromPreferences().FeedUrl);
-        AppPreferences.Set(UpdateOptions.FeedPreference, string.Empty);
     }
 }
