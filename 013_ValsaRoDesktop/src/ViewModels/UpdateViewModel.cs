@@ -145,7 +145,7 @@ public sealed partial class UpdateViewModel(UpdateChecker? checker = null) : Loc
     public string DownloadUrl =>
         Outcome?.Latest?.For(UpdatePlatform.Current)?.Url is { Length: > 0 } u
             ? u
-            : "https://www.migrator-downloads.example/Descargas";
+            : Branding.DownloadsUrl;
 
     /// <summary>Búsqueda del arranque: solo si está activada.</summary>
     public async Task CheckQuietlyAsync()
@@ -159,7 +159,7 @@ public sealed partial class UpdateViewModel(UpdateChecker? checker = null) : Loc
     private Task CheckAsync() => RunAsync(loud: true);
 
     [RelayCommand]
-    private void Download() => Branding.Open(CanInstall ? "https://www.migrator-downloads.example/Descargas" : DownloadUrl);
+    private void Download() => Branding.Open(CanInstall ? Branding.DownloadsUrl : DownloadUrl);
 
     [RelayCommand]
     private void OfferInstall()
