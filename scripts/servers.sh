@@ -13,8 +13,12 @@ if [ -n "$missing" ]; then
 fi
 
 # PostgreSQL
-pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
-for i in $(seq 30); do su postgres -c "psql -tAc 'select 1'" >/dev/null 2>&1 && break; sleep 1; done
+# A start right after an unclean stop can fail; it is retried while waiting.
+for i in $(seq 30); do
+  su postgres -c "psql -tAc 'select 1'" >/dev/null 2>&1 && break
+  pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start >/dev/null 2>&1 || true
+  sleep 1
+done
 su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname='valsaro'\"" | grep -q 1 ||
   su postgres -c "psql -c \"CREATE ROLE valsaro LOGIN CREATEDB PASSWORD 'valsaro'\"" >/dev/null
 
