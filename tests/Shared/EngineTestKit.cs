@@ -10,6 +10,16 @@ namespace ValsaRo.Tests;
 // Helpers shared by the test projects that run migrations through the engine and check SQLite files.
 internal static class EngineTestKit
 {
+    /// <summary>Two SQLite tables joined by a foreign key, with integer, text, decimal, timestamp, boolean, blob and NULL values.</summary>
+    public const string CustomersAndOrders = """
+        CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT NOT NULL, balance DECIMAL(10,2),
+                                created TIMESTAMP, active BOOLEAN, photo BLOB);
+        CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER REFERENCES customers(id), total DECIMAL(10,2));
+        INSERT INTO customers VALUES (1, 'Ana Peña', 12.34, '2024-05-06 07:08:09', 1, x'00FF10'),
+                                     (2, 'Luis', NULL, NULL, 0, NULL);
+        INSERT INTO orders VALUES (10, 1, 99.5), (11, 2, NULL), (12, NULL, 0.01);
+        """;
+
     public static ConnectionSettings SqliteSettings(string path) => new("sqlite", new Dictionary<string, string> { ["path"] = path });
 
     // A registry of SQLite and the provider under test, built like the programs build theirs.

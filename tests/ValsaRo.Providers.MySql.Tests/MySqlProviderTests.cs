@@ -24,14 +24,7 @@ public sealed class MySqlProviderTests
         var back = Path.Combine(dir.FullName, "back.db");
         try
         {
-            Rows(src, """
-                CREATE TABLE customers (id INTEGER PRIMARY KEY, name TEXT NOT NULL, balance DECIMAL(10,2),
-                                        created TIMESTAMP, active BOOLEAN, photo BLOB);
-                CREATE TABLE orders (id INTEGER PRIMARY KEY, customer_id INTEGER REFERENCES customers(id), total DECIMAL(10,2));
-                INSERT INTO customers VALUES (1, 'Ana Peña', 12.34, '2024-05-06 07:08:09', 1, x'00FF10'),
-                                             (2, 'Luis', NULL, NULL, 0, NULL);
-                INSERT INTO orders VALUES (10, 1, 99.5), (11, 2, NULL), (12, NULL, 0.01);
-                """);
+            Rows(src, CustomersAndOrders);
 
             // "database" does not exist yet: the test connection accepts it and the first DDL creates it.
             AssertMigrated(await MigrateAsync(new MySqlProvider(), SqliteSettings(src), "main", My(database), database), 2);
