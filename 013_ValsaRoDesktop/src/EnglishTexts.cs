@@ -39,7 +39,7 @@ internal static class EnglishTexts
         ["Dravonix"] = "Dravonix",
         ["Desarrollamos software para empresas de Latinoamérica: sistemas ERP, herramientas para IBM i (AS/400) y utilidades para bases de datos, con soporte en español."] = "We build software for companies in Latin America: ERP systems, tools for IBM i (AS/400) and database utilities, with support in Spanish and English.",
         ["Además de la herramienta, ofrecemos el servicio de migración: analizamos tu sistema, migramos y validamos los datos contigo."] = "Besides the tool, we offer migration as a service: we analyze your system, migrate and validate the data with you.",
-        ["Visitar contoso.example"] = "Visit contoso.example",
+        ["Visitar orionsoftwareconsulting.com"] = "Visit vendorsite.example",
         ["Sistema"] = "System",
         ["Copiar información"] = "Copy information",
         ["Buscar archivo…"] = "Browse for file…",

@@ -178,7 +178,7 @@ public sealed partial class LicenseViewModel : LocalizedObject
     private void ToggleKey() => IsKeyVisible = !IsKeyVisible;
 
     [RelayCommand]
-    private void Buy() => Branding.Open(Branding.StoreUrl);
+    private void Buy() => Branding.Open("https://www.vendor.example/Productos/migrator");
 
     /// <summary>
     /// Vuelve a leer la licencia y, si hace falta, revalida en segundo plano sin mostrar mensajes.

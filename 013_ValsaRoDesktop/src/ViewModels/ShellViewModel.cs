@@ -56,7 +56,7 @@ public sealed partial class ShellViewModel : LocalizedObject
 
     [RelayCommand]
     private void BuyLicense()
-        => ValsaRo.Desktop.Services.Branding.Open(ValsaRo.Desktop.Services.Branding.StoreUrl);
+        => ValsaRo.Desktop.Services.Branding.Open("https://www.vendor.example/Productos/migrador");
 
     /// <summary>Comprueba la licencia antes de una acción y, si no es válida, invita a registrarla.</summary>
     internal bool EnsureLicensed()

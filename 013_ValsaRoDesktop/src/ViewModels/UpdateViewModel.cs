@@ -145,7 +145,7 @@ public sealed partial class UpdateViewModel(UpdateChecker? checker = null) : Loc
     public string DownloadUrl =>
         Outcome?.Latest?.For(UpdatePlatform.Current)?.Url is { Length: > 0 } u
             ? u
-            : Branding.DownloadsUrl;
+            : "https://www.migrator-downloads.example/Descargas";
 
     /// <summary>Búsqueda del arranque: solo si está activada.</summary>
     public async Task CheckQuietlyAsync()
@@ -159,7 +159,7 @@ public sealed partial class UpdateViewModel(UpdateChecker? checker = null) : Loc
     private Task CheckAsync() => RunAsync(loud: true);
 
     [RelayCommand]
-    private void Download() => Branding.Open(CanInstall ? Branding.DownloadsUrl : DownloadUrl);
+    private void Download() => Branding.Open(CanInstall ? "https://www.migrator-downloads.example/Descargas" : DownloadUrl);
 
     [RelayCommand]
     private void OfferInstall()
