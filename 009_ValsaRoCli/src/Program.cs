@@ -75,8 +75,10 @@ public static class Program
             Console.Error.WriteLine("Migración cancelada.");
             return 130;
         }
-        catch (Exception ex) when (ex is MigrationException or IOException or UnauthorizedAccessException)
+        catch (Exception ex)
         {
+            // Any failure to load or run the project (a bad file or setting, a provider's error)
+            // ends in its message, not a stack trace.
             Console.Error.WriteLine("Error: " + ex.Message);
             return 1;
         }

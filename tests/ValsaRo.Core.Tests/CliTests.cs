@@ -29,4 +29,18 @@ public class CliTests
             Assert.Equal(Rows(source, sql), Rows(Path.Combine(dir, "copia.db"), sql));
         Assert.Equal(1, await ValsaRo.Cli.Program.Main([Path.Combine(dir, "no-existe.omproj")]));
     }
+
+    [Fact]
+    public async Task A_provider_error_ends_in_exit_1_not_an_exception()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var project = Path.Combine(dir, "p.omproj");
+        File.WriteAllText(project, $$"""
+            { "Version": 1, "Name": "sin origen",
+              "Source": { "ProviderId": "sqlite", "Schema": "main", "Values": { "path": "{{Path.Combine(dir, "no-existe.db")}}" } },
+              "Target": { "ProviderId": "sqlite", "Schema": "main", "Values": { "path": "{{Path.Combine(dir, "copia.db")}}" } } }
+            """);
+
+        Assert.Equal(1, await ValsaRo.Cli.Program.Main([project]));
+    }
 }
