@@ -57,15 +57,17 @@ internal sealed class AccessTypeMapper : ITypeMapper
     }
 
     /// <summary>
-    /// An identity integer is exactly "COUNTER" (the schema writer compares against it). A nullable
-    /// Boolean becomes SMALLINT because a YESNO column cannot hold NULL; the bulk writer sends it as
-    /// 1/0. Int64 becomes DECIMAL(19,0), which the bulk writer also uses for long values.
+    /// An Int16 or Int32 identity is exactly "COUNTER" (the schema writer compares against it). A
+    /// nullable Boolean becomes SMALLINT because a YESNO column cannot hold NULL; the bulk writer
+    /// sends it as 1/0. Int64 becomes DECIMAL(19,0), which the bulk writer also uses for long values,
+    /// also as an identity: a 32-bit COUNTER can't hold it, and the columns that reference the key
+    /// must have its type.
     /// </summary>
     public string ToNative(ColumnModel c)
     {
         ArgumentNullException.ThrowIfNull(c);
         var ci = CultureInfo.InvariantCulture;
-        if (c.IsIdentity && c.Type is CanonicalType.Int16 or CanonicalType.Int32 or CanonicalType.Int64)
+        if (c.IsIdentity && c.Type is CanonicalType.Int16 or CanonicalType.Int32)
             return "COUNTER";
 
         return c.Type switch

@@ -1,5 +1,8 @@
 using ValsaRo.Abstractions;
+using ValsaRo.Core;
+using ValsaRo.Core.Engine;
 using ValsaRo.Providers.Access;
+using ValsaRo.Providers.Sqlite;
 using static ValsaRo.Providers.Odbc.Tests.Fixture;
 
 namespace ValsaRo.Providers.Odbc.Tests;
@@ -12,7 +15,7 @@ public class AccessTests
     public void TypeMapper_MapsBothWays()
     {
         var m = _provider.TypeMapper;
-        Assert.Equal("COUNTER", m.ToNative(Col("Id", CanonicalType.Int64, nullable: false, identity: true)));
+        Assert.Equal("COUNTER", m.ToNative(Col("Id", CanonicalType.Int32, nullable: false, identity: true)));
         Assert.Equal("SMALLINT", m.ToNative(Col("b", CanonicalType.Boolean)));
         Assert.Equal("BIT", m.ToNative(Col("b", CanonicalType.Boolean, nullable: false)));
         Assert.Equal("DECIMAL(19,0)", m.ToNative(Col("n", CanonicalType.Int64)));
@@ -44,6 +47,38 @@ public class AccessTests
             ALTER TABLE [Orders] ADD CONSTRAINT [FK_Orders_Customers] FOREIGN KEY ([CustomerId]) REFERENCES [Customers] ([Id]);
 
             """, ddl);
+    }
+
+    [Fact]
+    public async Task DdlPreview_FromSqliteInt64Key_GivesTheKeyAndItsReferenceOneType()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"valsaro-{Guid.NewGuid():N}.db");
+        using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={file};Pooling=False"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE cliente (id INTEGER PRIMARY KEY, nombre TEXT);"
+                + "CREATE TABLE pedido (id INTEGER PRIMARY KEY, cliente_id INTEGER NOT NULL REFERENCES cliente(id));";
+            command.ExecuteNonQuery();
+        }
+        try
+        {
+            var sqlite = new SqliteProvider();
+            var request = new MigrationRequest
+            {
+                SourceProviderId = "sqlite", Source = Settings("sqlite", ("path", file)), SourceSchema = "main",
+                TargetProviderId = "access", Target = Settings("access", ("path", "x.accdb")),
+            };
+            var schema = await sqlite.CreateSchemaReader(request.Source).ReadAsync("main", CancellationToken.None);
+            var engine = new MigrationEngine(ProviderRegistry.Create(new IDbProvider[] { sqlite, _provider }, "/nonexistent-providers"));
+
+            var ddl = engine.CreatePlan(new SourceSnapshot(sqlite, _provider, schema), request).DdlScript;
+
+            Assert.Contains("[id] DECIMAL(19,0) NOT NULL", ddl);
+            Assert.Contains("[cliente_id] DECIMAL(19,0) NOT NULL", ddl);
+            Assert.DoesNotContain("COUNTER", ddl);
+        }
+        finally { File.Delete(file); }
     }
 
     [Fact]
