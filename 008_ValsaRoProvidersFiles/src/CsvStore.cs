@@ -1,5 +1,7 @@
 using System.Data;
+using System.Globalization;
 using CsvHelper;
+using CsvHelper.Configuration;
 using ValsaRo.Abstractions;
 
 namespace ValsaRo.Providers.Files;
@@ -43,15 +45,11 @@ internal static class CsvStore
     /// </summary>
     public static IEnumerable<string[]> Records(string path, FileSource options)
     {
-        using CsvReader reader = CsvReader.FromFile(path, CsvReaderOptions.Default with
+        using var file = new StreamReader(path, options.Encoding);
+        using var parser = new CsvParser(file, Configuration(options));
+        while (parser.Read())
         {
-            Separator = Separator(options),
-            HasHeader = false,
-            Encoding = options.Encoding,
-        });
-        while (reader.Read())
-        {
-            yield return reader.Current.ToArray();
+            yield return parser.Record!;
         }
     }
 
@@ -64,8 +62,8 @@ internal static class CsvStore
         Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
         // The StreamWriter encodes the text, and writes the byte order mark of a UTF-8 file.
         using var file = new StreamWriter(path, append: false, options.Encoding);
-        using CsvWriter csv = CsvWriter.Create(file, Writing(options));
-        csv.WriteHeader([.. columns]);
+        using var csv = new CsvWriter(file, Configuration(options));
+        WriteRecord(csv, columns);
     }
 
     /// <summary>
@@ -86,7 +84,7 @@ internal static class CsvStore
         var text = new StringWriter();
         long written = 0;
 
-        using (CsvWriter csv = CsvWriter.Create(text, Writing(options), leaveOpen: true))
+        using (var csv = new CsvWriter(text, Configuration(options), leaveOpen: true))
         {
             var fields = new string[target.Columns.Count];
             while (source.Read())
@@ -97,7 +95,7 @@ internal static class CsvStore
                     object? value = source.IsDBNull(ordinals[i]) ? null : source.GetValue(ordinals[i]);
                     fields[i] = ValueText.Format(value, target.Columns[i], options);
                 }
-                csv.WriteRecord(fields);
+                WriteRecord(csv, fields);
                 written++;
                 if (written % every == 0 && progress is not null)
                 {
@@ -115,10 +113,16 @@ internal static class CsvStore
         return written;
     }
 
-    private static CsvWriterOptions Writing(FileSource options) =>
-        CsvWriterOptions.Default with { Separator = Separator(options) };
+    private static void WriteRecord(CsvWriter csv, IReadOnlyList<string> fields)
+    {
+        foreach (var field in fields)
+        {
+            csv.WriteField(field);
+        }
+        csv.NextRecord();
+    }
 
-    /// <summary>CsvHelper separates fields with one character: a longer delimiter is refused.</summary>
-    private static char Separator(FileSource options) => options.Delimiter.Length == 1 ? options.Delimiter[0]
-        : throw new FormatException($"El separador de campos debe ser un solo carácter, no «{options.Delimiter}».");
+    /// <summary>The delimiter is used as given, even several characters.</summary>
+    private static CsvConfiguration Configuration(FileSource options) =>
+        new(CultureInfo.InvariantCulture) { Delimiter = options.Delimiter, HasHeaderRecord = false };
 }

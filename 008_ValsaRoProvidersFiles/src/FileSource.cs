@@ -63,8 +63,8 @@ internal sealed record FileSource(FileKind Kind, string Path, string Delimiter,
             : path.EndsWith(".csv", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".txt", StringComparison.OrdinalIgnoreCase) ? FileKind.CsvFile
             : FileKind.CsvFolder;
 
-        // The tab names match case-sensitively; any other value is used as given, and CsvStore
-        // refuses one of several characters.
+        // The tab names match case-sensitively; any other value is used as given, even several
+        // characters.
         var delimiter = Field("delimiter") switch { null or "" => ",", "Tabulador" or "Tab" or "\\t" => "\t", var d => d };
         // Unknown names fall back to UTF-8, which writes a byte order mark.
         var encoding = (Field("encoding") ?? "UTF-8").ToUpperInvariant() switch

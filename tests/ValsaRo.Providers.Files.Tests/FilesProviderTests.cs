@@ -102,11 +102,11 @@ public sealed class FilesProviderTests : IDisposable
     }
 
     [Fact]
-    public async Task InferenceAndParsingFollowTheConfiguredSeparatorAndDateOrder()
+    public async Task InferenceAndParsingFollowTheConfiguredSeparatorOfSeveralCharactersAndDateOrder()
     {
         var path = Path.Combine(_dir, "datos.csv");
-        File.WriteAllText(path, "código;precio;fecha;activo;vacía;nombre\n007;3,5;03/05/2024;sí;; Ana \n-12;-12,25;12/31/2023;no;;\n");
-        var s = Settings("csvexcel", ("path", path), ("delimiter", ";"), ("decimalSeparator", ","), ("dateOrder", "Mes/día/año"));
+        File.WriteAllText(path, "código||precio||fecha||activo||vacía||nombre\n007||3,5||03/05/2024||sí|||| Ana \n-12||-12,25||12/31/2023||no||||\n");
+        var s = Settings("csvexcel", ("path", path), ("delimiter", "||"), ("decimalSeparator", ","), ("dateOrder", "Mes/día/año"));
 
         var (table, rows) = await ReadBack(s, "datos");
 
