@@ -41,25 +41,22 @@ public sealed class ActianZenProvider : IDbProvider
     public async Task<ConnectionTestResult> TestConnectionAsync(ConnectionSettings s, CancellationToken ct)
     {
         // A raw "ConnectionString" setting, when present, is used as is, and the form fields are
-        // then ignored. Settings (a missing database), driver-manager and ODBC errors become a
-        // failed result. Cancellation and other exceptions still propagate to the caller.
-        try
-        {
-            await using OdbcConnection connection = await OdbcSupport.OpenAsync(ZenConnectionFactory.BuildConnectionString(s), ct);
-
-            OdbcDbVersion version = OdbcDbVersion.Of(connection);
-
-            // The token given to Task.Run only stops the work before it starts. Once the synchronous
-            // table listing runs, it cannot be cancelled, so the token is checked here first.
-            ct.ThrowIfCancellationRequested();
-            // Task.Run keeps the blocking metadata call off the caller's thread.
-            int tables = await Task.Run(() => OdbcMetadata.Tables(connection).Count, ct);
-
-            return new ConnectionTestResult(true, $"{version.Summary} ({tables} tables in '{connection.Database}')",
-                string.Create(CultureInfo.InvariantCulture, $"{version.Major}.{version.Minor}"), tables);
-        }
+        // then ignored.
+        await using OdbcConnection connection = new(ZenConnectionFactory.BuildConnectionString(s));
+        // Only ODBC errors become a failed result. Cancellation and other exceptions still
+        // propagate to the caller.
+        try { await connection.OpenAsync(ct); }
         catch (OdbcException ex) { return new ConnectionTestResult(false, OdbcSupport.Describe(ex)); }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { return new ConnectionTestResult(false, ex.Message); }
+
+        OdbcDbVersion version = OdbcDbVersion.Of(connection);
+
+        // The token given to Task.Run only stops the work before it starts. Once the synchronous
+        // table listing runs, it cannot be cancelled, so the token is checked here first.
+        ct.ThrowIfCancellationRequested();
+        // Task.Run keeps the blocking metadata call off the caller's thread.
+        int tables = await Task.Run(() => OdbcMetadata.Tables(connection).Count, ct);
+
+        return new ConnectionTestResult(true, $"{version.Summary} ({tables} tables in '{connection.Database}')", string.Create(CultureInfo.InvariantCulture, $"{version.Major}.{version.Minor}"), tables);
     }
 
     public ISchemaReader CreateSchemaReader(ConnectionSettings s) => new ZenSchemaReader(s, Mapper);

@@ -55,11 +55,6 @@ public class ZenTests
         var noDriver = await _provider.TestConnectionAsync(Settings("actianzen", ("server", "127.0.0.1"), ("database", "DEMODATA")), CancellationToken.None);
         Assert.False(noDriver.Success);
         Assert.Contains("[unixODBC]", noDriver.Message);
-
-        // A missing database used to throw before the try.
-        var noDatabase = await _provider.TestConnectionAsync(Settings("actianzen", ("server", "127.0.0.1")), CancellationToken.None);
-        Assert.False(noDatabase.Success);
-        Assert.Contains("Base de datos", noDatabase.Message);
     }
 
     /// <summary>Needs Debian's libsqliteodbc (driver "SQLite3"), which stands in for the Zen driver through a raw connection string.</summary>
