@@ -71,15 +71,6 @@ public sealed class Db2iProvider : IDbProvider
         ArgumentNullException.ThrowIfNull(s);
         try
         {
-            // Read first so a bad CCSID or port is reported as a setting before connecting.
-            Db2iOptions.From(s);
-            Port(s);
-            // With no driver named, the factory falls back to IBM's name; unixODBC reports that
-            // missing driver only as a library it can't open (01000), not as IM002.
-            if (s.Get(ConnectionSettings.ConnectionStringKey) is null && s.Get("driver") is null && Db2iDrivers.Detect() is null)
-            {
-                return DriverMissing("No se encontró el driver ODBC de IBM i Access.");
-            }
             await using var connection = await OdbcSupport.OpenAsync(Db2iConnectionFactory.BuildConnectionString(s), ct);
             await using var command = connection.CreateCommand();
             // With SQL naming the library given in DBQ is the current schema; without one it is
@@ -96,6 +87,8 @@ public sealed class Db2iProvider : IDbProvider
                 $"Conexión exitosa · IBM i {version} · biblioteca {library} · {tables} tablas",
                 ServerVersion: version, TableCount: tables);
         }
+        // With no driver named, the factory falls back to IBM's name; unixODBC reports that
+        // missing driver as a library it can't open (01000), which IsDriverMissing also takes.
         catch (OdbcException ex) when (OdbcSupport.IsDriverMissing(ex))
         {
             return DriverMissing($"No se encontró el driver ODBC de IBM i Access ({OdbcSupport.Describe(ex)}).");

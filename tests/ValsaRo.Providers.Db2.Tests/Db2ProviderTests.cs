@@ -145,7 +145,7 @@ public class Db2ProviderTests
         var result = await new Db2iProvider().TestConnectionAsync(settings, CancellationToken.None);
 
         Assert.False(result.Success);
-        Assert.StartsWith("No se encontró el driver ODBC de IBM i Access.", result.Message);
+        Assert.StartsWith("No se encontró el driver ODBC de IBM i Access (", result.Message);
         Assert.Contains("ibm-iaccess", result.CopyText);
         Assert.NotNull(result.CopyLabel);
     }
