@@ -39,13 +39,13 @@ public sealed class Db2LuwProvider : IDbProvider
     /// </summary>
     public Task<DriverCheckResult> CheckDriverAsync(CancellationToken ct)
     {
-        // El driver que se distribuye (Net.IBM.Data.Db2-lnx) trae el clidriver de Linux x64 y nada más.
+        // IBM no publica el driver para Linux ARM64.
         if (OperatingSystem.IsLinux() && RuntimeInformation.ProcessArchitecture != Architecture.X64)
         {
             return Task.FromResult(new DriverCheckResult(
                 false,
-                $"El driver de DB2 LUW que trae ValsaRo solo funciona en Linux x64 (este equipo es {RuntimeInformation.ProcessArchitecture}).",
-                "Use ValsaRo en Linux x64 para conectarse a DB2 LUW."));
+                "IBM no publica el driver de DB2 LUW para Linux ARM64.",
+                "Use ValsaRo en Linux x64 o en Windows para conectarse a DB2 LUW."));
         }
 
         var clidriver = Path.Combine(AppContext.BaseDirectory, "clidriver");
