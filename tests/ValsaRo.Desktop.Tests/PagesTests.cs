@@ -68,11 +68,11 @@ public class PagesTests
         var snapshot = await services.CreateEngine().LoadSourceAsync(request);
 
         Assert.Null(await shell.OpenProjectAsync(file));
-        shell.ShowMapping(new MappingStepViewModel(shell, services, snapshot, request));
+        shell.ShowMapping(new MappingStepViewModel(shell, services, snapshot, request, false));
         Assert.False((await shell.SaveProjectAsync()).IsError);
 
         Assert.Null(await shell.OpenProjectAsync(file));
-        var reopened = new MappingStepViewModel(shell, services, snapshot, request);
+        var reopened = new MappingStepViewModel(shell, services, snapshot, request, false);
         shell.ShowMapping(reopened);
         Assert.Equal(2, reopened.Tables.Count(t => t.IsIncluded));
     }

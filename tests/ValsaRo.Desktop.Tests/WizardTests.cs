@@ -88,7 +88,7 @@ public class WizardTests
         Assert.IsType<LicensePageViewModel>(shell.CurrentPage);
         var request = step.BuildRequest();
         var mapping = new MappingStepViewModel(shell, services,
-            await services.CreateEngine().LoadSourceAsync(request), request);
+            await services.CreateEngine().LoadSourceAsync(request), request, false);
         shell.ShowMapping(mapping);
         Assert.Contains("clientes", Shown(window));
         Assert.Contains("pedidos", Shown(window));

@@ -102,7 +102,7 @@ public sealed partial class ConnectionsStepViewModel : StepViewModel
             }
 
             // Reached only after the schema loaded with at least one table.
-            _shell.ShowMapping(new MappingStepViewModel(_shell, _services, snapshot, request));
+            _shell.ShowMapping(new MappingStepViewModel(_shell, _services, snapshot, request, packagePreselected: false));
         }
         catch (MigrationException ex)
         {

@@ -30,7 +30,7 @@ public sealed partial class MappingStepViewModel : StepViewModel
     private bool _loading;
 
     public MappingStepViewModel(ShellViewModel shell, AppServices services, SourceSnapshot snapshot,
-        MigrationRequest baseRequest)
+        MigrationRequest baseRequest, bool packagePreselected)
     {
         _shell = shell;
         _services = services;
