@@ -131,8 +131,8 @@ public partial class ConnectionsView : UserControl
                         new ItemsControl
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("Engines"),
-                            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildEnginesPanel(services)),
-                            ItemTemplate = new FuncDataTemplate<EngineOptionViewModel>((_, _) => (Control)BuildEngineOptionItem(services))
+                            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildProfilesPanel()),
+                            ItemTemplate = new FuncDataTemplate<EngineOptionViewModel>((_, _) => (Control)CreateEngineButton())
                         },
                         new StackPanel
                         {
@@ -147,7 +147,7 @@ public partial class ConnectionsView : UserControl
                                     // ItemsControl, which is why the template builders ignore
                                     // their arguments.
                                     [!ItemsControl.ItemsSourceProperty] = new Binding("Fields"),
-                                    ItemTemplate = new FuncDataTemplate<FieldViewModel>((_, _) => (Control)BuildFieldItem(services))
+                                    ItemTemplate = new FuncDataTemplate<FieldViewModel>((_, _) => (Control)BuildFieldEditor())
                                 },
                                 new StackPanel
                                 {

@@ -24,7 +24,7 @@ public partial class ConnectionsView : UserControl
     {
         // Any ConnectionPanelViewModel set as content inside this view is rendered by
         // BuildConnectionPanel. A new control tree is built for each use.
-        DataTemplates.Add(new FuncDataTemplate<ConnectionPanelViewModel>((_, _) => BuildConnectionPanel()));
+        DataTemplates.Add(new FuncDataTemplate<ConnectionPanelViewModel>((_, _) => (Control)DetailTemplates.BuildConnectionCard(null!)));
 
         // Both children share one grid cell. The overlay is added last, so it draws over the whole
         // DockPanel when visible.
@@ -207,8 +207,8 @@ public partial class ConnectionsView : UserControl
                         new ItemsControl
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("SavedConnections"),
-                            ItemsPanel = new FuncTemplate<Panel?>(BuildSavedConnectionsItemsPanel),
-                            ItemTemplate = new FuncDataTemplate<SavedConnectionItemViewModel>((_, _) => BuildSavedConnectionItem())
+                            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildProfilesPanel()),
+                            ItemTemplate = new FuncDataTemplate<SavedConnectionItemViewModel>((_, _) => BuildProfileChip(null!))
                         }
                     }
                 },
@@ -319,13 +319,7 @@ public partial class ConnectionsView : UserControl
         }
     };
 
-    // Las piezas de las otras partes, con los nombres con que se piden aquí y en DetailTemplates.
-    // TrExtension no lee el proveedor de servicios, así que se les pasa null.
-    private static Control BuildConnectionPanel() => (Control)DetailTemplates.BuildConnectionCard(null!);
-    private static Panel BuildSavedConnectionsItemsPanel() => (Panel)BuildProfilesPanel();
-    private static Control BuildSavedConnectionItem() => BuildProfileChip(null!);
-    private static Control BuildEnginesPanel(IServiceProvider services) => new WrapPanel();
-    private static Control BuildEngineOptionItem(IServiceProvider services) => CreateEngineButton();
-    private static Control BuildFieldItem(IServiceProvider services) => BuildFieldEditor();
+    // TrExtension, which the pieces built from DetailTemplates and the chips use, doesn't read its
+    // service provider, so those pieces are given null. An option shows its translated Text.
     private static Control BuildOptionItem() => new TextBlock { [!TextBlock.TextProperty] = new Binding("Text") };
 }
