@@ -1,5 +1,6 @@
 using System.Data.Common;
 using System.Globalization;
+using System.Text;
 using IBM.Data.Db2;
 using ValsaRo.Abstractions;
 using ValsaRo.Providers.Db2Common;
@@ -26,10 +27,10 @@ internal static class Db2LuwConnectionFactory
         var port = int.Parse(s.Get("port") ?? "50000", NumberStyles.None, CultureInfo.InvariantCulture);
         var parts = new List<string>
         {
-            $"Server={server}:{port}",
-            $"Database={s.Require("database", "Base de datos")}",
-            $"UID={s.Require("user", "Usuario")}",
-            $"PWD={s.Get("password") ?? string.Empty}",
+            Pair("Server", $"{server}:{port}"),
+            Pair("Database", s.Require("database", "Base de datos")),
+            Pair("UID", s.Require("user", "Usuario")),
+            Pair("PWD", s.Get("password") ?? string.Empty),
         };
 
         if (s.GetFlag("ssl", false))
@@ -38,6 +39,13 @@ internal static class Db2LuwConnectionFactory
         }
 
         return string.Join(';', parts) + ';';
+    }
+
+    private static string Pair(string key, string value)
+    {
+        var sb = new StringBuilder();
+        DbConnectionStringBuilder.AppendKeyValuePair(sb, key, value);
+        return sb.ToString();
     }
 
     public static string DefaultSchema(ConnectionSettings s)
