@@ -23,7 +23,7 @@ internal static class DbfPaths
             return exact;
         }
 
-        var directory = Path.GetDirectoryName(dbfPath) ?? ".";
+        var directory = Path.GetDirectoryName(dbfPath) is { Length: > 0 } dir ? dir : ".";
         var name = Path.GetFileNameWithoutExtension(dbfPath);
         if (!Directory.Exists(directory))
         {
