@@ -272,6 +272,7 @@ internal static class EnglishTexts
         ["Conexión guardada como \"{0}\". Las contraseñas se guardan cifradas."] = "Connection saved as \"{0}\". Passwords are stored encrypted.",
         ["No se pudo guardar la conexión: {0}"] = "Couldn't save the connection: {0}",
         ["No se pudo actualizar el archivo de conexiones: {0}"] = "Couldn't update the connections file: {0}",
+        ["No se pudo cargar la conexión guardada: {0}"] = "Couldn't load the saved connection: {0}",
         ["Conexión cargada del proyecto, con la contraseña guardada en este equipo. Pruébala para continuar."] = "Connection loaded from the project, with the password saved on this computer. Test it to continue.",
         ["Conexión cargada del proyecto. El proyecto no guarda contraseñas: escríbela y prueba la conexión."] = "Connection loaded from the project. Projects don't store passwords: type it and test the connection.",
         ["Elige un motor para ver los datos de conexión."] = "Choose an engine to see the connection details.",

@@ -112,6 +112,21 @@ public class PagesTests
     }
 
     [AvaloniaFact]
+    public async Task A_saved_connection_with_an_unreadable_password_shows_an_error_when_used()
+    {
+        var services = NewServices();
+        var name = "Dañada " + Guid.NewGuid().ToString("N");
+        await services.Connections.SaveAsync([new SavedConnection(name, "sqlite", "sqlite",
+            new Dictionary<string, string> { ["path"] = "ventas.db" }, new Dictionary<string, string> { ["password"] = "aesgcm:AAAA" }, "main")]);
+        var shell = new ShellViewModel(services);
+        await Until(() => shell.Connections.HasSavedConnections);
+
+        Assert.Single(shell.Connections.SavedConnections, c => c.Name == name).UseAsSourceCommand.Execute(null);
+        Assert.True(shell.Connections.Source.IsStatusError);
+        Assert.StartsWith("No se pudo cargar la conexión guardada", shell.Connections.Source.StatusMessage);
+    }
+
+    [AvaloniaFact]
     public async Task History_lists_the_runs_and_clears_only_after_confirming()
     {
         var services = NewServices();

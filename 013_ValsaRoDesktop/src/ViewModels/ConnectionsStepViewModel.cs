@@ -202,8 +202,15 @@ public sealed partial class ConnectionsStepViewModel : StepViewModel
 
     private void Apply(SavedConnection connection, ConnectionPanelViewModel panel)
     {
-        var secrets = _services.Connections.Unprotect(connection);
-        panel.Apply(connection, secrets);
+        try
+        {
+            var secrets = _services.Connections.Unprotect(connection);
+            panel.Apply(connection, secrets);
+        }
+        catch (Exception ex)
+        {
+            panel.ShowError(L.F("No se pudo cargar la conexión guardada: {0}", ex.Message));
+        }
     }
 
     // --- Proyectos ----------------------------------------------------------
