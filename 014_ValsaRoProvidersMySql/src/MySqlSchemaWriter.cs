@@ -66,10 +66,12 @@ internal sealed class MySqlSchemaWriter : ISchemaWriter
 
         foreach (ColumnModel c in t.Columns)
         {
-            // Only the first identity column of an integer or decimal type gets AUTO_INCREMENT;
-            // later identity columns and other types are written as plain columns.
+            // Only the first identity column whose native type is not DECIMAL gets AUTO_INCREMENT;
+            // later identity columns, DECIMAL columns and other types are written as plain columns.
+            string native = _t.ToNative(c);
             bool id = c.IsIdentity
                       && c.Type is CanonicalType.Int32 or CanonicalType.Int64 or CanonicalType.Decimal
+                      && !native.TrimStart().StartsWith("DECIMAL", StringComparison.OrdinalIgnoreCase)
                       && identity is null;
 
             if (id)
@@ -78,7 +80,7 @@ internal sealed class MySqlSchemaWriter : ISchemaWriter
             }
 
             // The auto-increment column is always NOT NULL, even when the model allows null.
-            var line = new StringBuilder("    ").Append(_d.QuoteIdentifier(c.Name)).Append(' ').Append(_t.ToNative(c)).Append(c.Nullable && !id ? " NULL" : " NOT NULL");
+            var line = new StringBuilder("    ").Append(_d.QuoteIdentifier(c.Name)).Append(' ').Append(native).Append(c.Nullable && !id ? " NULL" : " NOT NULL");
             // The auto-increment column gets no DEFAULT.
             if (id)
             {

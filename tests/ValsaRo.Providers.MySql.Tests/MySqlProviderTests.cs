@@ -43,13 +43,36 @@ public sealed class MySqlProviderTests
         {
             MySqlConnection.ClearAllPools();
             SqliteConnection.ClearAllPools();
-            await using var admin = new MySqlConnection(Cs(""));
-            await admin.OpenAsync();
-            await using var drop = admin.CreateCommand();
-            drop.CommandText = $"DROP DATABASE IF EXISTS `{database}`";
-            await drop.ExecuteNonQueryAsync();
+            await ExecAsync($"DROP DATABASE IF EXISTS `{database}`");
             dir.Delete(true);
         }
+    }
+
+    [Fact]
+    public async Task UnsignedBigintIdentity_CopiesToAnotherDatabase_AsPlainDecimalKey()
+    {
+        var source = "valsaro_t_" + Guid.NewGuid().ToString("N")[..12];
+        var target = source + "_copia";
+        try
+        {
+            await ExecAsync($"CREATE DATABASE `{source}`; CREATE TABLE `{source}`.contador (id BIGINT UNSIGNED AUTO_INCREMENT PRIMARY KEY, n INT); INSERT INTO `{source}`.contador (n) VALUES (1), (2)");
+
+            AssertMigrated(await MigrateAsync(new MySqlProvider(), My(source), source, My(target), target), 1);
+        }
+        finally
+        {
+            MySqlConnection.ClearAllPools();
+            await ExecAsync($"DROP DATABASE IF EXISTS `{source}`; DROP DATABASE IF EXISTS `{target}`");
+        }
+    }
+
+    private static async Task ExecAsync(string sql)
+    {
+        await using var admin = new MySqlConnection(Cs(""));
+        await admin.OpenAsync();
+        await using var command = admin.CreateCommand();
+        command.CommandText = sql;
+        await command.ExecuteNonQueryAsync();
     }
 
     [Fact]
