@@ -82,8 +82,8 @@ internal sealed class Db2iSchemaReader : ISchemaReader
             var name = Text(reader, 1);
 
             var nativeType = FormatNative(dataType, length, characterLength, precision, numericScale, ccsid);
-            int? scale = dataType is "DECIMAL" or "NUMERIC" ? precision : null;
-            int? datetimePrecision = dataType is "TIMESTMP" or "TIMESTAMP" ? Int(reader, 7) ?? 6 : Int(reader, 6);
+            int? decimalPrecision = dataType is "DECIMAL" or "NUMERIC" ? precision : null;
+            int? scaleOrFraction = dataType is "TIMESTMP" or "TIMESTAMP" ? Int(reader, 7) ?? 6 : numericScale;
             var nullable = Text(reader, 8) is "Y" or "YES";
             var identity = Text(reader, 9) is "YES" or "Y";
             // LONG_COMMENT wins over COLUMN_TEXT, and an empty string counts as missing.
@@ -92,8 +92,8 @@ internal sealed class Db2iSchemaReader : ISchemaReader
                 name,
                 nativeType,
                 IsCharacter(dataType) ? characterLength : length,
-                scale,
-                datetimePrecision,
+                decimalPrecision,
+                scaleOrFraction,
                 nullable,
                 identity,
                 null,
