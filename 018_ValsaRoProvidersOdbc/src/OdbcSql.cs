@@ -36,6 +36,8 @@ namespace ValsaRo.Providers.Odbc
                 }
                 catch (OverflowException)
                 {
+                    // The statement ran: System.Data.Odbc overflows afterwards, reading the row count
+                    // that some 64-bit drivers return for DDL (dotnet/runtime#31533).
                 }
                 catch (OdbcException ex) when (IsDrop(statement) && IsMissingTable(ex))
                 {
