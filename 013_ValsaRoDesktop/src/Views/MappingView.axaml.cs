@@ -15,7 +15,7 @@ public partial class MappingView : UserControl
     {
         // Loads the XAML content; named controls are null before this runs.
         InitializeComponent();
-        // Las filas se arman en código (MappingView.2/.3); TrExtension no lee el proveedor.
+        // Las filas se arman en código (MappingView.ListRows/.MappingRow); TrExtension no lee el proveedor.
         TableList.ItemTemplate = SelectableColumnTemplate;
         ColumnList.ItemTemplate = new FuncDataTemplate<ColumnRowViewModel>((_, _) => BuildMappingRow(null!));
         RuleList.ItemTemplate = RemovableItemTemplate;
