@@ -15,13 +15,13 @@ public partial class MappingView : UserControl
     /// against the row's DataContext by name only, so items must expose IsIncluded, Name and
     /// RowsText (the table list), or Description and RemoveCommand (the global rules).
     /// </summary>
-    internal static readonly FuncDataTemplate<object> SelectableColumnTemplate =
-        new((_, _) => BuildSelectableColumnRow());
+    internal static readonly FuncDataTemplate<object> SelectableTableTemplate =
+        new((_, _) => BuildSelectableTableRow());
 
     internal static readonly FuncDataTemplate<object> RemovableItemTemplate =
         new((_, _) => BuildRemovableItemRow());
 
-    private static Control BuildSelectableColumnRow()
+    private static Control BuildSelectableTableRow()
     {
         var grid = new Grid
         {
@@ -46,15 +46,15 @@ public partial class MappingView : UserControl
         name.Bind(TextBlock.TextProperty, new Binding("Name"));
         grid.Children.Add(name);
 
-        var type = new TextBlock
+        var rows = new TextBlock
         {
             FontSize = 11.5,
             VerticalAlignment = VerticalAlignment.Center
         };
-        Grid.SetColumn(type, 2);
-        type.Classes.Add("muted");
-        type.Bind(TextBlock.TextProperty, new Binding("RowsText"));
-        grid.Children.Add(type);
+        Grid.SetColumn(rows, 2);
+        rows.Classes.Add("muted");
+        rows.Bind(TextBlock.TextProperty, new Binding("RowsText"));
+        grid.Children.Add(rows);
 
         return grid;
     }

@@ -16,7 +16,7 @@ public partial class MappingView : UserControl
         // Loads the XAML content; named controls are null before this runs.
         InitializeComponent();
         // Las filas se arman en código (MappingView.ListRows/.MappingRow); TrExtension no lee el proveedor.
-        TableList.ItemTemplate = SelectableColumnTemplate;
+        TableList.ItemTemplate = SelectableTableTemplate;
         ColumnList.ItemTemplate = new FuncDataTemplate<ColumnRowViewModel>((_, _) => BuildMappingRow(null!));
         RuleList.ItemTemplate = RemovableItemTemplate;
     }
