@@ -29,7 +29,8 @@ internal static class ExcelStore
 
     /// <summary>
     /// A workbook sheet name: at most 31 characters and none of <c>[ ] : * ? / \</c>. The forbidden characters
-    /// are replaced first and the result is truncated afterwards.
+    /// are replaced first and the result is fitted afterwards by <see cref="Identifiers.Fit"/>, so two long names
+    /// that share their first 31 characters still get sheets of their own.
     /// </summary>
     public static string SheetName(string table)
     {
@@ -43,7 +44,7 @@ internal static class ExcelStore
         {
             name = "Hoja";
         }
-        return name.Length <= 31 ? name : name[..31];
+        return Identifiers.Fit(name, 31);
     }
 
     /// <summary>

@@ -102,6 +102,21 @@ public sealed class FilesProviderTests : IDisposable
     }
 
     [Fact]
+    public async Task TwoTablesWhoseLongNamesShareTheirFirst31CharactersGetASheetEach()
+    {
+        var db = Path.Combine(_dir, "origen.db");
+        Rows(db, "CREATE TABLE movimientos_de_inventario_por_almacen_2023 (id INTEGER PRIMARY KEY, producto TEXT);"
+            + "CREATE TABLE movimientos_de_inventario_por_almacen_2024 (id INTEGER PRIMARY KEY, almacen TEXT);"
+            + "INSERT INTO movimientos_de_inventario_por_almacen_2023 VALUES (1, 'Mesa'), (2, 'Silla');"
+            + "INSERT INTO movimientos_de_inventario_por_almacen_2024 VALUES (1, 'Norte');");
+
+        var result = await Migrate(Settings("sqlite", ("path", db)), Settings("csvexcel", ("path", Path.Combine(_dir, "libro.xlsx"))));
+
+        Assert.Equal(MigrationStatus.Completed, result.Status);
+        Assert.All(result.Tables, t => Assert.True(t.Validation!.Matches));
+    }
+
+    [Fact]
     public async Task InferenceAndParsingFollowTheConfiguredSeparatorOfSeveralCharactersAndDateOrder()
     {
         var path = Path.Combine(_dir, "datos.csv");
