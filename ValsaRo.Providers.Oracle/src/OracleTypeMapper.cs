@@ -71,7 +71,7 @@ public sealed class OracleTypeMapper : ITypeMapper
             CanonicalType.Date => "DATE",
             CanonicalType.DateTime => string.Format(invariant, "TIMESTAMP({0})", Math.Clamp(c.Scale ?? 6, 0, 9)),
             CanonicalType.DateTimeOffset => string.Format(invariant, "TIMESTAMP({0}) WITH TIME ZONE", Math.Clamp(c.Scale ?? 6, 0, 9)),
-            CanonicalType.Time => string.Format(invariant, "INTERVAL DAY(0) TO SECOND({0})", Math.Clamp(c.Scale ?? 6, 0, 9)),
+            CanonicalType.Time => string.Format(invariant, "INTERVAL DAY(9) TO SECOND({0})", Math.Clamp(c.Scale ?? 6, 0, 9)),
             CanonicalType.Binary => c.Length is > 0 and <= 2000 ? string.Format(invariant, "RAW({0})", c.Length) : "BLOB",
             CanonicalType.Guid => "RAW(16)",
             _ => "CLOB" // Text, Json, Xml, and anything unknown
@@ -120,12 +120,12 @@ public sealed class OracleTypeMapper : ITypeMapper
                 _ => (CanonicalType.Decimal, (int?)null, precision, (int?)0)
             };
         }
-        // A negative scale rounds to whole numbers, so it is treated as 0: NUMBER(10,-2) becomes
-        // Decimal(10,0).
+        // A negative scale rounds to whole numbers, so it is treated as 0 and its digits are added to
+        // the precision: NUMBER(10,-2) holds up to 12 digits and becomes Decimal(12,0).
         int s = Math.Max(scale.Value, 0);
         // Precision is raised to at least the scale and capped at 38: NUMBER(3,5) becomes
         // Decimal(5,5).
-        int p = Math.Max(precision.Value, s);
+        int p = Math.Max(precision.Value - Math.Min(scale.Value, 0), s);
         return (CanonicalType.Decimal, (int?)null, Math.Min(p, 38), (int?)s);
     }
 

@@ -27,6 +27,7 @@ public class OracleProviderTests
             Provider.TypeMapper.ToCanonical(new NativeColumnInfo("c", type, length, precision, scale, true, false, null, null));
         Assert.Equal(CanonicalType.Int32, In("NUMBER(9,0)", precision: 9, scale: 0).Type);
         Assert.Equal(CanonicalType.Int64, In("NUMBER(10,0)", precision: 10, scale: 0).Type);
+        Assert.Equal((CanonicalType.Decimal, 12, 0), (In("NUMBER(10,-2)", precision: 10, scale: -2).Type, In("NUMBER(10,-2)", precision: 10, scale: -2).Precision!.Value, In("NUMBER(10,-2)", precision: 10, scale: -2).Scale!.Value));
         Assert.Equal((CanonicalType.Decimal, 38, 10), (In("NUMBER").Type, In("NUMBER").Precision!.Value, In("NUMBER").Scale!.Value));
         Assert.Equal((CanonicalType.String, 100), (In("VARCHAR2(100 CHAR)", 100).Type, In("VARCHAR2(100 CHAR)", 100).Length!.Value));
         Assert.Equal(CanonicalType.Guid, In("RAW(16)", 16).Type);
@@ -40,7 +41,7 @@ public class OracleProviderTests
         Assert.Equal("CLOB", Out(CanonicalType.String, 5000));
         Assert.Equal("VARCHAR2(3000 CHAR)", Out(CanonicalType.FixedString, 3000));
         Assert.Equal("NUMBER(5,5)", Out(CanonicalType.Decimal, precision: 5, scale: 9));
-        Assert.Equal("INTERVAL DAY(0) TO SECOND(6)", Out(CanonicalType.Time));
+        Assert.Equal("INTERVAL DAY(9) TO SECOND(6)", Out(CanonicalType.Time));
         Assert.Equal("RAW(16)", Out(CanonicalType.Guid));
     }
 
