@@ -289,7 +289,7 @@ namespace System.Text.RegularExpressions.Generated
                 do
                 {
                     char c = span[idx];
-                    if (c < 128 ? ("㠀\0\0\0\0\0\0\b"[(int)c >> 4] & (1 << (c & 0xF))) != 0 : global::System.Text.RegularExpressions.RegexRunner.CharInClass(c, "\0\u0004\u0001GHghd"))
+                    if (c < 128 ? ("㸀\0\u0001\0\u0080\0\u0080\0"[(int)c >> 4] & (1 << (c & 0xF))) != 0 : global::System.Text.RegularExpressions.RegexRunner.CharInClass(c, "\0\u0004\u0001GHghd"))
                     {
                         return idx;
                     }
