@@ -27,7 +27,8 @@ public class OracleProviderTests
             Provider.TypeMapper.ToCanonical(new NativeColumnInfo("c", type, length, precision, scale, true, false, null, null));
         Assert.Equal(CanonicalType.Int32, In("NUMBER(9,0)", precision: 9, scale: 0).Type);
         Assert.Equal(CanonicalType.Int64, In("NUMBER(10,0)", precision: 10, scale: 0).Type);
-        Assert.Equal((CanonicalType.Decimal, 12, 0), (In("NUMBER(10,-2)", precision: 10, scale: -2).Type, In("NUMBER(10,-2)", precision: 10, scale: -2).Precision!.Value, In("NUMBER(10,-2)", precision: 10, scale: -2).Scale!.Value));
+        var negativeScale = In("NUMBER(10,-2)", precision: 10, scale: -2);
+        Assert.Equal((CanonicalType.Decimal, 12, 0), (negativeScale.Type, negativeScale.Precision!.Value, negativeScale.Scale!.Value));
         Assert.Equal((CanonicalType.Decimal, 38, 10), (In("NUMBER").Type, In("NUMBER").Precision!.Value, In("NUMBER").Scale!.Value));
         Assert.Equal((CanonicalType.String, 100), (In("VARCHAR2(100 CHAR)", 100).Type, In("VARCHAR2(100 CHAR)", 100).Length!.Value));
         Assert.Equal(CanonicalType.Guid, In("RAW(16)", 16).Type);
